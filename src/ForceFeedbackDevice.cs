@@ -1,0 +1,148 @@
+internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IVibrationDevice {
+    public ForceFeedbackDevice(System.IntPtr deviceRef, ForceFeedbackCapabilities capabilities) : base(deviceRef, capabilities) {
+    }
+    /// <summary>
+    /// The effect is rebuilt before the base commit runs.
+    /// </summary>
+    protected override void Commit() {
+        UpdateEffect();
+        base.Commit();
+    }
+    /// <summary>
+    /// The effect must be released while the device is still open, because ReleaseEffect does
+    /// nothing once ffDeviceOpen is false.
+    /// </summary>
+    protected override bool ReleaseFFDevice() {
+        ReleaseEffect();
+        return base.ReleaseFFDevice();
+    }
+    public void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors) {
+        // Out-of-range motor indexes are ignored silently rather than throwing.
+        if (motorIndex < 0 || motorIndex >= motorCount) {
+            return;
+        }
+        if (!supportsVibration) {
+            return;
+        }
+        if (stopOtherMotors) {
+            System.Array.Clear(motorValues, 0, motorValues.Length);
+        }
+        motorValues[motorIndex] = Rewired.Utils.MathTools.Clamp01(motorLevel);
+        // Only marks the state as changed. The device is updated later, when Commit calls
+        // UpdateEffect.
+        vibrationDirty = true;
+    }
+    public void StopVibration() {
+        if (!supportsVibration) {
+            return;
+        }
+        if (motorCount == 0) {
+            return;
+        }
+        System.Array.Clear(motorValues, 0, motorValues.Length);
+        StopEffect();
+        ReleaseEffect();
+    }
+    /// <summary>
+    /// Replaces any existing effect with a new infinite constant force. Only motor 0 sets its
+    /// strength.
+    /// </summary>
+    private void UpdateEffect() {
+        if (!supportsVibration) {
+            return;
+        }
+        if (motorCount == 0) {
+            return;
+        }
+        ReleaseEffect();
+        FFEffectDefinition effect = default(FFEffectDefinition);
+        FFConstantForce constantForce = default(FFConstantForce);
+        // The native side reads Size to check which struct layout it has been given.
+        effect.Size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(effect);
+        // uint.MaxValue is used here to mean the effect runs until it is stopped.
+        effect.Duration = uint.MaxValue;
+        // Maps the level to a 0 to 10000 range, e.g. 0.35 gives 3500. The clamp also caps
+        // out-of-range values.
+        constantForce.Magnitude = Rewired.Utils.MathTools.Clamp((int)(motorValues[0] * 10000f), 0, 10000);
+        // Pinned so the native call gets a fixed address for the force parameters. The pin must
+        // last until the create call returns.
+        System.Runtime.InteropServices.GCHandle handle = System.Runtime.InteropServices.GCHandle.Alloc(constantForce, System.Runtime.InteropServices.GCHandleType.Pinned);
+        effect.TypeSpecificParams = handle.AddrOfPinnedObject();
+        bool created;
+        try {
+            created = ForceFeedbackNative.FFDeviceCreateEffect(ffDeviceRef, DeviceConstants.ConstantUuid01, ref effect, ref effectRef) == FFResult.Ok
+                && effectRef != System.IntPtr.Zero;
+        } catch {
+            created = false;
+        } finally {
+            System.GC.KeepAlive(handle);
+            handle.Free();
+        }
+        // On failure, a partly created effect is dropped and effectRef is reset to zero.
+        if (!created) {
+            ReleaseEffect();
+            return;
+        }
+        DownloadEffect();
+        StartEffect(1u, FFEffectStartFlags.None);
+    }
+    private bool StartEffect(uint iterations, FFEffectStartFlags flags) {
+        if (!supportsVibration || !ffDeviceOpen) {
+            return false;
+        }
+        try {
+            return ForceFeedbackNative.FFEffectStart(effectRef, iterations, flags) == FFResult.Ok;
+        } catch {
+        }
+        return false;
+    }
+    private bool StopEffect() {
+        if (!supportsVibration || !ffDeviceOpen) {
+            return false;
+        }
+        try {
+            return ForceFeedbackNative.FFEffectStop(effectRef) == FFResult.Ok;
+        } catch {
+        }
+        return false;
+    }
+    private bool UnloadEffect() {
+        if (!supportsVibration || !ffDeviceOpen) {
+            return false;
+        }
+        try {
+            return ForceFeedbackNative.FFEffectUnload(effectRef) == FFResult.Ok;
+        } catch {
+        }
+        return false;
+    }
+    private bool DownloadEffect() {
+        if (!supportsVibration || !ffDeviceOpen) {
+            return false;
+        }
+        try {
+            return ForceFeedbackNative.FFEffectDownload(effectRef) == FFResult.Ok;
+        } catch {
+        }
+        return false;
+    }
+    /// <summary>
+    /// Unloads the effect first, then releases it. effectRef is cleared even when the native
+    /// release fails or throws, so a stale handle is never reused.
+    /// </summary>
+    private bool ReleaseEffect() {
+        if (!supportsVibration || !ffDeviceOpen) {
+            return false;
+        }
+        UnloadEffect();
+        try {
+            try {
+                return ForceFeedbackNative.FFDeviceReleaseEffect(ffDeviceRef, effectRef) == FFResult.Ok;
+            } catch {
+            }
+        } finally {
+            effectRef = System.IntPtr.Zero;
+        }
+        return false;
+    }
+}
