@@ -82,20 +82,20 @@ internal static class CfDictionaryValues
         IntPtr cfvalue = CoreFoundationNative.CFDictionaryGetValue(dict, (IntPtr)key);
         // When required is false and the key is absent, cfvalue stays IntPtr.Zero and is still
         // passed on to the conversion below.
-        if (cfvalue == System.IntPtr.Zero && required) throw new System.Exception("Dictionary key \"" + key.VOUZBqpvivXcgMgnyrwXxQZgWCa + "\" not found!");
-        return CoreFoundationNative.PJmUBLXshynngXHkjmvscOVsdqkF(cfvalue);
+        if (cfvalue == System.IntPtr.Zero && required) throw new System.Exception("Dictionary key \"" + key.Name + "\" not found!");
+        return (uint)CoreFoundationNative.CFNumberGetIntValue(cfvalue);
     }
 
     public static long GetInt64Value(IntPtr dict, CfString key, bool required = true)
     {
         if (dict == System.IntPtr.Zero || key == null || (IntPtr)key == System.IntPtr.Zero) throw new System.ArgumentNullException();
         IntPtr cfvalue = CoreFoundationNative.CFDictionaryGetValue(dict, (IntPtr)key);
-        if (cfvalue == System.IntPtr.Zero && required) throw new System.Exception("Dictionary key \"" + key.VOUZBqpvivXcgMgnyrwXxQZgWCa + "\" not found!");
+        if (cfvalue == System.IntPtr.Zero && required) throw new System.Exception("Dictionary key \"" + key.Name + "\" not found!");
         // The width is checked because the stored number may be 4 or 8 bytes; any other size
         // throws rather than being read at the wrong width.
         long size = (long)CoreFoundationNative.CFNumberGetByteSize(cfvalue);
-        if (size == 8) return CoreFoundationNative.jyYSxgwhRXuCjTnaXDAfpZaYgzy(cfvalue);
-        else if (size == 4) return CoreFoundationNative.yTNqtFLnjHfclPSFbKHtBwqQQus(cfvalue);
+        if (size == 8) return CoreFoundationNative.CFNumberGetLongValue(cfvalue);
+        else if (size == 4) return CoreFoundationNative.CFNumberGetIntValue(cfvalue);
         throw new System.Exception("Unexpected number of bytes in CFNumber: " + size);
     }
     
@@ -103,7 +103,7 @@ internal static class CfDictionaryValues
     {
         if (dict == System.IntPtr.Zero || key == null || (IntPtr)key == System.IntPtr.Zero) throw new System.ArgumentNullException();
         IntPtr cfvalue = CoreFoundationNative.CFDictionaryGetValue(dict, (IntPtr)key);
-        if (cfvalue == System.IntPtr.Zero && required) throw new System.Exception("Dictionary key \"" + key.VOUZBqpvivXcgMgnyrwXxQZgWCa + "\" not found!");
+        if (cfvalue == System.IntPtr.Zero && required) throw new System.Exception("Dictionary key \"" + key.Name + "\" not found!");
         // The first byte at the value's address is read and any nonzero byte counts as true.
         return Marshal.ReadByte(cfvalue) != 0;
     }
@@ -112,15 +112,15 @@ internal static class CfDictionaryValues
     {
         if (dict == System.IntPtr.Zero || key == null || (IntPtr)key == System.IntPtr.Zero) throw new System.ArgumentNullException();
         IntPtr cfvalue = CoreFoundationNative.CFDictionaryGetValue(dict, (IntPtr)key);
-        if (cfvalue == System.IntPtr.Zero && required) throw new System.Exception("Dictionary key \"" + key.VOUZBqpvivXcgMgnyrwXxQZgWCa + "\" not found!");
-        return CfString.uTxeOvGvpreLTlYwLnKVaUTFxuC(cfvalue);
+        if (cfvalue == System.IntPtr.Zero && required) throw new System.Exception("Dictionary key \"" + key.Name + "\" not found!");
+        return CfString.CFStringRefToString(cfvalue);
     }
     
     public static IntPtr GetPointerValue(IntPtr dict, CfString key, bool required = true)
     {
         if (dict == System.IntPtr.Zero || key == null || (IntPtr)key == System.IntPtr.Zero) throw new System.ArgumentNullException();
         IntPtr cfvalue = CoreFoundationNative.CFDictionaryGetValue(dict, (IntPtr)key);
-        if (cfvalue == System.IntPtr.Zero && required) throw new System.Exception("Dictionary key \"" + key.VOUZBqpvivXcgMgnyrwXxQZgWCa + "\" not found!");
+        if (cfvalue == System.IntPtr.Zero && required) throw new System.Exception("Dictionary key \"" + key.Name + "\" not found!");
         // The pointer is returned as stored; no retain is taken here.
         return cfvalue;
     }
@@ -133,14 +133,14 @@ internal static class CfDictionaryValues
     {
         if (number == System.IntPtr.Zero) return 0;
         if (CoreFoundationNative.CFGetTypeID(number) != CoreFoundationNative.CFNumberGetTypeID()) return 0;
-        return CoreFoundationNative.PJmUBLXshynngXHkjmvscOVsdqkF(number);
+        return (uint)CoreFoundationNative.CFNumberGetIntValue(number);
     }
 
     public static long GetInt64IfNumber(IntPtr number)
     {
         if (number == System.IntPtr.Zero) return 0;
         if (CoreFoundationNative.CFGetTypeID(number) != CoreFoundationNative.CFNumberGetTypeID()) return 0;
-        return CoreFoundationNative.jyYSxgwhRXuCjTnaXDAfpZaYgzy(number);
+        return CoreFoundationNative.CFNumberGetLongValue(number);
     }
 
     /// <summary>
@@ -155,8 +155,8 @@ internal static class CfDictionaryValues
     public static string GetStringIfString(IntPtr str)
     {
         // Anything that is not a string, including null, yields string.Empty.
-        if (str == System.IntPtr.Zero || (int)CoreFoundationNative.CFGetTypeID(str) != CfString.CiwtjDsTkrCYbubrGFHNRpUZTgL()) return string.Empty;
-        return CfString.uTxeOvGvpreLTlYwLnKVaUTFxuC(str);
+        if (str == System.IntPtr.Zero || (int)CoreFoundationNative.CFGetTypeID(str) != CfString.CFStringGetTypeID()) return string.Empty;
+        return CfString.CFStringRefToString(str);
     }
 
     /// <summary>
@@ -167,9 +167,9 @@ internal static class CfDictionaryValues
     {
         if (arr == System.IntPtr.Zero) return null;
         // The count is cast to int to size the managed array, so each index below fits both int
-        // and CfIndex.
+        // and NativeIntValue.
         IntPtr[] array = new IntPtr[(int)CoreFoundationNative.CFArrayGetCount(arr)];
-        for (int index = 0; index < array.Length; index++) array[index] = CoreFoundationNative.CFArrayGetValueAtIndex(arr, (CfIndex)index);
+        for (int index = 0; index < array.Length; index++) array[index] = CoreFoundationNative.CFArrayGetValueAtIndex(arr, (NativeIntValue)index);
         return array;
     }
 }

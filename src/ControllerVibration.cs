@@ -6,7 +6,7 @@ using Rewired.Utils.Classes.Data;
 using Rewired.Utils.Classes.Utility;
 
 
-internal class ControllerVibration : DeviceOutputBase, SOgCKanNalaGlDIStLSzDadluaPo {
+internal class ControllerVibration : DeviceOutputBase, IVibrationDevice {
 	private const int DataBufferSize = 2;
 
 	private const uint EnableInBufferSize = 1u;

@@ -39,7 +39,7 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
             if(driver == null) throw new System.ArgumentNullException("driver");
 
             // Sets the output report handler and driver.
-            hidDevice.SetOutputReportMethods(hidOutputReportHandler, driver);
+            hidDevice.SetDriver(hidOutputReportHandler, driver);
 
             // Create the hardware mappings
             InitializeInput();
@@ -141,9 +141,9 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
 
     #region Properties
 
-    public override bool IsAvailable {
+    public override bool IsConnected {
         get {
-            return base.IsAvailable && !isDisposed;
+            return base.IsConnected && !isDisposed;
         }
     }
 
@@ -214,23 +214,22 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
 
     #region Hardware Kind
 
-    public override JoystickKind HardwareKind {
+    public override JoystickKind Kind {
         get { return JoystickKind.On; }
     }
 
     #endregion
 
-    public override InputSource Source { get { return (InputSource)49; } }
+    public override InputSource InputSourceType { get { return (InputSource)49; } }
     public override int ButtonCount { get { return buttonCount; } }
     public override int AxisCount { get { return axisCount; } }
     public override int HatCount { get { return hatCount; } }
 
     /// <summary>
-    /// Motor count comes from the shared HidPlatform.Driver, not from the driver passed to the
-    /// constructor.
+    /// Motor count comes from the device's driver, the one passed to the constructor.
     /// </summary>
-    public override bool HasVibrationMotors { get { return HidPlatform.Driver.VibrationMotorCount > 0; } }
-    public override int VibrationMotorCount { get { return HidPlatform.Driver.VibrationMotorCount; } }
+    public override bool HasVibration { get { return hidDevice.Driver.VibrationMotorCount > 0; } }
+    public override int VibrationMotorCount { get { return hidDevice.Driver.VibrationMotorCount; } }
 
     public override void SetVibration(int a, float b, bool f) {
     }
@@ -262,42 +261,42 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
         // Create the hardware mapping for things which will never change at runtime.
 
         // Create Buttons
-        buttonCount = HidPlatform.Driver.ButtonCount;
-        // All element counts are read from HidPlatform.Driver, and each value array is sized by
+        buttonCount = hidDevice.Driver.ButtonCount;
+        // All element counts are read from hidDevice.Driver, and each value array is sized by
         // its count.
         buttonsLoopSet = new ButtonLoopSet(ReInput.configVars.updateLoop, buttonCount);
 
         // Create Axes
-        axisCount = HidPlatform.Driver.AxisCount;
+        axisCount = hidDevice.Driver.AxisCount;
 	    axisInfo = new HIDAxisElement[axisCount];
 	    for(int i = 0; i < axisCount; i++) {
-		    axisInfo[i] = CreateAxisElement(HidPlatform.Driver.axes[i]);
+		    axisInfo[i] = CreateAxisElement(hidDevice.Driver.axes[i]);
 	    }
 
         // Create Hats
-        hatCount = HidPlatform.Driver.HatCount;
+        hatCount = hidDevice.Driver.HatCount;
 	    hatInfo = new HIDHatElement[hatCount];
         currentHatValue = new int[hatCount];
         // Hats read -1 until the first state change. This is the same value GetHatValue returns
         // for an out-of-range index.
         ArrayTools.Fill(currentHatValue, -1); // no value
 	    for(int i = 0; i < hatCount; i++) {
-		    hatInfo[i] = CreateHatElement(HidPlatform.Driver.hats[i]);
+		    hatInfo[i] = CreateHatElement(hidDevice.Driver.hats[i]);
 	    }
 
         // Acceleromters
-        accelerometerCount = HidPlatform.Driver.AccelerometerCount;
+        accelerometerCount = hidDevice.Driver.AccelerometerCount;
         // The driver's sensor arrays are kept by reference, so they are shared with the driver
         // rather than copied.
-        accelerometers = HidPlatform.Driver.accelerometers;
+        accelerometers = hidDevice.Driver.accelerometers;
 
         // Gyroscopes
-        gyroscopeCount = HidPlatform.Driver.GyroscopeCount;
-        gyroscopes = HidPlatform.Driver.gyroscopes;
+        gyroscopeCount = hidDevice.Driver.GyroscopeCount;
+        gyroscopes = hidDevice.Driver.gyroscopes;
 
         // Touchpads
-        touchpadCount = HidPlatform.Driver.TouchpadCount;
-        touchpads = HidPlatform.Driver.touchpads;
+        touchpadCount = hidDevice.Driver.TouchpadCount;
+        touchpads = hidDevice.Driver.touchpads;
     }
 
     #endregion
@@ -325,7 +324,7 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
         lock(buttonsLoopSet) {
 
             // For each device button element, set the same index in the Joystick's button value array
-            var buttons = HidPlatform.Driver.buttons;
+            var buttons = hidDevice.Driver.buttons;
             for(int i = 0; i < buttonCount; i++) { // get all buttons
                 // The timestamp travels with each raw value into the loop set.
                 buttonsLoopSet.SetValue(i, buttons[i].rawValue, buttons[i].timestamp);
@@ -343,7 +342,7 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
             for(int i = 0; i < hatCount; i++) { // get all hats
                 // The driver's raw value is stored as uint on the element, and the array keeps the
                 // element's interpreted Value rather than the raw number.
-                hatInfo[i].CurrentValue = (uint)HidPlatform.Driver.hats[i].rawValue;
+                hatInfo[i].CurrentValue = (uint)hidDevice.Driver.hats[i].rawValue;
                 currentHatValue[i] = hatInfo[i].Value;
             }
         }
@@ -357,7 +356,7 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
 
             // For each device axis element, set the Axis info's value
             for(int i = 0; i < axisCount; i++) { // get all axes
-                axisInfo[i].CurrentValue = (uint)HidPlatform.Driver.axes[i].rawValue;
+                axisInfo[i].CurrentValue = (uint)hidDevice.Driver.axes[i].rawValue;
             }
         }
     }

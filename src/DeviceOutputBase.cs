@@ -60,7 +60,7 @@ internal abstract class DeviceOutputBase : IDisposable, ForceFeedbackBase
         {
             // Only a Success result counts; any other result, or an exception, makes this return
             // false.
-            if (ForceFeedbackNative.FFReleaseDevice(this.NativeDevice) == DeviceResult.Success)
+            if (ForceFeedbackNative.FFReleaseDevice(this.NativeDevice) == FFResult.Ok)
                 return true;
         }
         catch { /* Ignore error here and fail safely */ }

@@ -1,5 +1,7 @@
-internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IVibrationDevice {
-    public ForceFeedbackDevice(System.IntPtr deviceRef, ForceFeedbackCapabilities capabilities) : base(deviceRef, capabilities) {
+internal class ForceFeedbackDevice : DeviceOutputBase, IVibrationDevice {
+    private System.IntPtr effectRef;
+    private bool supportsVibration { get { return Capacity > 0; } }
+    public ForceFeedbackDevice(System.IntPtr deviceRef, DeviceCapabilities capabilities) : base(deviceRef, capabilities) {
     }
     /// <summary>
     /// The effect is rebuilt before the base commit runs.
@@ -10,7 +12,7 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IVibrationDevice {
     }
     /// <summary>
     /// The effect must be released while the device is still open, because ReleaseEffect does
-    /// nothing once ffDeviceOpen is false.
+    /// nothing once HasDevice is false.
     /// </summary>
     protected override bool ReleaseFFDevice() {
         ReleaseEffect();
@@ -18,28 +20,28 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IVibrationDevice {
     }
     public void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors) {
         // Out-of-range motor indexes are ignored silently rather than throwing.
-        if (motorIndex < 0 || motorIndex >= motorCount) {
+        if (motorIndex < 0 || motorIndex >= Capacity) {
             return;
         }
         if (!supportsVibration) {
             return;
         }
         if (stopOtherMotors) {
-            System.Array.Clear(motorValues, 0, motorValues.Length);
+            System.Array.Clear(Values, 0, Values.Length);
         }
-        motorValues[motorIndex] = Rewired.Utils.MathTools.Clamp01(motorLevel);
+        Values[motorIndex] = Rewired.Utils.MathTools.Clamp01(motorLevel);
         // Only marks the state as changed. The device is updated later, when Commit calls
         // UpdateEffect.
-        vibrationDirty = true;
+        IsDirty = true;
     }
     public void StopVibration() {
         if (!supportsVibration) {
             return;
         }
-        if (motorCount == 0) {
+        if (Capacity == 0) {
             return;
         }
-        System.Array.Clear(motorValues, 0, motorValues.Length);
+        System.Array.Clear(Values, 0, Values.Length);
         StopEffect();
         ReleaseEffect();
     }
@@ -51,7 +53,7 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IVibrationDevice {
         if (!supportsVibration) {
             return;
         }
-        if (motorCount == 0) {
+        if (Capacity == 0) {
             return;
         }
         ReleaseEffect();
@@ -63,14 +65,14 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IVibrationDevice {
         effect.Duration = uint.MaxValue;
         // Maps the level to a 0 to 10000 range, e.g. 0.35 gives 3500. The clamp also caps
         // out-of-range values.
-        constantForce.Magnitude = Rewired.Utils.MathTools.Clamp((int)(motorValues[0] * 10000f), 0, 10000);
+        constantForce.Magnitude = Rewired.Utils.MathTools.Clamp((int)(Values[0] * 10000f), 0, 10000);
         // Pinned so the native call gets a fixed address for the force parameters. The pin must
         // last until the create call returns.
         System.Runtime.InteropServices.GCHandle handle = System.Runtime.InteropServices.GCHandle.Alloc(constantForce, System.Runtime.InteropServices.GCHandleType.Pinned);
         effect.TypeSpecificParams = handle.AddrOfPinnedObject();
         bool created;
         try {
-            created = ForceFeedbackNative.FFDeviceCreateEffect(ffDeviceRef, DeviceConstants.ConstantUuid01, ref effect, ref effectRef) == FFResult.Ok
+            created = ForceFeedbackNative.FFDeviceCreateEffect(NativeDevice, DeviceConstants.ConstantUuid01, ref effect, ref effectRef) == FFResult.Ok
                 && effectRef != System.IntPtr.Zero;
         } catch {
             created = false;
@@ -87,7 +89,7 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IVibrationDevice {
         StartEffect(1u, FFEffectStartFlags.None);
     }
     private bool StartEffect(uint iterations, FFEffectStartFlags flags) {
-        if (!supportsVibration || !ffDeviceOpen) {
+        if (!supportsVibration || !HasDevice) {
             return false;
         }
         try {
@@ -97,7 +99,7 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IVibrationDevice {
         return false;
     }
     private bool StopEffect() {
-        if (!supportsVibration || !ffDeviceOpen) {
+        if (!supportsVibration || !HasDevice) {
             return false;
         }
         try {
@@ -107,7 +109,7 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IVibrationDevice {
         return false;
     }
     private bool UnloadEffect() {
-        if (!supportsVibration || !ffDeviceOpen) {
+        if (!supportsVibration || !HasDevice) {
             return false;
         }
         try {
@@ -117,7 +119,7 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IVibrationDevice {
         return false;
     }
     private bool DownloadEffect() {
-        if (!supportsVibration || !ffDeviceOpen) {
+        if (!supportsVibration || !HasDevice) {
             return false;
         }
         try {
@@ -131,13 +133,13 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IVibrationDevice {
     /// release fails or throws, so a stale handle is never reused.
     /// </summary>
     private bool ReleaseEffect() {
-        if (!supportsVibration || !ffDeviceOpen) {
+        if (!supportsVibration || !HasDevice) {
             return false;
         }
         UnloadEffect();
         try {
             try {
-                return ForceFeedbackNative.FFDeviceReleaseEffect(ffDeviceRef, effectRef) == FFResult.Ok;
+                return ForceFeedbackNative.FFDeviceReleaseEffect(NativeDevice, effectRef) == FFResult.Ok;
             } catch {
             }
         } finally {

@@ -42,7 +42,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
             // sorting must finish before any value is sent.
             hidElements.Sort(HidElement.CompareByUsage);
 
-            this.hidDevice.resetValuesOfAllElements(makeButtonElements());
+            this.hidDevice.SetQueuedElements(makeButtonElements());
             this.hidDevice.InputValueReceived += onHIDElementChanged;
         } catch {
             Logger.LogWarning("Error creating HID joystick!");
@@ -106,8 +106,8 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
         }
         for(int i = 0; i < elements.Count; i++) {
             HidElement e = elements[i];
-            uint usagePage = e.UsageInfo.UsagePage;
-            uint usage = e.UsageInfo.Usage;
+            uint usagePage = e.Usage.UsagePage;
+            uint usage = e.Usage.UsageId;
             if(usagePage != 1) continue;
             switch(usage) {
                 case 4:
@@ -131,8 +131,8 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
         bool hasElements = false;
         for(int i = 0; i < elements.Count; i++) {
             HidElement e = elements[i];
-            uint usagePage = e.UsageInfo.UsagePage;
-            uint usage = e.UsageInfo.Usage;
+            uint usagePage = e.Usage.UsagePage;
+            uint usage = e.Usage.UsageId;
             List<HidElement> children = e.Children;
             if(children.Count > 0) {
                 getHIDStickSources(children);
@@ -167,16 +167,17 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
                     if(ForceFeedbackNative.FFDeviceGetForceFeedbackCapabilities(device, out capabilities) != 0) {
                         error = true;
                     } else {
-                        // Only the Xbox 360 driver classes get a vibration device. Any other
-                        // force-feedback device ends with error set, and its handle is released
-                        // below.
+                        // The Xbox 360 driver classes get a vibration device driven through
+                        // escapes; any other force-feedback device gets a constant-force effect.
                         if(IoKitNative.IOObjectConformsTo(hidDevice.DeviceService, "Xbox360ControllerClass") ||
                             IoKitNative.IOObjectConformsTo(hidDevice.DeviceService, "Wireless360Controller")) {
-                            if(capabilities.numberOfFFAxesSupported == 0) {
+                            if(capabilities.ElementCount == 0) {
                                 Logger.LogWarning("Detected a force-feedback capable XBox-compatible gamepad with an invalid motor count. Vibration will be disabled. Make you have installed the latest version of 360Controller driver.");
                             } else {
                                 ffDevice = new ControllerVibration(device, capabilities);
                             }
+                        } else {
+                            ffDevice = new ForceFeedbackDevice(device, capabilities);
                         }
                         if(ffDevice == null) error = true;
                     }
@@ -305,18 +306,18 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
     }
 
     private string DescribeElements() {
-        string text = hidDevice != null ? hidDevice.DescribeElements() : string.Empty;
+        string text = hidDevice != null ? hidDevice.GetInfoString() : string.Empty;
         text += "Stick Count = " + CollectionCount + "\n";
         for(int i = 0; i < hidStickSources.Count; i++) {
             text += "Stick " + i + ":\n";
             text += hidStickSources[i].DescribeElements();
         }
-        text += "Button Count = " + ElementCount + "\n";
+        text += "Button Count = " + ButtonCount + "\n";
         for(int i = 0; i < hidElements.Count; i++) {
             HidElement e = hidElements[i];
             text += "Button " + i +
-                "\n    usagePage = " + e.UsageInfo.UsagePage + " (0x" + e.UsageInfo.UsagePage.ToString("x") +
-                ")\n    usage = " + e.UsageInfo.Usage + " (0x" + e.UsageInfo.Usage.ToString("x") +
+                "\n    usagePage = " + e.Usage.UsagePage + " (0x" + e.Usage.UsagePage.ToString("x") +
+                ")\n    usage = " + e.Usage.UsageId + " (0x" + e.Usage.UsageId.ToString("x") +
                 ")\n    cookie = " + e.Cookie + "\n";
         }
         return text;
@@ -392,7 +393,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
     /// as a 0..65536 range instead of 0 or 1.
     /// </summary>
     public override bool IsButtonPressureSensitive(int index) {
-        if(index < 0 || index >= ElementCount) return false;
+        if(index < 0 || index >= ButtonCount) return false;
         return Elements[index].IsSpecialUsage;
     }
 
@@ -407,9 +408,9 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
 
     public override Rewired.InputSource InputSourceType { get { return (Rewired.InputSource)3; } }
 
-    public override int ElementCount { get { return hidElements.Count; } }
+    public override int ButtonCount { get { return hidElements.Count; } }
 
-    public override int ButtonCount {
+    public override int AxisCount {
         get {
             int count = 0;
             for(int i = 0; i < CollectionCount; i++) {
@@ -421,7 +422,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
         }
     }
 
-    public override int AxisCount {
+    public override int HatCount {
         get {
             int count = 0;
             for(int i = 0; i < CollectionCount; i++) {
@@ -433,7 +434,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
         }
     }
 
-    public override int ForceFeedbackMotorCount {
+    public override int VibrationMotorCount {
         get { return ffDevice == null ? 0 : ffDevice.Capacity; }
     }
 

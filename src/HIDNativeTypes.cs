@@ -28,7 +28,7 @@ internal enum ElementState : uint {
 /// CoreFoundation reference counting: each CFRetain on a pointer must be balanced by one CFRelease,
 /// and the pointer must not be used after its last release.
 /// </summary>
-internal static class CoreFoundationNative2 {
+internal static partial class CoreFoundationNative {
     [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint="CFRelease")]
     internal extern static void CFRelease(IntPtr p0);
     [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint="CFRetain")]

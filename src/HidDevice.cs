@@ -694,7 +694,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 			array = new IntPtr[num];
 			for (int i = 0; i < num; i++)
 			{
-                array[i] = CoreFoundationNative.CFArrayGetValueAtIndex(intPtr, (CfIndex)i);
+                array[i] = CoreFoundationNative.CFArrayGetValueAtIndex(intPtr, (NativeIntValue)i);
 			}
 			CoreFoundationNative.CFRelease(intPtr);
 
@@ -867,7 +867,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		try
 		{
             // A return code of 0 means success, and any other code is reported as false.
-            int num = IOHidNative.IOHIDDeviceSetReport(this.deviceRef, HidPropertyKeys.CallbackFlags.Output, (CfIndex)a.reportId, a.buffer, (CfIndex)a.reportLength);
+            int num = IOHidNative.IOHIDDeviceSetReport(this.deviceRef, HidPropertyKeys.CallbackFlags.Output, (NativeIntValue)a.reportId, a.buffer, (NativeIntValue)a.reportLength);
 			if (num == 0)
 			{
 				return true;

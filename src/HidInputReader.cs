@@ -132,7 +132,7 @@ internal sealed class HidInputReader : IDisposable
 		{
 			// The buffer must hold _maxInputReportSize bytes; the instance id is widened into the
 			// pointer-sized context.
-			IOHidNative.IOHIDDeviceRegisterInputReportCallback(_deviceRef, (IntPtr)_reportBuffer, (CfIndex)_reportBuffer.Length, _reportCallback, new IntPtr((int)_instanceId));
+			IOHidNative.IOHIDDeviceRegisterInputReportCallback(_deviceRef, (IntPtr)_reportBuffer, (NativeIntValue)_reportBuffer.Length, _reportCallback, new IntPtr((int)_instanceId));
 			return true;
 		}
 		catch
@@ -146,7 +146,7 @@ internal sealed class HidInputReader : IDisposable
 		{
 			// Registering with a null callback and empty buffer detaches the previous
 			// registration.
-			IOHidNative.IOHIDDeviceRegisterInputReportCallback(_deviceRef, IntPtr.Zero, (CfIndex)0, null, IntPtr.Zero);
+			IOHidNative.IOHIDDeviceRegisterInputReportCallback(_deviceRef, IntPtr.Zero, (NativeIntValue)0, null, IntPtr.Zero);
 			return true;
 		}
 		catch
@@ -222,7 +222,7 @@ internal sealed class HidInputReader : IDisposable
 	}
 
 	[MonoPInvokeCallback(typeof(IOHidNative.NativeReportCallback))]
-	private static void OnInputReport(IntPtr context, int result, nint sender, HidPropertyKeys.CallbackFlags type, uint reportId, nint report, CfIndex reportLength)
+	private static void OnInputReport(IntPtr context, int result, nint sender, HidPropertyKeys.CallbackFlags type, uint reportId, nint report, NativeIntValue reportLength)
 	{
 		HidInputReader reader = null;
 		if (result != 0)

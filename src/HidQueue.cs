@@ -35,7 +35,7 @@ internal sealed class HidQueue : IDisposable {
         try {
             if(hidDeviceRef == IntPtr.Zero) throw new ArgumentNullException("hidDeviceRef");
             // The size is cast through int, so a value above int.MaxValue turns negative.
-            _hidQueueRef = IOHidNative.IOHIDQueueCreate(CoreFoundationNative.kCFAllocatorDefault, hidDeviceRef, (CfIndex)(int)size, 0);
+            _hidQueueRef = IOHidNative.IOHIDQueueCreate(CoreFoundationNative.kCFAllocatorDefault, hidDeviceRef, (NativeIntValue)(int)size, 0);
             if(_hidQueueRef != IntPtr.Zero) IOHidNative.InitializeQueue(hidDeviceRef, _hidQueueRef);
         } catch {
             Rewired.Logger.LogWarning("Error creating HID queue!");

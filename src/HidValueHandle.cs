@@ -17,7 +17,7 @@ internal struct HidValueHandle {
         if(element != IntPtr.Zero) {
             try {
                 // Native failures are swallowed, so Length stays 0 rather than throwing.
-                this.length = (uint)IOHidNative.UGIHbJQXRsIZOpAXdoUWWUOzKbk(element);
+                this.length = (uint)IOHidNative.IOHIDElementGetCookie(element);
             } catch { }
         }
     }

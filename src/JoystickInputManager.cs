@@ -664,7 +664,7 @@ internal class JoystickInputManager : PlatformInputManager
         public void SetVibration(float amount, int motorIndex) {
             if(!IsUsable) return;
             if(source != null) {
-                if(!source.SupportsVibration) return;
+                if(!source.HasVibration) return;
                 source.SetVibration(motorIndex, amount, false);
             }
         }
@@ -673,7 +673,7 @@ internal class JoystickInputManager : PlatformInputManager
         public void StopVibration() {
             if(!IsUsable) return;
             if(source != null) {
-                if(!source.SupportsVibration) return;
+                if(!source.HasVibration) return;
                 source.StopVibration();
             }
         }
@@ -689,7 +689,7 @@ internal class JoystickInputManager : PlatformInputManager
             wakeSystem = wakeSystemDelegate;
             // Only generic devices are split into sticks. A detailed device has zero sticks and is
             // read through raw arrays in ReadDetailedState.
-            stickCount = joystick.Kind == JoystickKind.Generic ? (joystick as GenericJoystickFactory).StickCount : 0;
+            stickCount = joystick.Kind == JoystickKind.Off ? (joystick as GenericJoystickFactory).CollectionCount : 0;
 
             // Stored hardware info
             axisCount = joystick.AxisCount;
@@ -712,9 +712,9 @@ internal class JoystickInputManager : PlatformInputManager
 
             sticks = new StickState[stickCount];
             switch(joystick.Kind) {
-                case JoystickKind.Generic:
+                case JoystickKind.Off:
                     for(int i = 0; i < stickCount; i++) {
-                        sticks[i] = new StickState((joystick as GenericJoystickFactory).GetStick(i));
+                        sticks[i] = new StickState((joystick as GenericJoystickFactory).GetCollection(i));
                     }
                     // Generic devices get zero-length raw arrays, so the fill is a no-op and
                     // detailed-style reads find nothing.
@@ -722,7 +722,7 @@ internal class JoystickInputManager : PlatformInputManager
                     hatValues = new int[0];
                     ArrayTools.Fill<float>(rawAxisValues, -1f);
                     break;
-                case JoystickKind.Detailed:
+                case JoystickKind.On:
                     rawAxisValues = new float[hardwareAxisCount];
                     hatValues = new int[hardwareHatCount];
                     break;
@@ -741,7 +741,7 @@ internal class JoystickInputManager : PlatformInputManager
 
         #region Public Methods
 
-        public bool IsUsable { get { return !isDisposed && source != null && source.IsUsable; } }
+        public bool IsUsable { get { return !isDisposed && source != null && source.IsConnected; } }
 
         public int GetMatchScore(JoystickDevice a, bool b) {
             if(!IsUsable) return 0;
@@ -834,7 +834,7 @@ internal class JoystickInputManager : PlatformInputManager
         public void Update() {
             if(!IsUsable) return;
             source.Update();
-            if(source.Kind == JoystickKind.Detailed) ReadDetailedState();
+            if(source.Kind == JoystickKind.On) ReadDetailedState();
             UpdateAxes();
             UpdateButtons();
         }
@@ -1272,7 +1272,7 @@ internal class JoystickInputManager : PlatformInputManager
         }
 
         private void FillBridgedInfo(BridgedControllerHWInfo a) {
-            a.inputManagerSource = source.InputSource;
+            a.inputManagerSource = source.InputSourceType;
             a.inputSource = a.inputManagerSource;
             a.deviceType = ControlDeviceType.Joystick;
             a.hardwareIdentifier = source.HardwareIdentifier;
@@ -1282,7 +1282,7 @@ internal class JoystickInputManager : PlatformInputManager
             a.hw_vendorId = source.VendorId;
             a.hw_productId = source.ProductId;
             a.hw_version = (int)source.Version;
-            a.hw_supportsVibration = source.SupportsVibration;
+            a.hw_supportsVibration = source.HasVibration;
             a.hw_localVibrationMotorCount = source != null ? source.VibrationMotorCount : 0;
             a.hardwareAxisCount = hardwareAxisCount;
             a.hardwareButtonCount = hardwareButtonCount;
@@ -1349,7 +1349,7 @@ internal class JoystickInputManager : PlatformInputManager
             for(j = 0; j < hardwareButtonCount; j++) {
                 // Detailed devices are polled, so their button values go into the current loop
                 // only.
-                buttonStates[j].SetValue(siJoy.IsButtonPressed(j) ? 1 : 0, 0.0, false);
+                buttonStates[j].SetValue(siJoy.GetButtonValue(j) ? 1 : 0, 0.0, false);
             }
             for(k = 0; k < hatValues.Length; k++) {
                 hatValues[k] = siJoy.GetHatValue(k);

@@ -77,7 +77,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
 
             // Sorting after the merge keeps the published order stable no matter which devices
             // were kept and which are new; the same comparer is used when the list is built.
-            temp2.Sort(HidDevice2.czRcDTDswNKSjnmmAgXZcfJJuFi);
+            temp2.Sort(HidDevice2.Compare);
             _joysticks_set(temp2.ToArray());
         } catch(System.Exception) {
             Logger.LogError("Encountered an exception during joystick refresh!");
@@ -155,18 +155,18 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
             }
             retval.Add(join);
         }
-        retval.Sort(HidDevice2.czRcDTDswNKSjnmmAgXZcfJJuFi);
+        retval.Sort(HidDevice2.Compare);
         return retval;
     }
 
     private List<HidDevice> _getHIDDeviceRecords() {
-        HidUtility.oTxlUwIUpMufUVqgxTRKGvppemX();
+        HidUtility.EnsureInitialized();
 
         // Usage page 1 with usages 4, 5 and 8 gives the joystick, gamepad and multi-axis device
         // lists, in that order. The order decides which list keeps a duplicate.
-        var joystickDevices = EHZYWpyfeEbnodagfOEVwcptySP(1u, 4u, false);
-        var gamepadDevices = EHZYWpyfeEbnodagfOEVwcptySP(1u, 5u, false);
-        var multiAxisDevices = EHZYWpyfeEbnodagfOEVwcptySP(1u, 8u, false);
+        var joystickDevices = _getHIDRecordsForUsage(1u, 4u, false);
+        var gamepadDevices = _getHIDRecordsForUsage(1u, 5u, false);
+        var multiAxisDevices = _getHIDRecordsForUsage(1u, 8u, false);
 
         // A composite device can show up under more than one usage,
         // so we need to filter those out here, otherwise we can end up with 2 joysticks
@@ -189,7 +189,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
             if(multiAxisDevices[i] == null) continue;
             retval.Add(multiAxisDevices[i]);
         }
-        retval.Sort(HidDevice.czRcDTDswNKSjnmmAgXZcfJJuFi);
+        retval.Sort(HidDevice.Compare);
         return retval;
     }
 
@@ -237,7 +237,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
                 IoKitNative.IOObjectRelease(deviceService);
             }
 
-            retval.Sort(HidDevice.czRcDTDswNKSjnmmAgXZcfJJuFi);
+            retval.Sort(HidDevice.Compare);
         } finally {
             // Release the IOKit object
             if(deviceIterator != 0) IoKitNative.IOObjectRelease(deviceIterator);
@@ -247,13 +247,13 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
 
     private void _addDevicesToList(uint deviceService, uint usagePage, uint usage, bool requireLocation, List<HidDevice> list) {
         if(list == null) list = new List<HidDevice>();
-        HidDevice device = HidDevice.blylzQLNnxlzeLHndjkxdfvHCiD(deviceService, -1);
+        HidDevice device = HidDevice.Create(deviceService, -1);
         if(device == null) return;
         try {
             // The location and vendor/product checks apply only to devices whose DeviceKind is 0.
             if((int)device.DeviceKind == 0) {
                 if(requireLocation && device.LocationId == 0L) return;
-                if(HidUtility.rDwADorFiuhmEHitmCQzUeAFcig((ushort)device.VendorId, (ushort)device.ProductId)) return;
+                if(HidUtility.IsDeviceIgnored((ushort)device.VendorId, (ushort)device.ProductId)) return;
             }
 
             var generics = new List<HidDevice>();
@@ -263,9 +263,9 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
             // for this scan and is always disposed in finally.
             for(int i = 0; i < device.ElementCount; i++) {
                 HidElement element = device.Elements[i];
-                if(element.tEcLCIrEelGCJIbexpRCDmsmyeTS.oShVdLnQqEenfqOlZvwVrXaswFS != usagePage) continue; // ignore other usage pages
-                if(element.tEcLCIrEelGCJIbexpRCDmsmyeTS.yQMiRtIHAbPCpAZbzIZtfPezENb != usage) continue; // ignore usages other than what we're looking for
-                var tempdev = HidDevice.blylzQLNnxlzeLHndjkxdfvHCiD(deviceService, i);
+                if(element.Usage.UsagePage != usagePage) continue; // ignore other usage pages
+                if(element.Usage.UsageId != usage) continue; // ignore usages other than what we're looking for
+                var tempdev = HidDevice.Create(deviceService, i);
                 if(tempdev == null) continue;
                 generics.Add(tempdev);
                 seenElements |= tempdev.HasElements;
@@ -303,14 +303,14 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
                 // Get driver id
                 int driverId = HIDDeviceDriver.FindDriverId(device.VendorId, device.ProductId);
                 if(driverId >= 0) {
-                    var outputReportHandler = new HidOutputReportHandler(device.VRsNJyjbrzaeaAStxnJddFBHEcl);
+                    var outputReportHandler = new HidOutputReportHandler(device.WriteOutputReport);
                     // Devices with a custom driver are polled. The generic path below switches the
                     // device to callback mode instead.
                     device.Mode = HidDevice.DeviceMode.Polling;
                     // Create a driver from the factory
-                    HIDDeviceDriver driver = HIDDeviceDriver.GetDriver(driverId, new HIDDeviceDriver.InitArgs(ReInput.configVars.updateLoop, device.ConnectionType, 65535, -65535, -1, 4500, device.MaxInputReportSize, device.MaxOutputReportSize, device.VRsNJyjbrzaeaAStxnJddFBHEcl, outputReportHandler.WriteReport));
+                    HIDDeviceDriver driver = HIDDeviceDriver.GetDriver(driverId, new HIDDeviceDriver.InitArgs(ReInput.configVars.updateLoop, device.ConnectionType, 65535, -65535, -1, 4500, device.MaxInputReportSize, device.MaxOutputReportSize, device.WriteOutputReport, outputReportHandler.WriteReport));
                     if(driver != null) {
-                        DetailedJoystick j = DetailedJoystick.blylzQLNnxlzeLHndjkxdfvHCiD(device, driver, outputReportHandler);
+                        DetailedJoystick j = DetailedJoystick.Create(device, driver, outputReportHandler);
                         // A driver that cannot be wrapped is thrown as an error so the catch falls
                         // through to the generic joystick.
                         if(j == null) throw new System.Exception();
@@ -329,7 +329,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
         if(device.Mode != HidDevice.DeviceMode.Callback) {
             device.Mode = HidDevice.DeviceMode.Callback;
         }
-        return GenericJoystickFactory.blylzQLNnxlzeLHndjkxdfvHCiD(device);
+        return GenericJoystickFactory.TryCreate(device);
     }
 
     private void _joysticks_set(HidDevice2[] value) {

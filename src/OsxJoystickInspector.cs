@@ -53,29 +53,29 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
         }
         output = output + deviceCount + " connected devices:\n";
         for (int i = 0; i < deviceCount; i++) {
-            output = output + devices[i].Device.ruqgphauMnByqfcWCkqNEMJDnnVI + "\n";
+            output = output + devices[i].Device.ProductName + "\n";
         }
         output += "\n";
         OsxJoystickInspector.StickState state = devices[currentDeviceIndex];
-        output = output + "Current OSX device " + currentDeviceIndex + ": " + state.Device.ruqgphauMnByqfcWCkqNEMJDnnVI + "\n";
+        output = output + "Current OSX device " + currentDeviceIndex + ": " + state.Device.ProductName + "\n";
         output += "(Press + or - to change monitored device id.)\n\n";
-        AppendValue("Product Name", state.Device.ruqgphauMnByqfcWCkqNEMJDnnVI);
-        AppendValue("Manufacturer", state.Device.wsXaAUfEDaPMVxAGNhZflCAYrLn);
-        AppendValue("Vendor Id", state.Device.uSFgWzxFUpluWQKGbDLTdESzHRHz);
-        AppendValue("Product Id", state.Device.qOnPlHhEbAsyLSTRPqeJLDEYtmi);
-        AppendValue("Serial Number", state.Device.uGgnEFoQqHMQmbgTmXvtmjxoGrrc);
+        AppendValue("Product Name", state.Device.ProductName);
+        AppendValue("Manufacturer", state.Device.Manufacturer);
+        AppendValue("Vendor Id", state.Device.VendorId);
+        AppendValue("Product Id", state.Device.ProductId);
+        AppendValue("Serial Number", state.Device.SerialNumber);
         output += "\n";
         // Stick count and per-stick values exist only for the default JoystickKind, which is cast
         // to GenericJoystickFactory; other kinds skip these parts.
-        if (state.Device.KqUgQZqFZmMQaGlYMLLBUiHXjgVe == default(JoystickKind)) {
-            AppendValue("Stick Count", ((GenericJoystickFactory) state.Device).rRXwkVVQVQOmDJkqVYOMlWOqale);
+        if (state.Device.Kind == default(JoystickKind)) {
+            AppendValue("Stick Count", ((GenericJoystickFactory) state.Device).CollectionCount);
         }
-        AppendValue("Axis Count", state.Device.HoPTxhIbDJmQTzhWRnsKhKrsOUm);
-        AppendValue("Button Count", state.Device.QMKhBwPHmTEoLfVXdRryKOwHizXI);
-        AppendValue("Hat Count", state.Device.qFIAuTyEtJckQQLXrhdvDkRyLrC);
+        AppendValue("Axis Count", state.Device.AxisCount);
+        AppendValue("Button Count", state.Device.ButtonCount);
+        AppendValue("Hat Count", state.Device.HatCount);
         output += "\n";
-        if (state.Device.KqUgQZqFZmMQaGlYMLLBUiHXjgVe == default(JoystickKind)) {
-            int stickCount = ((GenericJoystickFactory) state.Device).rRXwkVVQVQOmDJkqVYOMlWOqale;
+        if (state.Device.Kind == default(JoystickKind)) {
+            int stickCount = ((GenericJoystickFactory) state.Device).CollectionCount;
             for (int stick = 0; stick < stickCount; stick++) {
                 string stickName = "Stick " + stick;
                 // StickAxisSets is sized from the same stick count in the StickState constructor,
@@ -93,16 +93,16 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
                     AppendValue(prefix + hat, axes.HatValues[hat]);
                 }
             }
-        } else if (state.Device.KqUgQZqFZmMQaGlYMLLBUiHXjgVe == JoystickKind.dPcAauTQxVSDtbcsMKscVFGRdnd) {
+        } else if (state.Device.Kind == JoystickKind.On) {
             int axis = 0;
-            while (axis < state.Device.HoPTxhIbDJmQTzhWRnsKhKrsOUm) {
+            while (axis < state.Device.AxisCount) {
                 // The cast to DetailedJoystick holds only for this JoystickKind. Each line shows
                 // both values the device returns for that axis.
-                AppendValue(" Axis " + axis + ":", ((DetailedJoystick) state.Device).rhOjMgkTJoVxIXGejygxIpulEOW(axis) + " (" + ((DetailedJoystick) state.Device).svEulVtkThQiMAdBScsOdrsxtgpu(axis) + ")");
+                AppendValue(" Axis " + axis + ":", ((DetailedJoystick) state.Device).GetAxisValue(axis) + " (" + ((DetailedJoystick) state.Device).GetAxisRawValue(axis) + ")");
                 axis++;
             }
-            for (int hat = 0; hat < state.Device.qFIAuTyEtJckQQLXrhdvDkRyLrC; hat++) {
-                AppendValue(" Hat " + hat + ":", ((DetailedJoystick) state.Device).ylDJnLfXWLgqwFxkhErPOzbeSDM(hat));
+            for (int hat = 0; hat < state.Device.HatCount; hat++) {
+                AppendValue(" Hat " + hat + ":", ((DetailedJoystick) state.Device).GetHatValue(hat));
             }
         }
         // Collects the pressed buttons into one comma-separated line. Pressure-sensitive buttons
@@ -154,8 +154,8 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
         for (int i = 0; i < hidDevices.Count; i++) {
             devices.Add(new OsxJoystickInspector.StickState(hidDevices[i]));
             string message = "Found joystick! :\n";
-            message = message + "ProductName: \"" + hidDevices[i].ruqgphauMnByqfcWCkqNEMJDnnVI + "\"\n";
-            message = message + "Manufacturer: \"" + hidDevices[i].wsXaAUfEDaPMVxAGNhZflCAYrLn + "\"";
+            message = message + "ProductName: \"" + hidDevices[i].ProductName + "\"\n";
+            message = message + "Manufacturer: \"" + hidDevices[i].Manufacturer + "\"";
             Rewired.Logger.Log(message);
         }
     }
@@ -218,10 +218,10 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
             Device = joy;
             // Sticks are read only for the default JoystickKind; other kinds get a stick count of
             // 0 and no StickAxisSets.
-            StickCount = (joy.KqUgQZqFZmMQaGlYMLLBUiHXjgVe == default(JoystickKind) ? ((GenericJoystickFactory) joy).rRXwkVVQVQOmDJkqVYOMlWOqale : 0);
-            AxisCount = joy.HoPTxhIbDJmQTzhWRnsKhKrsOUm;
-            HatCount = joy.qFIAuTyEtJckQQLXrhdvDkRyLrC;
-            ButtonCount = joy.QMKhBwPHmTEoLfVXdRryKOwHizXI;
+            StickCount = (joy.Kind == default(JoystickKind) ? ((GenericJoystickFactory) joy).CollectionCount : 0);
+            AxisCount = joy.AxisCount;
+            HatCount = joy.HatCount;
+            ButtonCount = joy.ButtonCount;
             StoredAxisCount = AxisCount;
             StoredButtonCount = ButtonCount;
             StoredHatCount = HatCount;
@@ -239,7 +239,7 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
             if (StickCount > 0) {
                 StickAxisSets = new OsxJoystickInspector.StickState.StickAxes[StickCount];
                 for (int a = 0; a < StickCount; a++) {
-                    StickAxisSets[a] = new OsxJoystickInspector.StickState.StickAxes(((GenericJoystickFactory) joy).qiilhItMfDBNKzEQwjfTBBfecFzd(a));
+                    StickAxisSets[a] = new OsxJoystickInspector.StickState.StickAxes(((GenericJoystickFactory) joy).GetCollection(a));
                 }
             }
         }

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Rewired;
+using Rewired.Data.Mapping;
+
+/// <summary>
+/// Does the host's part for a test, as the example program does: plugs stand-in devices, creates
+/// JoystickInputManager with the default maps, runs frames and keeps the connection events.
+/// </summary>
+internal sealed class TestHost : IDisposable {
+    public readonly JoystickInputManager Manager;
+    public readonly List<BridgedController> Connected = new List<BridgedController>();
+    public readonly List<int> Disconnected = new List<int>();
+    public readonly Dictionary<string, int> Devices = new Dictionary<string, int>();
+    private int nextJoystickId;
+
+    public TestHost(bool enhancedDeviceSupport, params string[] devices) {
+        MacStub.Reset();
+        MacStub.TakeLog();
+        ReInput.configVars = new Rewired.Data.ConfigVars { useEnhancedDeviceSupport = enhancedDeviceSupport };
+        ReInput.applicationRunInBackground = false;
+        ReInput.SetInputAllowed(ControllerType.Joystick, true);
+        foreach(string device in devices) Plug(device);
+        Manager = new JoystickInputManager(ReInput.configVars, HardwareJoystickMap_InputManager.CreateDefault, () => nextJoystickId++);
+        Manager.DeviceConnectedEvent += c => Connected.Add(c);
+        Manager.DeviceDisconnectedEvent += e => Disconnected.Add(e.joystickId);
+        Manager.UpdateControllerInfoEvent += e => {
+            foreach(BridgedController c in Connected) {
+                if(c.sourceJoystick.rewiredId == e.joystick.rewiredId) c.sourceJoystick = e.joystick;
+            }
+        };
+        Manager.Initialize();
+    }
+
+    public static string DevicePath(string name) {
+        string directory = AppContext.BaseDirectory;
+        while(!File.Exists(Path.Combine(directory, "OsxJoystick.slnx"))) directory = Path.GetDirectoryName(directory);
+        return Path.Combine(directory, "stubs", "macos", "devices", name + ".dev");
+    }
+
+    public void Plug(string device) {
+        Devices[device] = MacStub.PlugDevice(DevicePath(device));
+    }
+
+    public void Frame() {
+        ReInput.absFrame++;
+        ReInput.realTime = Rewired.Utils.Classes.Utility.Stopwatch.Global.elapsedSeconds;
+        ReInput.unscaledTime = ReInput.realTime;
+        Manager.Update(UpdateLoopType.Update);
+    }
+
+    public BridgedController Controller(string productName) {
+        return Connected.Find(c => c.productName == productName);
+    }
+
+    public ControllerDataUpdater Values(BridgedController controller) {
+        ControllerDataUpdater data = new ControllerDataUpdater(controller.axisCount, controller.buttonCount);
+        Manager.GetInputDataUpdateDelegate()(controller.sourceJoystick.inputManagerId, data);
+        return data;
+    }
+
+    public void Dispose() {
+        Manager.OnDestroy();
+        MacStub.Reset();
+    }
+}
