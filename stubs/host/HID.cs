@@ -177,7 +177,9 @@ namespace Rewired.HID.Drivers {
         /// <summary>
         /// The drivers the host knows. None yet.
         /// </summary>
-        private static readonly DriverRecord[] drivers = new DriverRecord[0];
+        private static readonly DriverRecord[] drivers = {
+            new DriverRecord(ReportPadDriver.VendorId, ReportPadDriver.ProductId, args => new ReportPadDriver(args)),
+        };
 
         protected readonly InitArgs initArgs;
         public HIDButton[] buttons = new HIDButton[0];
@@ -297,6 +299,49 @@ namespace Rewired.HID.Drivers {
                 this.maxOutputReportSize = maxOutputReportSize;
                 this.writeOutputReport = writeOutputReport;
                 this.writeOutputReportThroughHandler = writeOutputReportThroughHandler;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The host's driver for the stand-in report pad (stubs/macos/devices/reportpad.dev). Input
+    /// report 1 holds the report id, X and Y (0..255), the hat (0..7 clockwise from up, 8 centred)
+    /// and eight button bits. The pad sends reports only after its start command, output report 1
+    /// holding 0x01, which the driver writes when it is created.
+    /// </summary>
+    public sealed class ReportPadDriver : HIDDeviceDriver {
+        public const int VendorId = 0x1209;
+        public const int ProductId = 0x0001;
+        private const byte ReportId = 1;
+        private const int ReportLength = 5;
+
+        public ReportPadDriver(InitArgs initArgs) : base(initArgs) {
+            axes = new HIDAxis[] {
+                new HIDAxis(ReportId, new HIDControllerElement.HIDInfo(1, 0x30, 1, 8, 0, 255, 0, 255, 0, 0)),
+                new HIDAxis(ReportId, new HIDControllerElement.HIDInfo(1, 0x31, 2, 8, 0, 255, 0, 255, 0, 0)),
+            };
+            hats = new HIDHat[] { new HIDHat(ReportId, new HIDControllerElement.HIDInfo(1, 0x39, 3, 4, 0, 7, 0, 315, 0x14, 0)) };
+            buttons = new HIDButton[8];
+            for(int i = 0; i < buttons.Length; i++) {
+                buttons[i] = new HIDButton(ReportId, new HIDControllerElement.HIDInfo(9, (ushort)(i + 1), 4, 1, 0, 1, 0, 1, 0, 0));
+            }
+            initArgs.writeOutputReportThroughHandler(new OutputReport(ReportId, new byte[] { ReportId, 0x01 }, 2));
+        }
+
+        public override void ParseInputReport(IntPtr report, int reportLength, double timestamp) {
+            if(report == IntPtr.Zero || reportLength < ReportLength) return;
+            byte[] data = new byte[ReportLength];
+            System.Runtime.InteropServices.Marshal.Copy(report, data, 0, ReportLength);
+            if(data[0] != ReportId) return;
+            for(int i = 0; i < axes.Length; i++) {
+                axes[i].rawValue = data[axes[i].hidInfo.dataIndex];
+                axes[i].timestamp = timestamp;
+            }
+            hats[0].rawValue = data[3] & 0x0F;
+            hats[0].timestamp = timestamp;
+            for(int i = 0; i < buttons.Length; i++) {
+                buttons[i].rawValue = (data[4] & (1 << i)) != 0;
+                buttons[i].timestamp = timestamp;
             }
         }
     }
