@@ -30,6 +30,7 @@ internal static class Program {
         foreach(string[] action in frames[0]) Apply(action, null);
         if(args.Contains("--inspector")) RunInspector(frames);
         else RunManager(frames);
+        Console.WriteLine("end");
         Print(MacStub.TakeLog());
         return 0;
     }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
 using Rewired;
 using Rewired.Data.Mapping;
 
@@ -13,6 +16,7 @@ internal sealed class TestHost : IDisposable {
     public readonly List<BridgedController> Connected = new List<BridgedController>();
     public readonly List<int> Disconnected = new List<int>();
     public readonly Dictionary<string, int> Devices = new Dictionary<string, int>();
+    private readonly StringBuilder log = new StringBuilder();
     private int nextJoystickId;
 
     public TestHost(bool enhancedDeviceSupport, params string[] devices) {
@@ -58,6 +62,20 @@ internal sealed class TestHost : IDisposable {
         ControllerDataUpdater data = new ControllerDataUpdater(controller.axisCount, controller.buttonCount);
         Manager.GetInputDataUpdateDelegate()(controller.sourceJoystick.inputManagerId, data);
         return data;
+    }
+
+    /// <summary>
+    /// What the stand-in devices received, waiting up to two seconds for every expected line
+    /// (vibration reaches a pad from a worker thread).
+    /// </summary>
+    public string Received(params string[] expected) {
+        Stopwatch wait = Stopwatch.StartNew();
+        while(true) {
+            log.Append(MacStub.TakeLog());
+            string text = log.ToString();
+            if(wait.Elapsed.TotalSeconds > 2 || Array.TrueForAll(expected, e => text.Contains(e))) return text;
+            Thread.Sleep(10);
+        }
     }
 
     public void Dispose() {

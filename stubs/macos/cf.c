@@ -1,23 +1,21 @@
 /*
- * Stand-in for macOS CoreFoundation: reference-counted CF objects (strings, numbers, arrays,
- * dictionaries, booleans, UUIDs, run loops), the kCF... exported constants, CFRetain/CFRelease.
- * Misuse (a NULL or non-CF pointer, a use after the last release) is reported on stderr; set
- * MACSTUB_ZOMBIES=1 to keep released objects as zombies so such uses are always caught.
+ * Stand-in for macOS CoreFoundation: reference-counted CF objects (UTF-8 strings, integer numbers,
+ * arrays and dictionaries with the CFType callbacks, constant UUIDs, run loops), the kCF... exported
+ * constants, CFRetain/CFRelease. A NULL or non-CF pointer where a CF object of a given type is due,
+ * or an array index out of bounds, is reported on stderr and the call returns 0 / NULL.
  */
 #define _GNU_SOURCE
 #include "macstub.h"
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <pthread.h>
 
-#define ZOMBIE_MAGIC 0xDEADCF00u
+#define ENC_UTF8 0x08000100u  /* kCFStringEncodingUTF8 */
 
-enum { ENC_MACROMAN = 0, ENC_LATIN1 = 0x0201, ENC_ASCII = 0x0600, ENC_UTF8 = 0x08000100 };
-
-typedef struct { CFObj h; int type, size, isFloat; int64_t i; double d; } CFNumber;
+typedef struct { CFObj h; int size; int64_t i; } CFNumber;
 typedef struct { CFObj h; uint8_t bytes[16]; } CFUUID;
 typedef struct { CFObj h; } CFRunLoop;
-typedef struct { CFObj h; Boolean value; } CFBoolean;
 
 typedef const void *(*RetainCB)(CFAllocatorRef, const void *);
 typedef void (*ReleaseCB)(CFAllocatorRef, const void *);
@@ -34,11 +32,8 @@ EXPORT const CFDictionaryKeyCallBacks kCFTypeDictionaryKeyCallBacks = { 0, cb_re
 EXPORT const CFDictionaryValueCallBacks kCFTypeDictionaryValueCallBacks = { 0, cb_retain, cb_release, NULL, NULL };
 EXPORT const void *kCFRunLoopDefaultMode;
 EXPORT const void *kCFRunLoopCommonModes;
-EXPORT const void *kCFBooleanTrue;
-EXPORT const void *kCFBooleanFalse;
 
-pthread_mutex_t g_mu;
-static int g_zombies;
+static pthread_mutex_t g_mu;
 static pthread_key_t g_runLoopKey;
 
 void lock(void) { pthread_mutex_lock(&g_mu); }
@@ -54,15 +49,9 @@ __attribute__((constructor)) static void cf_init(void)
     pthread_mutexattr_init(&at);
     pthread_mutexattr_settype(&at, PTHREAD_MUTEX_RECURSIVE);
     pthread_mutex_init(&g_mu, &at);
-    const char *z = getenv("MACSTUB_ZOMBIES");
-    g_zombies = z && *z && strcmp(z, "0") != 0;
     pthread_key_create(&g_runLoopKey, runloop_thread_exit);
     kCFRunLoopDefaultMode = immortal(cf_string("kCFRunLoopDefaultMode"));
     kCFRunLoopCommonModes = immortal(cf_string("kCFRunLoopCommonModes"));
-    CFBoolean *t = immortal(cf_alloc(sizeof(CFBoolean), TID_BOOL)), *f = immortal(cf_alloc(sizeof(CFBoolean), TID_BOOL));
-    t->value = 1;
-    kCFBooleanTrue = t;
-    kCFBooleanFalse = f;
 }
 
 /* ---- object header ---- */
@@ -85,12 +74,8 @@ int cf_is(const void *obj, CFTypeID type)
 
 int cf_check(const void *obj, CFTypeID type, const char *fn)
 {
-    const CFObj *o = obj;
     if (cf_is(obj, type)) return 1;
-    if (!o) fprintf(stderr, "macstub: %s: NULL argument\n", fn);
-    else if (o->magic == ZOMBIE_MAGIC) fprintf(stderr, "macstub: %s: object %p used after its last CFRelease\n", fn, obj);
-    else if (o->magic != CF_MAGIC) fprintf(stderr, "macstub: %s: %p is not a CF object\n", fn, obj);
-    else fprintf(stderr, "macstub: %s: object %p has type %lu, expected %lu\n", fn, obj, o->type, (unsigned long)type);
+    fprintf(stderr, "macstub: %s: %p is not a CF object of the expected type\n", fn, obj);
     return 0;
 }
 
@@ -108,13 +93,13 @@ static void cf_finalize(CFObj *o)
     case TID_STRING: free(((CFString *)o)->utf8); break;
     case TID_ARRAY: {
         CFArray *a = (CFArray *)o;
-        for (CFIndex i = 0; a->retains && i < a->count; i++) cf_release(a->items[i]);
+        for (CFIndex i = 0; i < a->count; i++) cf_release(a->items[i]);
         free(a->items);
         break;
     }
     case TID_DICT: {
         CFDict *d = (CFDict *)o;
-        for (CFIndex i = 0; d->retains && i < d->count; i++) { cf_release(d->keys[i]); cf_release(d->vals[i]); }
+        for (CFIndex i = 0; i < d->count; i++) { cf_release(d->keys[i]); cf_release(d->vals[i]); }
         free(d->keys);
         free(d->vals);
         break;
@@ -129,53 +114,34 @@ void cf_release(const void *obj)
 {
     CFObj *o = (CFObj *)obj;
     if (!cf_check(o, 0, "CFRelease")) return;
-    if (o->immortal) return;
-    long rc = __atomic_sub_fetch(&o->rc, 1, __ATOMIC_SEQ_CST);
-    if (rc > 0) return;
-    if (rc < 0) { fprintf(stderr, "macstub: CFRelease: %p over-released\n", obj); return; }
+    if (o->immortal || __atomic_sub_fetch(&o->rc, 1, __ATOMIC_SEQ_CST) > 0) return;
     cf_finalize(o);
-    o->magic = ZOMBIE_MAGIC;
-    if (!g_zombies) free(o);
+    free(o);
 }
 
 EXPORT CFTypeRef CFRetain(CFTypeRef cf) { return cf_retain(cf); }
 EXPORT void CFRelease(CFTypeRef cf) { cf_release(cf); }
-EXPORT CFIndex CFGetRetainCount(CFTypeRef cf) { return cf_check(cf, 0, "CFGetRetainCount") ? ((const CFObj *)cf)->rc : 0; }
 EXPORT CFTypeID CFGetTypeID(CFTypeRef cf) { return cf_check(cf, 0, "CFGetTypeID") ? ((const CFObj *)cf)->type : 0; }
 EXPORT CFTypeID CFArrayGetTypeID(void) { return TID_ARRAY; }
-EXPORT CFTypeID CFDictionaryGetTypeID(void) { return TID_DICT; }
 EXPORT CFTypeID CFNumberGetTypeID(void) { return TID_NUMBER; }
 EXPORT CFTypeID CFBooleanGetTypeID(void) { return TID_BOOL; }
 EXPORT CFTypeID CFStringGetTypeID(void) { return TID_STRING; }
-EXPORT CFTypeID CFUUIDGetTypeID(void) { return TID_UUID; }
-EXPORT CFTypeID CFRunLoopGetTypeID(void) { return TID_RUNLOOP; }
-EXPORT Boolean CFBooleanGetValue(const void *b) { return cf_check(b, TID_BOOL, "CFBooleanGetValue") && ((const CFBoolean *)b)->value; }
 
+/* CFEqual for the keys and values the stand-in compares: strings and numbers (UUIDs are unique) */
 int cf_equal(const void *a, const void *b)
 {
     if (a == b) return 1;
     if (!cf_is(a, 0) || !cf_is(b, 0) || ((const CFObj *)a)->type != ((const CFObj *)b)->type) return 0;
     switch (((const CFObj *)a)->type) {
     case TID_STRING: return strcmp(((const CFString *)a)->utf8, ((const CFString *)b)->utf8) == 0;
-    case TID_NUMBER: {
-        const CFNumber *x = a, *y = b;
-        if (x->isFloat || y->isFloat) return (x->isFloat ? x->d : (double)x->i) == (y->isFloat ? y->d : (double)y->i);
-        return x->i == y->i;
-    }
-    case TID_UUID: return memcmp(((const CFUUID *)a)->bytes, ((const CFUUID *)b)->bytes, 16) == 0;
+    case TID_NUMBER: return ((const CFNumber *)a)->i == ((const CFNumber *)b)->i;
     default: return 0;
     }
 }
-EXPORT Boolean CFEqual(CFTypeRef a, CFTypeRef b) { return cf_equal(a, b) != 0; }
 
-/* ---- CFArray ---- */
+/* ---- CFArray, CFDictionary (both always retain, as with the CFType callbacks) ---- */
 
-CFArray *cf_array_new(void)
-{
-    CFArray *a = cf_alloc(sizeof(CFArray), TID_ARRAY);
-    a->retains = 1;
-    return a;
-}
+CFArray *cf_array_new(void) { return cf_alloc(sizeof(CFArray), TID_ARRAY); }
 
 void cf_array_append(CFArray *a, const void *v)
 {
@@ -183,15 +149,13 @@ void cf_array_append(CFArray *a, const void *v)
         a->cap = a->cap ? a->cap * 2 : 8;
         a->items = realloc(a->items, a->cap * sizeof(void *));
     }
-    a->items[a->count++] = a->retains ? cf_retain(v) : v;
+    a->items[a->count++] = cf_retain(v);
 }
 
 EXPORT CFArray *CFArrayCreateMutable(CFAllocatorRef alloc, CFIndex capacity, const CFArrayCallBacks *cb)
 {
-    (void)alloc; (void)capacity;
-    CFArray *a = cf_alloc(sizeof(CFArray), TID_ARRAY);
-    a->retains = cb && cb->retain;
-    return a;
+    (void)alloc; (void)capacity; (void)cb;
+    return cf_array_new();
 }
 
 EXPORT void CFArrayAppendValue(CFArray *a, const void *v)
@@ -211,28 +175,21 @@ EXPORT const void *CFArrayGetValueAtIndex(const CFArray *a, CFIndex i)
     return a->items[i];
 }
 
-/* ---- CFDictionary ---- */
-
-CFDict *cf_dict_new(void)
-{
-    CFDict *d = cf_alloc(sizeof(CFDict), TID_DICT);
-    d->retains = 1;
-    return d;
-}
+CFDict *cf_dict_new(void) { return cf_alloc(sizeof(CFDict), TID_DICT); }
 
 static CFIndex dict_find(const CFDict *d, const void *k)
 {
     for (CFIndex i = 0; i < d->count; i++)
-        if (d->keys[i] == k || (d->retains && cf_equal(d->keys[i], k))) return i;
+        if (cf_equal(d->keys[i], k)) return i;
     return -1;
 }
 
 void cf_dict_set(CFDict *d, const void *k, const void *v)
 {
     CFIndex i = dict_find(d, k);
-    if (d->retains) cf_retain(v);
+    cf_retain(v);
     if (i >= 0) {
-        if (d->retains) cf_release(d->vals[i]);
+        cf_release(d->vals[i]);
         d->vals[i] = v;
         return;
     }
@@ -241,7 +198,7 @@ void cf_dict_set(CFDict *d, const void *k, const void *v)
         d->keys = realloc(d->keys, d->cap * sizeof(void *));
         d->vals = realloc(d->vals, d->cap * sizeof(void *));
     }
-    d->keys[d->count] = d->retains ? cf_retain(k) : k;
+    d->keys[d->count] = cf_retain(k);
     d->vals[d->count++] = v;
 }
 
@@ -254,10 +211,8 @@ const void *cf_dict_get(const CFDict *d, const void *k)
 EXPORT CFDict *CFDictionaryCreateMutable(CFAllocatorRef alloc, CFIndex capacity,
                                           const CFDictionaryKeyCallBacks *kcb, const CFDictionaryValueCallBacks *vcb)
 {
-    (void)alloc; (void)capacity;
-    CFDict *d = cf_alloc(sizeof(CFDict), TID_DICT);
-    d->retains = kcb && kcb->retain && vcb && vcb->retain;
-    return d;
+    (void)alloc; (void)capacity; (void)kcb; (void)vcb;
+    return cf_dict_new();
 }
 
 EXPORT void CFDictionarySetValue(CFDict *d, const void *k, const void *v)
@@ -275,29 +230,23 @@ EXPORT Boolean CFDictionaryContainsKey(const CFDict *d, const void *k)
     return cf_check(d, TID_DICT, "CFDictionaryContainsKey") && dict_find(d, k) >= 0;
 }
 
-EXPORT CFIndex CFDictionaryGetCount(const CFDict *d) { return cf_check(d, TID_DICT, "CFDictionaryGetCount") ? d->count : 0; }
+/* ---- CFNumber (integer types; the float types are not held) ---- */
 
-/* ---- CFNumber ---- */
-
-/* size and float-ness of each CFNumberType (1..16); 0 = unknown */
-static int number_size(int type, int *isFloat)
+/* byte size of each integer CFNumberType (1..16); 0 = a float type or unknown */
+static int number_size(int type)
 {
-    static const signed char sizes[17] = { 0, 1, 2, 4, 8, 4, 8, 1, 2, 4, 8, 8, 4, 8, 8, 8, 8 };
-    *isFloat = type == 5 || type == 6 || type == 12 || type == 13 || type == 16;
+    static const signed char sizes[17] = { 0, 1, 2, 4, 8, 0, 0, 1, 2, 4, 8, 8, 0, 0, 8, 8, 0 };
     return type >= 1 && type <= 16 ? sizes[type] : 0;
 }
 
 EXPORT const void *CFNumberCreate(CFAllocatorRef alloc, int type, const void *valuePtr)
 {
     (void)alloc;
-    int isFloat, size = number_size(type, &isFloat);
-    if (!size || !valuePtr) { fprintf(stderr, "macstub: CFNumberCreate: bad type %d or NULL value\n", type); return NULL; }
+    int size = number_size(type);
+    if (!size || !valuePtr) return NULL;
     CFNumber *n = cf_alloc(sizeof(CFNumber), TID_NUMBER);
-    n->type = type;
     n->size = size;
-    n->isFloat = isFloat;
-    if (isFloat) n->d = size == 4 ? *(const float *)valuePtr : *(const double *)valuePtr;
-    else if (size == 1) n->i = *(const int8_t *)valuePtr;
+    if (size == 1) n->i = *(const int8_t *)valuePtr;
     else if (size == 2) n->i = *(const int16_t *)valuePtr;
     else if (size == 4) n->i = *(const int32_t *)valuePtr;
     else n->i = *(const int64_t *)valuePtr;
@@ -312,9 +261,8 @@ const void *cf_number_i64(int64_t v)
 
 int cf_number_get_i64(const void *num, int64_t *out)
 {
-    const CFNumber *n = num;
-    if (!cf_is(n, TID_NUMBER)) return 0;
-    *out = n->isFloat ? (int64_t)n->d : n->i;
+    if (!cf_is(num, TID_NUMBER)) return 0;
+    *out = ((const CFNumber *)num)->i;
     return 1;
 }
 
@@ -323,27 +271,19 @@ EXPORT CFIndex CFNumberGetByteSize(const void *num)
     return cf_check(num, TID_NUMBER, "CFNumberGetByteSize") ? ((const CFNumber *)num)->size : 0;
 }
 
-EXPORT int CFNumberGetType(const void *num) { return cf_check(num, TID_NUMBER, "CFNumberGetType") ? ((const CFNumber *)num)->type : 0; }
-
 /* Stores the value converted to `type`; true when the conversion lost nothing. */
 EXPORT Boolean CFNumberGetValue(const void *num, int type, void *out)
 {
-    const CFNumber *n = num;
-    int isFloat, size = number_size(type, &isFloat);
-    if (!cf_check(n, TID_NUMBER, "CFNumberGetValue") || !size || !out) return 0;
-    if (isFloat) {
-        double d = n->isFloat ? n->d : (double)n->i;
-        if (size == 4) *(float *)out = (float)d; else *(double *)out = d;
-        return size == 8 || (double)(float)d == d || d != d;
-    }
-    int64_t v = n->isFloat ? (int64_t)n->d : n->i, back;
+    int size = number_size(type);
+    if (!cf_check(num, TID_NUMBER, "CFNumberGetValue") || !size || !out) return 0;
+    int64_t v = ((const CFNumber *)num)->i, back;
     switch (size) {
     case 1: back = *(int8_t *)out = (int8_t)v; break;
     case 2: back = *(int16_t *)out = (int16_t)v; break;
     case 4: back = *(int32_t *)out = (int32_t)v; break;
     default: back = *(int64_t *)out = v; break;
     }
-    return back == v && (!n->isFloat || (double)v == n->d);
+    return back == v;
 }
 
 /* ---- CFString ---- */
@@ -368,54 +308,26 @@ CFString *cf_string(const char *utf8)
 
 const char *cf_string_utf8(const void *str) { return cf_is(str, TID_STRING) ? ((const CFString *)str)->utf8 : NULL; }
 
+/* UTF-8 only: other encodings give NULL / -1 (kCFNotFound) / false */
 EXPORT CFString *CFStringCreateWithCString(CFAllocatorRef alloc, const char *cstr, uint32_t encoding)
 {
     (void)alloc;
-    if (!cstr) return NULL;
-    if (encoding == ENC_UTF8) return cf_string(cstr);
-    size_t n = strlen(cstr);
-    char *buf = malloc(n * 2 + 1), *o = buf;
-    for (const unsigned char *p = (const unsigned char *)cstr; *p; p++) {
-        if (*p < 0x80) *o++ = (char)*p;
-        else if (encoding == ENC_LATIN1) { *o++ = (char)(0xC0 | (*p >> 6)); *o++ = (char)(0x80 | (*p & 0x3F)); }
-        else { free(buf); return NULL; }  /* not representable in ASCII (MacRoman is taken as ASCII) */
-    }
-    *o = 0;
-    if (encoding != ENC_ASCII && encoding != ENC_LATIN1 && encoding != ENC_MACROMAN) {
-        fprintf(stderr, "macstub: CFStringCreateWithCString: unsupported encoding 0x%x\n", encoding);
-        free(buf);
-        return NULL;
-    }
-    CFString *s = cf_string(buf);
-    free(buf);
-    return s;
+    return cstr && encoding == ENC_UTF8 ? cf_string(cstr) : NULL;
 }
 
 EXPORT CFIndex CFStringGetLength(const CFString *s) { return cf_check(s, TID_STRING, "CFStringGetLength") ? s->len16 : 0; }
 
 EXPORT CFIndex CFStringGetMaximumSizeForEncoding(CFIndex length, uint32_t encoding)
 {
-    if (encoding == ENC_UTF8) return length * 3;
-    if (encoding == ENC_ASCII || encoding == ENC_LATIN1 || encoding == ENC_MACROMAN) return length;
-    return -1; /* kCFNotFound */
+    return encoding == ENC_UTF8 ? length * 3 : -1;
 }
 
 EXPORT Boolean CFStringGetCString(const CFString *s, char *buf, CFIndex size, uint32_t encoding)
 {
-    if (!cf_check(s, TID_STRING, "CFStringGetCString") || !buf || size <= 0) return 0;
-    CFIndex o = 0;
-    for (const unsigned char *p = (const unsigned char *)s->utf8; *p; p++) {
-        unsigned c = *p;
-        if (encoding != ENC_UTF8 && c >= 0x80) {
-            /* only Latin-1 takes non-ASCII text, and only code points below 0x100 (lead byte C2/C3) */
-            if (encoding != ENC_LATIN1 || (c != 0xC2 && c != 0xC3)) return 0;
-            c = ((c & 0x03) << 6) | (p[1] & 0x3F);
-            p++;
-        }
-        if (o + 1 >= size) return 0;
-        buf[o++] = (char)c;
-    }
-    buf[o] = 0;
+    if (!cf_check(s, TID_STRING, "CFStringGetCString") || encoding != ENC_UTF8 || !buf) return 0;
+    size_t n = strlen(s->utf8);
+    if ((CFIndex)n >= size) return 0;
+    memcpy(buf, s->utf8, n + 1);
     return 1;
 }
 

@@ -11,6 +11,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <pthread.h>
 
 HidDev *g_devices;
 static int g_nextId = 1;
@@ -30,7 +31,7 @@ HidDev *dev_find_plugged(int id)
     return d && d->plugged ? d : NULL;
 }
 
-HidElement *dev_element(HidDev *d, uint32_t cookie)
+static HidElement *dev_element(HidDev *d, uint32_t cookie)
 {
     for (CFIndex i = 0; i < d->elements->count; i++) {
         HidElement *e = (HidElement *)d->elements->items[i];
@@ -58,9 +59,6 @@ void dev_maybe_free(HidDev *d)
     for (HidDev **p = &g_devices; *p; p = &(*p)->next)
         if (*p == d) { *p = d->next; dev_free(d); return; }
 }
-
-void dev_ref(HidDev *d) { lock(); d->refs++; unlock(); }
-void dev_unref(HidDev *d) { lock(); d->refs--; dev_maybe_free(d); unlock(); }
 
 int dev_conforms(const HidDev *d, const char *className)
 {
@@ -152,20 +150,20 @@ EXPORT long MacStubTakeLog(char *buffer, long capacity)
 
 /*
  * Device file parser. Plain lines; '#' starts a comment (outside quotes).
- *   <Key> = <value>            properties: Product, Manufacturer, SerialNumber, Transport (text,
- *                              optionally "quoted");
+ *   <Key> = <value>            properties: Product, Manufacturer, SerialNumber, Transport (text);
  *                              VendorID, ProductID, VersionNumber, LocationID, PrimaryUsagePage,
  *                              PrimaryUsage, MaxInputReportSize, MaxOutputReportSize (decimal or 0x hex)
  *   Class = A, B               service classes for IOObjectConformsTo (may repeat)
  *   ForceFeedback = <motors>   a force-feedback device with that many motors (absent: none)
  *   collection <page> <usage> [attrs] {     opens a collection; '}' on its own line closes it
  *   axis|button|hat|misc|output|feature <page> <usage> [attrs]
- * attrs: cookie=<n> (unique; given in order when absent) min=<n> max=<n> size=<bits> value=<n>
+ * attrs: cookie=<n> (required, unique) min=<n> max=<n> size=<bits> value=<n>
  *   name=<word or "quoted text"> and the flags nullstate array relative wrapping.
  * Defaults: button 0..1 size 1; hat 0..7 size 4 with a null state; others 0..255 size 8.
  * Start values: axes the middle of their range (0 when relative), hats with a null state max+1
  * (the null state), the rest min. Hats are Input_Misc elements, as on macOS.
- * Without PrimaryUsagePage/PrimaryUsage the first top-level collection's usage is used.
+ * The usage pairs (for DeviceUsagePage/DeviceUsage matching) are PrimaryUsagePage/PrimaryUsage
+ * (0 when absent) followed by each top-level collection's page and usage.
  */
 static const char *k_strKeys[] = { "Product", "Manufacturer", "SerialNumber", "Transport", NULL };
 static const char *k_numKeys[] = { "VendorID", "ProductID", "VersionNumber", "LocationID", "PrimaryUsagePage",
@@ -267,8 +265,8 @@ static HidElement *parse_element(char **tok, int n, int *opens, const char **err
         else if (strcasecmp(tok[i], "value") == 0) { value = v; hasValue = 1; }
         else { *err = "unknown attribute"; return NULL; }
     }
-    if (cookie < 0 || cookie > 0xFFFFFFFFLL || page < 0 || page > 0xFFFF || usage < 0 || usage > 0xFFFF) {
-        *err = "cookie, page or usage out of range";
+    if (cookie < 1 || cookie > 0xFFFFFFFFLL || page < 0 || page > 0xFFFF || usage < 0 || usage > 0xFFFF) {
+        *err = "cookie missing, or cookie, page or usage out of range";
         return NULL;
     }
     HidElement *e = cf_alloc(sizeof(HidElement), TID_HIDELEMENT);
@@ -317,6 +315,7 @@ static HidDev *parse_device(const char *path)
     d->elements = cf_array_new();
     HidElement *stack[32];
     int depth = 0, lineNo = 0;
+    int64_t primary[2] = { 0, 0 };      /* PrimaryUsagePage, PrimaryUsage */
     const char *err = NULL;
     char line[1024], *tok[64];
     while (!err && fgets(line, sizeof line, f)) {
@@ -333,8 +332,6 @@ static HidDev *parse_device(const char *path)
         if (eq && s[w] != 0 && strspn(s + w, " \t") == (size_t)(eq - s - w)) { /* "<Key> = <value>" */
             s[w] = 0;
             char *key = s, *val = trim(eq + 1);
-            size_t vl = strlen(val);
-            if (vl >= 2 && val[0] == '"' && val[vl - 1] == '"') { val[vl - 1] = 0; val++; }
             int64_t v;
             int si = key_index(k_strKeys, key), ni = key_index(k_numKeys, key);
             if (si >= 0) {
@@ -343,8 +340,9 @@ static HidDev *parse_device(const char *path)
                 cf_release(k);
                 cf_release(sv);
             } else if (ni >= 0) {
-                if (!parse_num(val, &v)) err = "bad number";
-                else set_num_prop(d, k_numKeys[ni], v);
+                if (!parse_num(val, &v)) { err = "bad number"; continue; }
+                set_num_prop(d, k_numKeys[ni], v);
+                if (ni == 4 || ni == 5) primary[ni - 4] = v;
             } else if (strcasecmp(key, "Class") == 0) {
                 char *save;
                 for (char *c = strtok_r(val, ",", &save); c; c = strtok_r(NULL, ",", &save)) {
@@ -366,7 +364,6 @@ static HidDev *parse_device(const char *path)
         if (!e) continue;
         e->parent = depth ? stack[depth - 1] : NULL;
         if (e->parent) cf_array_append(e->parent->children, e);
-        else if (e->type == 513) add_pair(d, e->page, e->usage);
         cf_array_append(d->elements, e);
         cf_release(e);
         if (opens) {
@@ -376,43 +373,22 @@ static HidDev *parse_device(const char *path)
     }
     fclose(f);
     if (!err && depth) err = "collection not closed at end of file";
-    /* cookies: unique; missing ones are given in order after the highest */
-    uint32_t maxCookie = 0;
     for (CFIndex i = 0; !err && i < d->elements->count; i++) {
         HidElement *e = (HidElement *)d->elements->items[i];
-        if (e->cookie > maxCookie) maxCookie = e->cookie;
-        for (CFIndex j = 0; j < i && e->cookie; j++)
+        for (CFIndex j = 0; j < i; j++)
             if (((HidElement *)d->elements->items[j])->cookie == e->cookie) { err = "duplicate cookie"; lineNo = 0; }
     }
-    for (CFIndex i = 0; !err && i < d->elements->count; i++)
-        if (!((HidElement *)d->elements->items[i])->cookie) ((HidElement *)d->elements->items[i])->cookie = ++maxCookie;
     if (err) {
         if (lineNo) fprintf(stderr, "macstub: %s:%d: %s\n", path, lineNo, err);
         else fprintf(stderr, "macstub: %s: %s\n", path, err);
         dev_free(d);
         return NULL;
     }
-    /* the primary usage pair leads the usage pairs; it defaults to the first top-level collection's */
-    CFString *kp = cf_string("PrimaryUsagePage"), *ku = cf_string("PrimaryUsage");
-    int64_t pp, pu;
-    if (!cf_number_get_i64(cf_dict_get(d->props, kp), &pp) || !cf_number_get_i64(cf_dict_get(d->props, ku), &pu)) {
-        pp = d->npairs ? d->pairs[0][0] : 0;
-        pu = d->npairs ? d->pairs[0][1] : 0;
-        set_num_prop(d, "PrimaryUsagePage", pp);
-        set_num_prop(d, "PrimaryUsage", pu);
+    add_pair(d, primary[0], primary[1]);
+    for (CFIndex i = 0; i < d->elements->count; i++) {
+        HidElement *e = (HidElement *)d->elements->items[i];
+        if (!e->parent && e->type == 513) add_pair(d, e->page, e->usage);
     }
-    cf_release(kp);
-    cf_release(ku);
-    memmove(d->pairs[1], d->pairs[0], sizeof(d->pairs[0]) * (d->npairs < 16 ? d->npairs : 15));
-    d->pairs[0][0] = (uint32_t)pp;
-    d->pairs[0][1] = (uint32_t)pu;
-    d->npairs = d->npairs < 16 ? d->npairs + 1 : 16;
-    for (int i = 1; i < d->npairs; i++)      /* drop the collection pair that repeats the primary one */
-        if (d->pairs[i][0] == pp && d->pairs[i][1] == pu) {
-            memmove(d->pairs[i], d->pairs[i + 1], sizeof(d->pairs[0]) * (d->npairs - i - 1));
-            d->npairs--;
-            break;
-        }
     return d;
 }
 

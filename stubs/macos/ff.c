@@ -2,10 +2,10 @@
  * Stand-in for macOS ForceFeedback: FF devices on the stand-in devices that declare
  * "ForceFeedback = <motors>", driver escapes and effects. Every call that reaches a device is
  * recorded in the log (MacStubTakeLog); nothing moves, but the state is real: devices and effects
- * are tracked, and a call on a released or unknown one fails with FFERR_INVALIDPARAM.
+ * are tracked, and a call on a released or unknown one fails with FFERR_INVALIDPARAM. The devices
+ * support the constant force effect only. FFEFFESCAPE and FFEFFECT must carry their dwSize.
  */
 #include "macstub.h"
-#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -13,6 +13,7 @@
 #define FFERR_INVALIDPARAM   ((HRESULT)0x80000003) /* E_INVALIDARG (CFPlugInCOM.h) */
 #define FFERR_NOINTERFACE    ((HRESULT)0x80000004) /* E_NOINTERFACE */
 #define FFERR_UNPLUGGED      ((HRESULT)0x80040209)
+#define FFERR_EFFECTTYPENOTSUPPORTED ((HRESULT)0x80040306)
 #define FFCAP_ET_CONSTANTFORCE 0x1u
 #define FFCAP_ST_KINESTHETIC 1u
 #define FFCAP_ST_VIBRATION   2u
@@ -127,13 +128,10 @@ EXPORT HRESULT FFDeviceGetForceFeedbackCapabilities(void *device, FFCAPABILITIES
     FFDev *f = ffdev_find(device);
     if (!f || !caps) { unlock(); return FFERR_INVALIDPARAM; }
     memset(caps, 0, sizeof *caps);
-    caps->ffSpecVer[0] = 1;
     caps->supportedEffects = FFCAP_ET_CONSTANTFORCE;
     caps->subType = dev_conforms(f->dev, "Xbox360ControllerClass") ? FFCAP_ST_VIBRATION : FFCAP_ST_KINESTHETIC;
     caps->numFfAxes = (uint32_t)f->dev->ffMotors;
     for (int i = 0; i < f->dev->ffMotors; i++) caps->ffAxes[i] = (uint8_t)(i * 4);  /* FFJOFS_X, _Y, _Z... */
-    caps->storageCapacity = caps->playbackCapacity = 16;
-    caps->firmwareVer[0] = caps->hardwareVer[0] = caps->driverVer[0] = 1;
     unlock();
     return FF_OK;
 }
@@ -143,11 +141,7 @@ EXPORT HRESULT FFDeviceEscape(void *device, FFEFFESCAPE *esc)
     lock();
     FFDev *f = ffdev_find(device);
     HRESULT r = FF_OK;
-    if (!f || !esc) r = FFERR_INVALIDPARAM;
-    else if (esc->dwSize != sizeof(FFEFFESCAPE)) {
-        fprintf(stderr, "macstub: FFDeviceEscape: dwSize %u, expected %zu\n", esc->dwSize, sizeof(FFEFFESCAPE));
-        r = FFERR_INVALIDPARAM;
-    } else if (esc->cbInBuffer && !esc->lpvInBuffer) r = FFERR_INVALIDPARAM;
+    if (!f || !esc || esc->dwSize != sizeof(FFEFFESCAPE) || (esc->cbInBuffer && !esc->lpvInBuffer)) r = FFERR_INVALIDPARAM;
     else if (!f->dev->plugged) r = FFERR_UNPLUGGED;
     else {
         char *hex = hex_str(esc->lpvInBuffer, esc->cbInBuffer);
@@ -162,23 +156,14 @@ EXPORT HRESULT FFDeviceCreateEffect(void *device, const void *type, FFEFFECT *ef
 {
     const uint8_t *uuid = cf_uuid_bytes(type);
     if (effectOut) *effectOut = NULL;
-    if (!effect || !effectOut || !uuid) return FFERR_INVALIDPARAM;
-    if (effect->dwSize != sizeof(FFEFFECT)) {
-        fprintf(stderr, "macstub: FFDeviceCreateEffect: dwSize %u, expected %zu\n", effect->dwSize, sizeof(FFEFFECT));
-        return FFERR_INVALIDPARAM;
-    }
+    if (!effect || !effectOut || !uuid || effect->dwSize != sizeof(FFEFFECT)) return FFERR_INVALIDPARAM;
+    if (memcmp(uuid, k_constantForce, 16) != 0) return FFERR_EFFECTTYPENOTSUPPORTED;
     lock();
     FFDev *f = ffdev_find(device);
     HRESULT r = !f ? FFERR_INVALIDPARAM : !f->dev->plugged ? FFERR_UNPLUGGED : FF_OK;
     if (r == FF_OK) {
-        if (memcmp(uuid, k_constantForce, 16) == 0) {
-            int32_t magnitude = effect->lpvTypeSpecificParams ? *(const int32_t *)effect->lpvTypeSpecificParams : 0;
-            log_line("device %d ff effect create magnitude %d", f->dev->id, magnitude);
-        } else {
-            char *hex = hex_str(uuid, 16);
-            log_line("device %d ff effect create type%s", f->dev->id, hex);
-            free(hex);
-        }
+        int32_t magnitude = effect->lpvTypeSpecificParams ? *(const int32_t *)effect->lpvTypeSpecificParams : 0;
+        log_line("device %d ff effect create magnitude %d", f->dev->id, magnitude);
         FFEff *e = calloc(1, sizeof(FFEff));
         e->owner = f;
         e->next = g_ffEffs;

@@ -3,13 +3,12 @@
  * IOHIDManager, IOHIDDevice, IOHIDElement, IOHIDValue and IOHIDQueue over the stand-in devices.
  * Callbacks (device matching/removal, queue value available, input reports) run on the thread that
  * caused them, after the stand-in's lock is dropped, as a run loop on that thread would run them.
+ * IOHIDDeviceCopyMatchingElements takes only a NULL matching dictionary (every element).
  */
 #define _GNU_SOURCE
 #include "macstub.h"
-#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <time.h>
 
 typedef struct DevRef {
     CFObj h;
@@ -33,7 +32,7 @@ typedef struct Manager {
     struct Manager *nextLive;
 } Manager;
 
-typedef struct { CFObj h; HidElement *element; CFIndex value; uint64_t timestamp; } HidValue;
+typedef struct { CFObj h; HidElement *element; CFIndex value; } HidValue;
 
 typedef struct Queue {
     CFObj h;
@@ -181,7 +180,6 @@ EXPORT kern_return_t IOObjectRelease(io_object_t obj)
         d->ioRefs--;
         dev_maybe_free(d);
     } else if (!it) {
-        if (obj) fprintf(stderr, "macstub: IOObjectRelease: %u is not a held object\n", obj);
         r = kIOReturnBadArgument;
     }
     unlock();
@@ -247,35 +245,13 @@ EXPORT IOReturn IOHIDDeviceClose(DevRef *r, uint32_t options)
     return kIOReturnSuccess;
 }
 
-static int element_key_matches(const HidElement *e, const char *k, const void *v)
-{
-    int64_t n, want;
-    if (!cf_number_get_i64(v, &want)) return 0;
-    if (strcmp(k, "UsagePage") == 0) n = e->page;
-    else if (strcmp(k, "Usage") == 0) n = e->usage;
-    else if (strcmp(k, "Type") == 0) n = e->type;
-    else if (strcmp(k, "ElementCookie") == 0) n = e->cookie;
-    else if (strcmp(k, "ReportSize") == 0) n = e->reportSize;
-    else return 0;
-    return n == want;
-}
-
 EXPORT CFArray *IOHIDDeviceCopyMatchingElements(DevRef *r, const CFDict *matching, uint32_t options)
 {
     (void)options;
-    if (!cf_check(r, TID_HIDDEVICE, "IOHIDDeviceCopyMatchingElements")) return NULL;
-    if (matching && !cf_check(matching, TID_DICT, "IOHIDDeviceCopyMatchingElements")) return NULL;
+    if (!cf_check(r, TID_HIDDEVICE, "IOHIDDeviceCopyMatchingElements") || matching) return NULL;
     CFArray *out = cf_array_new();
     lock();
-    for (CFIndex i = 0; i < r->dev->elements->count; i++) {
-        HidElement *e = (HidElement *)r->dev->elements->items[i];
-        int ok = 1;
-        for (CFIndex j = 0; matching && ok && j < matching->count; j++) {
-            const char *k = cf_string_utf8(matching->keys[j]);
-            ok = k && element_key_matches(e, k, matching->vals[j]);
-        }
-        if (ok) cf_array_append(out, e);
-    }
+    for (CFIndex i = 0; i < r->dev->elements->count; i++) cf_array_append(out, r->dev->elements->items[i]);
     unlock();
     return out;
 }
@@ -283,11 +259,8 @@ EXPORT CFArray *IOHIDDeviceCopyMatchingElements(DevRef *r, const CFDict *matchin
 static HidValue *value_new(HidElement *e)
 {
     HidValue *v = cf_alloc(sizeof(HidValue), TID_HIDVALUE);
-    struct timespec ts;
-    clock_gettime(CLOCK_MONOTONIC, &ts);
     v->element = cf_retain(e);
     v->value = e->value;
-    v->timestamp = (uint64_t)ts.tv_sec * 1000000000u + (uint64_t)ts.tv_nsec;
     return v;
 }
 
@@ -419,8 +392,6 @@ void hid_forget_managers(void)
     }
 }
 
-EXPORT CFTypeID IOHIDManagerGetTypeID(void) { return TID_HIDMANAGER; }
-
 EXPORT Manager *IOHIDManagerCreate(CFAllocatorRef alloc, uint32_t options)
 {
     (void)alloc; (void)options;
@@ -442,14 +413,6 @@ EXPORT void IOHIDManagerSetDeviceMatchingMultiple(Manager *m, CFArray *multiple)
         if (m->matching) cf_release(m->matching);
         m->matching = multiple;
     });
-}
-
-EXPORT void IOHIDManagerSetDeviceMatching(Manager *m, CFDict *matching)
-{
-    CFArray *a = NULL;
-    if (matching) { a = cf_array_new(); cf_array_append(a, matching); }
-    IOHIDManagerSetDeviceMatchingMultiple(m, a);
-    if (a) cf_release(a);
 }
 
 EXPORT void IOHIDManagerRegisterDeviceMatchingCallback(Manager *m, void *cb, void *ctx)
@@ -480,7 +443,7 @@ EXPORT void IOHIDManagerUnscheduleFromRunLoop(Manager *m, void *runLoop, const v
 EXPORT IOReturn IOHIDManagerOpen(Manager *m, uint32_t options)
 {
     (void)options;
-    if (!cf_is(m, TID_HIDMANAGER)) { cf_check(m, TID_HIDMANAGER, "IOHIDManagerOpen"); return kIOReturnBadArgument; }
+    if (!cf_check(m, TID_HIDMANAGER, "IOHIDManagerOpen")) return kIOReturnBadArgument;
     lock();
     m->open = 1;
     mgr_sync(m);
@@ -492,7 +455,7 @@ EXPORT IOReturn IOHIDManagerOpen(Manager *m, uint32_t options)
 EXPORT IOReturn IOHIDManagerClose(Manager *m, uint32_t options)
 {
     (void)options;
-    if (!cf_is(m, TID_HIDMANAGER)) { cf_check(m, TID_HIDMANAGER, "IOHIDManagerClose"); return kIOReturnBadArgument; }
+    if (!cf_check(m, TID_HIDMANAGER, "IOHIDManagerClose")) return kIOReturnBadArgument;
     lock();
     m->open = 0;
     mgr_sync(m);    /* not live: drops its device set without callbacks */
@@ -532,20 +495,15 @@ void hid_element_finalize(HidElement *e)
     if (e->cachedValue) cf_release(e->cachedValue);
 }
 
-EXPORT CFTypeID IOHIDValueGetTypeID(void) { return TID_HIDVALUE; }
 EXPORT HidElement *IOHIDValueGetElement(const HidValue *v) { return cf_check(v, TID_HIDVALUE, "IOHIDValueGetElement") ? v->element : NULL; }
 EXPORT CFIndex IOHIDValueGetIntegerValue(const HidValue *v) { return cf_check(v, TID_HIDVALUE, "IOHIDValueGetIntegerValue") ? v->value : 0; }
-EXPORT uint64_t IOHIDValueGetTimeStamp(const HidValue *v) { return cf_check(v, TID_HIDVALUE, "IOHIDValueGetTimeStamp") ? v->timestamp : 0; }
 
 /* ---- IOHIDQueue ---- */
-
-EXPORT CFTypeID IOHIDQueueGetTypeID(void) { return TID_HIDQUEUE; }
 
 EXPORT Queue *IOHIDQueueCreate(CFAllocatorRef alloc, DevRef *dev, CFIndex depth, uint32_t options)
 {
     (void)alloc; (void)options;
-    if (!cf_check(dev, TID_HIDDEVICE, "IOHIDQueueCreate")) return NULL;
-    if (depth < 1) { fprintf(stderr, "macstub: IOHIDQueueCreate: depth %ld\n", (long)depth); return NULL; }
+    if (!cf_check(dev, TID_HIDDEVICE, "IOHIDQueueCreate") || depth < 1) return NULL;
     Queue *q = cf_alloc(sizeof(Queue), TID_HIDQUEUE);
     q->dev = cf_retain(dev);
     q->depth = depth;
@@ -569,8 +527,7 @@ EXPORT void IOHIDQueueAddElement(Queue *q, HidElement *e)
 {
     if (!cf_check(q, TID_HIDQUEUE, "IOHIDQueueAddElement") || !cf_check(e, TID_HIDELEMENT, "IOHIDQueueAddElement")) return;
     lock();
-    if (e->devid != q->dev->dev->id) fprintf(stderr, "macstub: IOHIDQueueAddElement: element of another device\n");
-    else if (!queue_holds(q, e)) cf_array_append(q->elements, e);
+    if (!queue_holds(q, e)) cf_array_append(q->elements, e);
     unlock();
 }
 
@@ -613,8 +570,6 @@ EXPORT HidValue *IOHIDQueueCopyNextValueWithTimeout(Queue *q, double timeout)
     unlock();
     return v;   /* the queue's reference passes to the caller */
 }
-
-EXPORT HidValue *IOHIDQueueCopyNextValue(Queue *q) { return IOHIDQueueCopyNextValueWithTimeout(q, 0); }
 
 void hid_value_changed(HidDev *d, HidElement *e)
 {

@@ -8,7 +8,6 @@
 
 #include <stdint.h>
 #include <stddef.h>
-#include <pthread.h>
 
 #define EXPORT __attribute__((visibility("default")))
 
@@ -25,8 +24,6 @@ typedef const void *CFAllocatorRef;
 
 /* IOReturn codes (IOKit/IOReturn.h) */
 #define kIOReturnSuccess      0
-#define kIOReturnError        ((IOReturn)0xE00002BC)
-#define kIOReturnNoMemory     ((IOReturn)0xE00002BD)
 #define kIOReturnNoDevice     ((IOReturn)0xE00002C0)
 #define kIOReturnBadArgument  ((IOReturn)0xE00002C2)
 #define kIOReturnNotOpen      ((IOReturn)0xE00002CD)
@@ -48,8 +45,8 @@ typedef struct CFObj {
 } CFObj;
 
 typedef struct CFString { CFObj h; char *utf8; CFIndex len16; } CFString;
-typedef struct CFArray { CFObj h; CFIndex count, cap; const void **items; int retains; } CFArray;
-typedef struct CFDict { CFObj h; CFIndex count, cap; const void **keys, **vals; int retains; } CFDict;
+typedef struct CFArray { CFObj h; CFIndex count, cap; const void **items; } CFArray;
+typedef struct CFDict { CFObj h; CFIndex count, cap; const void **keys, **vals; } CFDict;
 
 /* cf.c */
 void *cf_alloc(size_t size, CFTypeID type);          /* rc 1, zeroed */
@@ -70,7 +67,6 @@ const char *cf_string_utf8(const void *str);          /* NULL if not a CFString 
 const uint8_t *cf_uuid_bytes(const void *uuid);       /* NULL if not a CFUUID */
 
 /* one lock for the stand-in's state (recursive); callbacks run after it is dropped */
-extern pthread_mutex_t g_mu;
 void lock(void);
 void unlock(void);
 
@@ -108,11 +104,8 @@ struct HidDev {
 extern HidDev *g_devices;           /* every live device, plugged or not */
 HidDev *dev_find(int id);           /* live device, plugged or not */
 HidDev *dev_find_plugged(int id);
-void dev_ref(HidDev *d);
-void dev_unref(HidDev *d);          /* frees when unplugged and unreferenced */
 void dev_maybe_free(HidDev *d);     /* frees it if unplugged and unreferenced (lock held) */
 int next_object_id(void);
-HidElement *dev_element(HidDev *d, uint32_t cookie);
 int dev_conforms(const HidDev *d, const char *className);
 int dev_matches(const HidDev *d, const CFDict *match, int needProviderClass);
 
