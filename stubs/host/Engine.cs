@@ -1,5 +1,5 @@
-// Stand-in for the engine types that src/ imports: UnityEngine.KeyCode (the keys the element
-// identifier tool reads) and the UnityEngine.Scripting namespace (imported by src/, no type used).
+// Stand-in for the engine types that src/ imports: the engine's key codes (the keys the element
+// identifier tool reads) and the engine's scripting namespace (imported by src/, no type used).
 namespace UnityEngine {
 
     /// <summary>

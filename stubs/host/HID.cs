@@ -1,4 +1,4 @@
-// Stand-in for the host input system's HID driver layer (Rewired.HID, Rewired.HID.Drivers): the
+// Stand-in for the host input system's HID driver layer and its drivers: the
 // driver base class and its registry, the driver's elements, output reports and the output report
 // handler.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the host input system's hardware joystick maps (Rewired.Data.Mapping): the map the
+// Stand-in for the host input system's hardware joystick maps: the map the
 // host hands an input manager for a controller, the per-platform element sources it holds, and
 // their enums.
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the host input system's global state: ReInput (time, frame, update loop, focus,
-// input permission, keyboard) and its configuration (Rewired.Data.ConfigVars). The host program
+// input permission, keyboard) and its configuration (the config vars). The host program
 // sets this state; src/ reads it.
 using System;
 using System.Collections.Generic;
