@@ -104,8 +104,7 @@ internal static class CfDictionaryValues
         if (dict == System.IntPtr.Zero || key == null || (IntPtr)key == System.IntPtr.Zero) throw new System.ArgumentNullException();
         IntPtr cfvalue = CoreFoundationNative.CFDictionaryGetValue(dict, (IntPtr)key);
         if (cfvalue == System.IntPtr.Zero && required) throw new System.Exception("Dictionary key \"" + key.Name + "\" not found!");
-        // The first byte at the value's address is read and any nonzero byte counts as true.
-        return Marshal.ReadByte(cfvalue) != 0;
+        return CoreFoundationNative.CFBooleanGetValue(cfvalue);
     }
 
     public static string GetStringValue(IntPtr dict, CfString key, bool required = true)
@@ -149,7 +148,7 @@ internal static class CfDictionaryValues
     public static bool GetBooleanIfBoolean(IntPtr boolean)
     {
         if (boolean == System.IntPtr.Zero || CoreFoundationNative.CFGetTypeID(boolean) != CoreFoundationNative.CFBooleanGetTypeID()) return false;
-        return Marshal.ReadByte(boolean) != 0;
+        return CoreFoundationNative.CFBooleanGetValue(boolean);
     }
 
     public static string GetStringIfString(IntPtr str)

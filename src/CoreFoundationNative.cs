@@ -63,6 +63,9 @@ internal static partial class CoreFoundationNative {
     private extern static bool CFNumberGetValue(IntPtr p0, NativeIntValue p1, out int p2);
     [DllImport(LibraryPath, EntryPoint="CFBooleanGetTypeID")]
     internal extern static nint CFBooleanGetTypeID();
+    [DllImport(LibraryPath, EntryPoint="CFBooleanGetValue")]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal extern static bool CFBooleanGetValue(IntPtr p0);
     [DllImport(LibraryPath, EntryPoint="CFRunLoopGetCurrent")]
     internal extern static IntPtr CFRunLoopGetCurrent();
 

@@ -125,8 +125,8 @@ internal class HIDAxisElement : HIDElementBase {
         this.ReportIndex = reportIndex;
         this.IsSigned = logicalMin < 0 || logicalMax < 0;
         // A reversed or too narrow logical range is replaced by one derived from the bit size. For
-        // 8 bits unsigned that is 0..255 with center 128; outside 2..31 bits a 16-bit range is
-        // assumed.
+        // 8 bits unsigned that is 0..255 with center 128, signed -128..127; outside 2..31 bits a
+        // 16-bit range is assumed.
         if (logicalMin > logicalMax || logicalMax - logicalMin < 2) {
             // A zero minimum with a negative maximum, matched by the physical range, is read as
             // unsigned.
@@ -136,8 +136,8 @@ internal class HIDAxisElement : HIDElementBase {
                 int v = 1 << bitSize;
                 if (this.IsSigned) {
                     this.CenterValue = 0;
-                    this.LogicalMinimum = v * -1;
-                    this.LogicalMaximum = v - 1;
+                    this.LogicalMinimum = (v >> 1) * -1;
+                    this.LogicalMaximum = (v >> 1) - 1;
                 } else {
                     this.CenterValue = v >> 1;
                     this.LogicalMinimum = 0;

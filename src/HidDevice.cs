@@ -126,9 +126,10 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 			if (kind != DeviceKind.None)
 			{
 				int num;
-				// 8 is the length of "GamePad-", so "GamePad-3" parses to 3. When parsing fails,
-				// steamIndex stays -1 and deviceKind stays None.
-				if (int.TryParse(this.ProductName.Substring(8), out num))
+				// The number follows the prefix ("GamePad-" is 8 long, "StreamingGamePad-" 17), so
+				// "GamePad-3" parses to 3. When parsing fails, steamIndex stays -1 and deviceKind
+				// stays None.
+				if (int.TryParse(this.ProductName.Substring(kind == DeviceKind.GamePad ? 8 : 17), out num))
 				{
 					this.steamIndex = num;
 					this.deviceKind = kind;
@@ -916,7 +917,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		}
 		try
 		{
-            int num = IOHidNative.IOHIDDeviceOpen(this.deviceRef, 0u);
+            int num = IOHidNative.IOHIDDeviceOpen(this.deviceRef, a);
             if (num != 0)
             {
 				return false;
@@ -1052,8 +1053,9 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
     }
 
 	/// <summary>
-	/// Ordering is by location ID, then by logical index, then by Steam index within the same kind.
-	/// A device with a Steam index sorts before one without.
+	/// Ordering is by location ID, then by logical index, then by kind between Steam pads of two
+	/// kinds, then by Steam index within the same kind. A device with a Steam index sorts before
+	/// one without.
 	/// </summary>
 	public static int Compare(HidDevice a, HidDevice b)
 	{
@@ -1073,13 +1075,13 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
         {
 			return -1;
         }
-		if (a.DeviceKind == DeviceKind.None)
+		if (a.DeviceKind == DeviceKind.None && b.DeviceKind == DeviceKind.None)
 		{
 			return 0;
 		}
-		if (a.DeviceKind != b.DeviceKind)
+		if (a.DeviceKind != b.DeviceKind && a.DeviceKind != DeviceKind.None && b.DeviceKind != DeviceKind.None)
 		{
-			return -1;
+			return a.DeviceKind.CompareTo(b.DeviceKind);
 		}
 		if (a.SteamIndex >= 0 && b.SteamIndex < 0)
 		{

@@ -64,6 +64,7 @@ internal static class HidDeviceReader {
             data.Add("Name", CfDictionaryValues.GetStringIfString(IOHidNative.IOHIDElementGetName(ref_ptr)));
 
             data.Add("HasNullState", IOHidNative.IOHIDElementHasNullState(ref_ptr));
+            data.Add("HasPreferredState", IOHidNative.IOHIDElementHasPreferredState(ref_ptr));
             data.Add("IsArray", IOHidNative.IOHIDElementIsArray(ref_ptr));
             data.Add("IsRelative", IOHidNative.IOHIDElementIsRelative(ref_ptr));
             data.Add("IsWrapping", IOHidNative.IOHIDElementIsWrapping(ref_ptr));

@@ -55,7 +55,7 @@ internal sealed class HidElement {
     }
 
     public bool HasPreferredState {
-        get { return (bool)properties["HasNullState"]; }
+        get { return (bool)properties["HasPreferredState"]; }
     }
 
     public bool IsArray {
@@ -124,10 +124,13 @@ internal sealed class HidElement {
         if(this.bitSize > 0u && this.bitSize < 32u) this.unsignedMax = 1 << (int)this.bitSize;
 
         // Order matters: bitSize must be set first, because the multi-bit button check and
-        // ComputePseudoLimits both read it. Constant means an axis usage, special means a button
-        // wider than one bit.
-        if(this.IsInputUsage((ushort)usagePage, (ushort)usageId, out this.isSpecialUsage) == true) {
+        // ComputePseudoLimits both read it, and isSpecialUsage last, so that ComputePseudoLimits
+        // reads the reported limits. Constant means an axis usage, special means a button wider
+        // than one bit.
+        bool isButton;
+        if(this.IsInputUsage((ushort)usagePage, (ushort)usageId, out isButton) == true) {
             this.ComputePseudoLimits();
+            this.isSpecialUsage = isButton;
             if(!this.isSpecialUsage) this.isConstant = true;
         }
     }

@@ -71,6 +71,9 @@ internal static class IOHidNative {
     [DllImport(LibraryPath, EntryPoint="IOHIDElementHasNullState")]
     [return: MarshalAs(UnmanagedType.U1)]
     internal extern static bool IOHIDElementHasNullState(IntPtr p0);
+    [DllImport(LibraryPath, EntryPoint="IOHIDElementHasPreferredState")]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal extern static bool IOHIDElementHasPreferredState(IntPtr p0);
     [DllImport(LibraryPath, EntryPoint="IOHIDElementIsArray")]
     [return: MarshalAs(UnmanagedType.U1)]
     internal extern static bool IOHIDElementIsArray(IntPtr p0);

@@ -422,6 +422,7 @@ internal class JoystickInputManager : PlatformInputManager
                 // matches. take over the state of the old joystick.
                 hhhh.CopyStateFrom(jjjj);
                 registry.AddOrUpdateRecord(hhhh);
+                break;
             }
         }
     }
@@ -436,9 +437,7 @@ internal class JoystickInputManager : PlatformInputManager
             if(hhhh == null) continue;
             if(hhhh.inputManagerId >= 0) continue; // already valid
             recordA = FindRecord(hhhh, b, f);
-            // This return ends the whole pass, not just this joystick. Later joysticks in the list
-            // get no registry lookup in this mode.
-            if(recordA == null) return;
+            if(recordA == null) continue;
             j = recordA.inputManagerId2;
             if(j < 0) continue;
             // When the remembered input manager id is held by another joystick, a fresh one is

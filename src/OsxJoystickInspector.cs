@@ -178,7 +178,7 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
     /// match the enum order: XAxis 0, YAxis 1, OtherAxis 2, Hat 3, Button 4.
     /// </summary>
     private void OnElementChanged(HardwareInputSource source, int elementType, int stickIndex, int index, int value) {
-        if (source == null) {
+        if (source == null || devices == null) {
             return;
         }
         // Matches on reference identity with the device object, so events only reach devices in
@@ -244,8 +244,12 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
             }
         }
         public void SetValue(OsxJoystickInspector.ElementKind elementType, int stickIndex, int index, int value) {
-            // Every element kind, buttons included, must name a valid stick. On a device with no
-            // sticks, any call throws here.
+            // Buttons belong to the device, not to a stick. Every other element kind must name a
+            // valid stick; on a device with no sticks, such a call throws here.
+            if (elementType == OsxJoystickInspector.ElementKind.Button) {
+                SetButtonValue(index, value);
+                return;
+            }
             if (stickIndex < 0 || stickIndex >= StickCount) {
                 throw new System.ArgumentOutOfRangeException("stickIndex");
             }

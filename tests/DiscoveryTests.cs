@@ -65,6 +65,18 @@ public class DiscoveryTests {
             Assert.Equal(0x28DE, pad.hw_vendorId);
             Assert.Equal(0x11FC, pad.hw_productId);
         }
+        using(TestHost host = new TestHost(false, TestHost.Variant("steam", "GamePad-2", "StreamingGamePad-3"))) {
+            host.Frame();
+            Assert.Equal("Steam Controller 3", Assert.Single(host.Connected).productName);
+        }
+        // A Steam pad sorts before a plain device at the same location, whichever is found first.
+        string padAtNoLocation = TestHost.Variant("gamepad", "LocationID = 0x14100000", "LocationID = 0");
+        foreach(string[] devices in new[] { new[] { "steam", padAtNoLocation }, new[] { padAtNoLocation, "steam" } }) {
+            using(TestHost host = new TestHost(false, devices)) {
+                host.Frame();
+                Assert.Equal(new[] { "Steam Controller 2", "USB Gamepad" }, host.Connected.Select(c => c.productName));
+            }
+        }
     }
 
     [Fact]

@@ -56,11 +56,29 @@ public class ElementRulesTests {
         signed8.CurrentValue = 127;
         Assert.Equal(65535, signed8.Value);
 
+        // A reversed signed range falls back to the bit size: -128..127 for 8 bits.
+        HIDAxisElement reversed8 = new HIDAxisElement(0, 1, 0x33, 0, 8, 127, -128, 127, -128, 0, 0, 0, false);
+        reversed8.CurrentValue = 128;
+        Assert.Equal(-65535, reversed8.Value);
+        reversed8.CurrentValue = 127;
+        Assert.Equal(65535, reversed8.Value);
+
         HIDAxisElement trigger = new HIDAxisElement(0, 1, 0x32, 0, 8, 0, 255, 0, 255, 0, 0, 0, true);
         trigger.CurrentValue = 0;
         Assert.Equal(0, trigger.Value);
         trigger.CurrentValue = 255;
         Assert.Equal(65535, trigger.Value);
+    }
+
+    [Fact]
+    public void ReportedLimitsAreReplacedOnlyWhenTheyCannotScale() {
+        HidElement pressureButton = Element(9, 1, 8, 0, 100, 1);
+        Assert.True(pressureButton.IsSpecialUsage);
+        Assert.Equal(0, pressureButton.MinValue);
+        Assert.Equal(100, pressureButton.MaxValue);
+        HidElement reversedAxis = Element(1, 0x30, 8, 255, 0, 2);
+        Assert.Equal(0, reversedAxis.MinValue);
+        Assert.Equal(255, reversedAxis.MaxValue);
     }
 
     [Fact]

@@ -58,4 +58,21 @@ public class InspectorTests {
             MacStub.Reset();
         }
     }
+
+    [Fact]
+    public void ButtonsOfAControllerWithNoSticksAreShown() {
+        MacStub.Reset();
+        int buttons = MacStub.PlugDevice(TestHost.DevicePath(TestHost.Variant("joystick", "axis 1 0x3", "button 9 0x3")));
+        OsxJoystickInspector tool = new OsxJoystickInspector();
+        Rewired.Internal.GUIText display = new Rewired.Internal.GUIText();
+        tool.Initialize(display);
+        try {
+            Assert.Contains("Stick Count = 0\n", Frame(tool, display));
+            MacStub.SetElementValue(buttons, 5, 1);
+            Assert.Contains("Buttons  = 0\n", Frame(tool, display));
+        } finally {
+            tool.OnDestroy();
+            MacStub.Reset();
+        }
+    }
 }

@@ -55,6 +55,17 @@ public class LiveInputTests {
             Assert.Equal(stick.sourceJoystick.rewiredId, again.sourceJoystick.rewiredId);
             Assert.Equal(stick.sourceJoystick.inputManagerId, again.sourceJoystick.inputManagerId);
             Assert.Equal(stick.sourceJoystick.instanceGuid, again.sourceJoystick.instanceGuid);
+
+            // Plugged back beside a new controller that sorts before it, it still gets its ids.
+            MacStub.UnplugDevice(host.Devices["joystick"]);
+            host.Frame();
+            host.Plug("steam");
+            host.Plug("joystick");
+            host.Frame();
+            again = host.Connected.FindLast(c => c.productName == "Flight Stick");
+            Assert.Equal(5, host.Connected.Count);
+            Assert.Equal(stick.sourceJoystick.rewiredId, again.sourceJoystick.rewiredId);
+            Assert.Equal(stick.sourceJoystick.inputManagerId, again.sourceJoystick.inputManagerId);
         }
     }
 

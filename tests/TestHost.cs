@@ -43,6 +43,16 @@ internal sealed class TestHost : IDisposable {
         return Path.Combine(directory, "stubs", "macos", "devices", name + ".dev");
     }
 
+    /// <summary>
+    /// A copy of a stand-in device file with one text replaced, for a rule that needs another value;
+    /// returns its path without ".dev", which DevicePath, Plug and the constructor take as a name.
+    /// </summary>
+    public static string Variant(string device, string text, string replacement) {
+        string path = Path.Combine(Path.GetTempPath(), device + "-" + Guid.NewGuid().ToString("N"));
+        File.WriteAllText(path + ".dev", File.ReadAllText(DevicePath(device)).Replace(text, replacement));
+        return path;
+    }
+
     public void Plug(string device) {
         Devices[device] = MacStub.PlugDevice(DevicePath(device));
     }

@@ -16,6 +16,7 @@
 typedef struct { CFObj h; int size; int64_t i; } CFNumber;
 typedef struct { CFObj h; uint8_t bytes[16]; } CFUUID;
 typedef struct { CFObj h; } CFRunLoop;
+typedef struct { CFObj h; Boolean value; } CFBoolean;
 
 typedef const void *(*RetainCB)(CFAllocatorRef, const void *);
 typedef void (*ReleaseCB)(CFAllocatorRef, const void *);
@@ -125,6 +126,7 @@ EXPORT CFTypeID CFGetTypeID(CFTypeRef cf) { return cf_check(cf, 0, "CFGetTypeID"
 EXPORT CFTypeID CFArrayGetTypeID(void) { return TID_ARRAY; }
 EXPORT CFTypeID CFNumberGetTypeID(void) { return TID_NUMBER; }
 EXPORT CFTypeID CFBooleanGetTypeID(void) { return TID_BOOL; }
+EXPORT Boolean CFBooleanGetValue(const void *b) { return cf_check(b, TID_BOOL, "CFBooleanGetValue") ? ((const CFBoolean *)b)->value : 0; }
 EXPORT CFTypeID CFStringGetTypeID(void) { return TID_STRING; }
 
 /* CFEqual for the keys and values the stand-in compares: strings and numbers (UUIDs are unique) */

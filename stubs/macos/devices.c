@@ -242,13 +242,14 @@ static HidElement *parse_element(char **tok, int n, int *opens, const char **err
     if (*opens) n--;
     if (*opens != (k_kinds[kind].type == 513)) { *err = "a collection line (and only it) ends with '{'"; return NULL; }
     int64_t cookie = 0, min = k_kinds[kind].min, max = k_kinds[kind].max, size = k_kinds[kind].size, value = 0;
-    int hasValue = 0, nullState = strcasecmp(tok[0], "hat") == 0, isArray = 0, relative = 0, wrapping = 0;
+    int hasValue = 0, nullState = strcasecmp(tok[0], "hat") == 0, preferred = 0, isArray = 0, relative = 0, wrapping = 0;
     const char *name = NULL;
     for (int i = 3; i < n; i++) {
         char *eq = strchr(tok[i], '=');
         int64_t v = 0;
         if (!eq) {
             if (strcasecmp(tok[i], "nullstate") == 0) nullState = 1;
+            else if (strcasecmp(tok[i], "preferredstate") == 0) preferred = 1;
             else if (strcasecmp(tok[i], "array") == 0) isArray = 1;
             else if (strcasecmp(tok[i], "relative") == 0) relative = 1;
             else if (strcasecmp(tok[i], "wrapping") == 0) wrapping = 1;
@@ -278,6 +279,7 @@ static HidElement *parse_element(char **tok, int n, int *opens, const char **err
     e->max = max;
     e->reportSize = (uint32_t)size;
     e->nullState = nullState;
+    e->preferredState = preferred;
     e->isArray = isArray;
     e->isRelative = relative;
     e->isWrapping = wrapping;

@@ -78,7 +78,7 @@ struct HidElement {
     uint32_t cookie, page, usage, reportSize;
     int type;                       /* IOHIDElementType */
     CFIndex min, max, value;
-    Boolean nullState, isArray, isRelative, isWrapping;
+    Boolean nullState, preferredState, isArray, isRelative, isWrapping;
     CFString *name;                 /* or NULL */
     HidElement *parent;             /* weak */
     CFArray *children;              /* collections only */
