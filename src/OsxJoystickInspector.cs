@@ -246,14 +246,11 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
         public void SetValue(OsxJoystickInspector.ElementKind elementType, int stickIndex, int index, int value) {
             // Buttons belong to the device, not to a stick. Every other element kind must name a
             // valid stick; on a device with no sticks, such a call throws here.
-            if (elementType == OsxJoystickInspector.ElementKind.Button) {
-                SetButtonValue(index, value);
-                return;
-            }
-            if (stickIndex < 0 || stickIndex >= StickCount) {
+            bool isButton = elementType == OsxJoystickInspector.ElementKind.Button;
+            if (!isButton && (stickIndex < 0 || stickIndex >= StickCount)) {
                 throw new System.ArgumentOutOfRangeException("stickIndex");
             }
-            OsxJoystickInspector.StickState.StickAxes axes = StickAxisSets[stickIndex];
+            OsxJoystickInspector.StickState.StickAxes axes = (isButton ? null : StickAxisSets[stickIndex]);
             switch (elementType) {
                 case OsxJoystickInspector.ElementKind.YAxis: {
                         if (axes.HasYAxis) {
