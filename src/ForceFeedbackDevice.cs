@@ -61,18 +61,18 @@ internal class ForceFeedbackDevice : DeviceOutputBase, IVibrationDevice {
         FFConstantForce constantForce = default(FFConstantForce);
         // The native side reads Size to check which struct layout it has been given.
         effect.Size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(effect);
-        // uint.MaxValue is used here to mean the effect runs until it is stopped.
-        effect.Duration = uint.MaxValue;
+        // The effect runs until it is stopped.
+        effect.Duration = DeviceConstants.FF_INFINITE;
         // Maps the level to a 0 to 10000 range, e.g. 0.35 gives 3500. The clamp also caps
         // out-of-range values.
-        constantForce.Magnitude = Rewired.Utils.MathTools.Clamp((int)(Values[0] * 10000f), 0, 10000);
+        constantForce.Magnitude = Rewired.Utils.MathTools.Clamp((int)(Values[0] * DeviceConstants.FF_FFNOMINALMAX), 0, (int)DeviceConstants.FF_FFNOMINALMAX);
         // Pinned so the native call gets a fixed address for the force parameters. The pin must
         // last until the create call returns.
         System.Runtime.InteropServices.GCHandle handle = System.Runtime.InteropServices.GCHandle.Alloc(constantForce, System.Runtime.InteropServices.GCHandleType.Pinned);
         effect.TypeSpecificParams = handle.AddrOfPinnedObject();
         bool created;
         try {
-            created = ForceFeedbackNative.FFDeviceCreateEffect(NativeDevice, DeviceConstants.ConstantUuid01, ref effect, ref effectRef) == FFResult.Ok
+            created = ForceFeedbackNative.FFDeviceCreateEffect(NativeDevice, DeviceConstants.kFFEffectType_ConstantForce_ID, ref effect, ref effectRef) == FFResult.Ok
                 && effectRef != System.IntPtr.Zero;
         } catch {
             created = false;
