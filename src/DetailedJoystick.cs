@@ -215,7 +215,7 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
     #region Hardware Kind
 
     public override JoystickKind Kind {
-        get { return JoystickKind.On; }
+        get { return JoystickKind.Detailed; }
     }
 
     #endregion

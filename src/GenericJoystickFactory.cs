@@ -403,7 +403,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
     }
 
     public override JoystickKind Kind {
-        get { return JoystickKind.Off; }
+        get { return JoystickKind.Generic; }
     }
 
     public override Rewired.InputSource InputSourceType { get { return (Rewired.InputSource)3; } }
@@ -467,7 +467,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
 
         HidValueHandle valueHandle = default(HidValueHandle);
         while(queue.TryReadValue(ref valueHandle)) {
-            uint cookie = valueHandle.Length;
+            uint cookie = valueHandle.Cookie;
             int value = valueHandle.IntegerValue;
 
             int stickindex;

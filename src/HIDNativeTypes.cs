@@ -13,8 +13,8 @@ internal struct IntHolder { public int Value; }
 
 #region Enums
 internal enum JoystickKind : int {
-    Off,
-    On
+    Generic,
+    Detailed
 }
 
 internal enum ElementState : uint {

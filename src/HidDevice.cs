@@ -868,7 +868,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		try
 		{
             // A return code of 0 means success, and any other code is reported as false.
-            int num = IOHidNative.IOHIDDeviceSetReport(this.deviceRef, HidPropertyKeys.CallbackFlags.Output, (NativeIntValue)a.reportId, a.buffer, (NativeIntValue)a.reportLength);
+            int num = IOHidNative.IOHIDDeviceSetReport(this.deviceRef, HidPropertyKeys.IOHIDReportType.Output, (NativeIntValue)a.reportId, a.buffer, (NativeIntValue)a.reportLength);
 			if (num == 0)
 			{
 				return true;

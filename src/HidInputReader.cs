@@ -222,7 +222,7 @@ internal sealed class HidInputReader : IDisposable
 	}
 
 	[MonoPInvokeCallback(typeof(IOHidNative.NativeReportCallback))]
-	private static void OnInputReport(IntPtr context, int result, nint sender, HidPropertyKeys.CallbackFlags type, uint reportId, nint report, NativeIntValue reportLength)
+	private static void OnInputReport(IntPtr context, int result, nint sender, HidPropertyKeys.IOHIDReportType type, uint reportId, nint report, NativeIntValue reportLength)
 	{
 		HidInputReader reader = null;
 		if (result != 0)
@@ -237,8 +237,8 @@ internal sealed class HidInputReader : IDisposable
 		{
 			return;
 		}
-		// Only the default flag value is accepted; any other callback type is ignored.
-		if (type != default(HidPropertyKeys.CallbackFlags))
+		// Only input reports are accepted; any other report type is ignored.
+		if (type != HidPropertyKeys.IOHIDReportType.Input)
 		{
 			return;
 		}

@@ -119,7 +119,7 @@ internal sealed class HidQueue : IDisposable {
         _isRunning = false;
     }
 
-    public bool TryReadValue(ref HidValueHandle element) {
+    public bool TryReadValue(ref HidValueHandle valueHandle) {
         IntPtr valueRef;
         try {
             // A zero timeout makes this call return at once, giving zero when no value is waiting.
@@ -128,7 +128,7 @@ internal sealed class HidQueue : IDisposable {
             return false;
         }
         if(valueRef == IntPtr.Zero) return false;
-        element.Attach(valueRef);
+        valueHandle.Attach(valueRef);
         return true;
     }
 

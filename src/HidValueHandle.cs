@@ -6,18 +6,18 @@ using System;
 /// </summary>
 internal struct HidValueHandle {
     private IntPtr valueRef;
-    private uint length;
+    private uint cookie;
 
     public void Attach(IntPtr value) {
         valueRef = value;
-        this.length = 0u;
-        // A null value leaves Length at 0 and makes no native calls.
+        this.cookie = 0u;
+        // A null value leaves Cookie at 0 and makes no native calls.
         if(this.valueRef == IntPtr.Zero) return;
         var element = this.Element;
         if(element != IntPtr.Zero) {
             try {
-                // Native failures are swallowed, so Length stays 0 rather than throwing.
-                this.length = (uint)IOHidNative.IOHIDElementGetCookie(element);
+                // Native failures are swallowed, so Cookie stays 0 rather than throwing.
+                this.cookie = (uint)IOHidNative.IOHIDElementGetCookie(element);
             } catch { }
         }
     }
@@ -32,8 +32,8 @@ internal struct HidValueHandle {
         }
     }
 
-    public uint Length {
-        get { return this.length; }
+    public uint Cookie {
+        get { return this.cookie; }
     }
 
     public int IntegerValue {

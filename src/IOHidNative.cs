@@ -10,7 +10,7 @@ internal static class IOHidNative {
     private const string LibraryPath = "/System/Library/Frameworks/IOKit.framework/IOKit";
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate void NativeReportCallback(IntPtr context, int result, nint sender, HidPropertyKeys.CallbackFlags type, uint reportId, nint report, NativeIntValue reportLength);
+    internal delegate void NativeReportCallback(IntPtr context, int result, nint sender, HidPropertyKeys.IOHIDReportType type, uint reportId, nint report, NativeIntValue reportLength);
 
     [DllImport(LibraryPath, EntryPoint="IOHIDManagerCreate")]
     internal extern static IntPtr IOHIDManagerCreate(IntPtr p0, uint p1);
@@ -44,7 +44,7 @@ internal static class IOHidNative {
     [DllImport(LibraryPath, EntryPoint="IOHIDDeviceGetValue")]
     internal extern static int IOHIDDeviceGetValue(IntPtr p0, IntPtr p1, out IntPtr p2);
     [DllImport(LibraryPath, EntryPoint="IOHIDDeviceSetReport")]
-    internal extern static int IOHIDDeviceSetReport(IntPtr p0, HidPropertyKeys.CallbackFlags p1, NativeIntValue p2, byte[] p3, NativeIntValue p4);
+    internal extern static int IOHIDDeviceSetReport(IntPtr p0, HidPropertyKeys.IOHIDReportType p1, NativeIntValue p2, byte[] p3, NativeIntValue p4);
     [DllImport(LibraryPath, EntryPoint="IOHIDDeviceRegisterInputReportCallback")]
     internal extern static void IOHIDDeviceRegisterInputReportCallback(IntPtr p0, IntPtr p1, NativeIntValue p2, NativeReportCallback p3, IntPtr p4);
     [DllImport(LibraryPath, EntryPoint="IOHIDDeviceScheduleWithRunLoop")]
@@ -163,10 +163,7 @@ internal static class HidPropertyKeys {
     public static readonly CfString DeviceUsagePage = new CfString("DeviceUsagePage");
     public static readonly CfString DeviceUsage = new CfString("DeviceUsage");
 
-    /// <summary>
-    /// IOHIDReportType.
-    /// </summary>
-    public enum CallbackFlags : uint {
+    public enum IOHIDReportType : uint {
         Input = 0,
         Output = 1
     }

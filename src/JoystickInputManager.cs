@@ -688,7 +688,7 @@ internal class JoystickInputManager : PlatformInputManager
             wakeSystem = wakeSystemDelegate;
             // Only generic devices are split into sticks. A detailed device has zero sticks and is
             // read through raw arrays in ReadDetailedState.
-            stickCount = joystick.Kind == JoystickKind.Off ? (joystick as GenericJoystickFactory).CollectionCount : 0;
+            stickCount = joystick.Kind == JoystickKind.Generic ? (joystick as GenericJoystickFactory).CollectionCount : 0;
 
             // Stored hardware info
             axisCount = joystick.AxisCount;
@@ -711,7 +711,7 @@ internal class JoystickInputManager : PlatformInputManager
 
             sticks = new StickState[stickCount];
             switch(joystick.Kind) {
-                case JoystickKind.Off:
+                case JoystickKind.Generic:
                     for(int i = 0; i < stickCount; i++) {
                         sticks[i] = new StickState((joystick as GenericJoystickFactory).GetCollection(i));
                     }
@@ -721,7 +721,7 @@ internal class JoystickInputManager : PlatformInputManager
                     hatValues = new int[0];
                     ArrayTools.Fill<float>(rawAxisValues, -1f);
                     break;
-                case JoystickKind.On:
+                case JoystickKind.Detailed:
                     rawAxisValues = new float[hardwareAxisCount];
                     hatValues = new int[hardwareHatCount];
                     break;
@@ -833,7 +833,7 @@ internal class JoystickInputManager : PlatformInputManager
         public void Update() {
             if(!IsUsable) return;
             source.Update();
-            if(source.Kind == JoystickKind.On) ReadDetailedState();
+            if(source.Kind == JoystickKind.Detailed) ReadDetailedState();
             UpdateAxes();
             UpdateButtons();
         }

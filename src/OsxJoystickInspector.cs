@@ -65,16 +65,16 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
         AppendValue("Product Id", state.Device.ProductId);
         AppendValue("Serial Number", state.Device.SerialNumber);
         output += "\n";
-        // Stick count and per-stick values exist only for the default JoystickKind, which is cast
-        // to GenericJoystickFactory; other kinds skip these parts.
-        if (state.Device.Kind == default(JoystickKind)) {
+        // Stick count and per-stick values exist only for generic joysticks, which are cast to
+        // GenericJoystickFactory; other kinds skip these parts.
+        if (state.Device.Kind == JoystickKind.Generic) {
             AppendValue("Stick Count", ((GenericJoystickFactory) state.Device).CollectionCount);
         }
         AppendValue("Axis Count", state.Device.AxisCount);
         AppendValue("Button Count", state.Device.ButtonCount);
         AppendValue("Hat Count", state.Device.HatCount);
         output += "\n";
-        if (state.Device.Kind == default(JoystickKind)) {
+        if (state.Device.Kind == JoystickKind.Generic) {
             int stickCount = ((GenericJoystickFactory) state.Device).CollectionCount;
             for (int stick = 0; stick < stickCount; stick++) {
                 string stickName = "Stick " + stick;
@@ -93,7 +93,7 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
                     AppendValue(prefix + hat, axes.HatValues[hat]);
                 }
             }
-        } else if (state.Device.Kind == JoystickKind.On) {
+        } else if (state.Device.Kind == JoystickKind.Detailed) {
             int axis = 0;
             while (axis < state.Device.AxisCount) {
                 // The cast to DetailedJoystick holds only for this JoystickKind. Each line shows
@@ -216,9 +216,9 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
         public readonly OsxJoystickInspector.StickState.StickAxes[] StickAxisSets;
         public StickState(HidDevice2 joy) {
             Device = joy;
-            // Sticks are read only for the default JoystickKind; other kinds get a stick count of
-            // 0 and no StickAxisSets.
-            StickCount = (joy.Kind == default(JoystickKind) ? ((GenericJoystickFactory) joy).CollectionCount : 0);
+            // Sticks are read only for generic joysticks; other kinds get a stick count of 0 and no
+            // StickAxisSets.
+            StickCount = (joy.Kind == JoystickKind.Generic ? ((GenericJoystickFactory) joy).CollectionCount : 0);
             AxisCount = joy.AxisCount;
             HatCount = joy.HatCount;
             ButtonCount = joy.ButtonCount;
