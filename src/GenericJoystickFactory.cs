@@ -416,7 +416,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
             for(int i = 0; i < CollectionCount; i++) {
                 HidReportElements s = hidStickSources[i];
                 if(s == null) continue;
-                count += s.ElementCount;
+                count += s.AxisCount;
             }
             return count;
         }

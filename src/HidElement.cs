@@ -14,7 +14,7 @@ internal sealed class HidElement {
     private List<HidElement> childElements;
     private IntPtr elementRef;
 
-    private readonly bool isConstant;
+    private readonly bool isAxis;
     private readonly bool isSpecialUsage;
 
     private long pseudoMin;
@@ -72,14 +72,14 @@ internal sealed class HidElement {
 
     public long MaxValue {
         get {
-            if(this.isConstant || this.isSpecialUsage) return pseudoMax;
+            if(this.isAxis || this.isSpecialUsage) return pseudoMax;
             return (long)properties["Max"];
         }
     }
 
     public long MinValue {
         get {
-            if(this.isConstant || this.isSpecialUsage) return pseudoMin;
+            if(this.isAxis || this.isSpecialUsage) return pseudoMin;
             return (long)properties["Min"];
         }
     }
@@ -92,8 +92,8 @@ internal sealed class HidElement {
         get { return elementRef; }
     }
 
-    public bool IsConstant {
-        get { return this.isConstant; }
+    public bool IsAxis {
+        get { return this.isAxis; }
     }
 
     public bool IsSpecialUsage {
@@ -108,8 +108,7 @@ internal sealed class HidElement {
         uint usageId = CollectionTools.GetDictionaryValueSafe<uint>(this.properties, "Usage");
         this.usage = new HidUsage((ushort)usagePage, (ushort)usageId);
         if(properties.ContainsKey(ElementRefPtrKey)) {
-            var ptr = (IntPtr)properties[ElementRefPtrKey];
-            this.elementRef = ptr;
+            this.elementRef = (IntPtr)properties[ElementRefPtrKey];
         }
         if(this.properties.ContainsKey("Elements")) {
             var elementList = (List<object>)this.properties["Elements"];
@@ -125,13 +124,12 @@ internal sealed class HidElement {
 
         // Order matters: bitSize must be set first, because the multi-bit button check and
         // ComputePseudoLimits both read it, and isSpecialUsage last, so that ComputePseudoLimits
-        // reads the reported limits. Constant means an axis usage, special means a button wider
-        // than one bit.
+        // reads the reported limits. Special means a button wider than one bit.
         bool isButton;
-        if(this.IsInputUsage((ushort)usagePage, (ushort)usageId, out isButton) == true) {
+        if(this.IsInputUsage((ushort)usagePage, (ushort)usageId, out isButton)) {
             this.ComputePseudoLimits();
             this.isSpecialUsage = isButton;
-            if(!this.isSpecialUsage) this.isConstant = true;
+            if(!this.isSpecialUsage) this.isAxis = true;
         }
     }
 
@@ -191,8 +189,7 @@ internal sealed class HidElement {
     }
 
     public override string ToString() {
-        var a = "";
-        a = "DDHidElement:\n" +
+        var text = "DDHidElement:\n" +
             "usagePage = " + this.Usage.UsagePage + "\n" +
             "usage = " + this.Usage.UsageName + "\n" +
             "cookie = " + this.Cookie + "\n" +
@@ -208,15 +205,15 @@ internal sealed class HidElement {
             "bitSize = " + this.BitSize + "\n" +
             "unsignedMax = " + this.unsignedMax + "\n";
         foreach(var child in this.childElements) {
-            a += "\n";
-            a += child.ToString();
+            text += "\n";
+            text += child.ToString();
         }
-        return a;
+        return text;
     }
 
     private bool IsInputUsage(ushort usagePage, ushort usageId, out bool isButton) {
         isButton = false;
-        if(HidUsageClassifier.IsAxisUsage(usagePage, usageId) == true) return true;
+        if(HidUsageClassifier.IsAxisUsage(usagePage, usageId)) return true;
         return this.IsMultiBitButton(usagePage, usageId, out isButton);
     }
 
@@ -240,10 +237,10 @@ internal sealed class HidElement {
             if(this.BitSize > 1u && this.BitSize < 32u) {
                 int range = 1 << (int)this.BitSize;
                 this.pseudoMin = 0L;
-                this.pseudoMax = (long)(range - 1);
+                this.pseudoMax = range - 1;
             } else {
                 this.pseudoMin = 0L;
-                this.pseudoMax = (long)ushort.MaxValue;
+                this.pseudoMax = ushort.MaxValue;
             }
             this.hasPseudoLimits = true;
         } else {

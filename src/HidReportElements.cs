@@ -34,20 +34,20 @@ internal sealed class HidReportElements {
 
     // Returns true if the element was added to one of the lists, false if not
     public bool TryAddElement(HidElement element) {
-        HidUsage elem = element.Usage;
-        ushort page = elem.UsagePage;
-        // Elements whose usage page fails the pointer-page test are rejected here, before any axis
-        // or hat check.
-        if(!HidUsageClassifier.IsPointerPage(page)) return false;
-        ushort axis = elem.UsageId;
+        HidUsage usage = element.Usage;
+        ushort page = usage.UsagePage;
+        // Elements whose usage page fails the axis-or-hat page test are rejected here, before any
+        // axis or hat check.
+        if(!HidUsageClassifier.IsAxisOrHatPage(page)) return false;
+        ushort usageId = usage.UsageId;
         bool added = false;
-        // Only constant elements are sorted as axes; the hat-switch test below is reached only for
-        // non-constant ones.
-        if(element.IsConstant) {
-            if(page == 1) {
+        // Only axis elements are sorted as axes; the hat-switch test below is reached only for
+        // the others.
+        if(element.IsAxis) {
+            if(page == HidUsageClassifier.GenericDesktopPage) {
 
                 // X
-                if(axis == 48) { // X
+                if(usageId == (ushort)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.XAxis) { // X
                     // The first element with usage 48 on page 1 becomes the X axis; any later one
                     // falls through to the other axes, so a duplicate is never dropped.
                     if(_xAxis == null) {
@@ -57,7 +57,7 @@ internal sealed class HidReportElements {
                 }
 
                 // Y
-                else if(axis == 49) { // Y
+                else if(usageId == (ushort)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.YAxis) { // Y
                     if(_yAxis == null) {
                         _yAxis = element;
                         added = true;
@@ -76,7 +76,7 @@ internal sealed class HidReportElements {
         }
 
         // Hat Switch
-        else if(HidUsageClassifier.IsPageOneUsage57(page, axis)) {
+        else if(HidUsageClassifier.IsHatSwitch(page, usageId)) {
             _povs.Add(element);
             added = true;
         }
@@ -103,7 +103,7 @@ internal sealed class HidReportElements {
     /// <summary>
     /// Counts axes only; hat switches are reported by PovElementCount.
     /// </summary>
-    public int ElementCount { get { return _otherAxes.Count + (_xAxis != null ? 1 : 0) + (_yAxis != null ? 1 : 0); } }
+    public int AxisCount { get { return _otherAxes.Count + (_xAxis != null ? 1 : 0) + (_yAxis != null ? 1 : 0); } }
     public int PovElementCount { get { return _povs.Count; } }
     public HidElement GetPovElement(int index) { return _povs[index]; }
     public bool HasElements {
@@ -126,20 +126,17 @@ internal sealed class HidReportElements {
             result += "    X Axis:\n        usagePage = " + _xAxis.Usage.UsagePage + " (0x" + _xAxis.Usage.UsagePage.ToString("x") + ")\n        usage = " + _xAxis.Usage.UsageId + " (0x" + _xAxis.Usage.UsageId.ToString("x") + ")\n";
         }
         if(_yAxis != null) {
-            string header = result;
-            result = header + "    Y Axis:\n        usagePage = " + _yAxis.Usage.UsagePage + " (0x" + _yAxis.Usage.UsagePage.ToString("x") + ")\n        usage = " + _yAxis.Usage.UsageId + " (0x" + _yAxis.Usage.UsageId.ToString("x") + ")\n";
+            result += "    Y Axis:\n        usagePage = " + _yAxis.Usage.UsagePage + " (0x" + _yAxis.Usage.UsagePage.ToString("x") + ")\n        usage = " + _yAxis.Usage.UsageId + " (0x" + _yAxis.Usage.UsageId.ToString("x") + ")\n";
         }
         for(int i = 0; i < _otherAxes.Count; i++) {
-            string header = result;
             HidElement elem = _otherAxes[i];
             if(elem == null) continue;
-            result = header + "    Other Axis " + i + ":\n        usagePage = " + elem.Usage.UsagePage + " (0x" + elem.Usage.UsagePage.ToString("x") + ")\n        usage = " + elem.Usage.UsageId + " (0x" + elem.Usage.UsageId.ToString("x") + ")\n";
+            result += "    Other Axis " + i + ":\n        usagePage = " + elem.Usage.UsagePage + " (0x" + elem.Usage.UsagePage.ToString("x") + ")\n        usage = " + elem.Usage.UsageId + " (0x" + elem.Usage.UsageId.ToString("x") + ")\n";
         }
         for(int i = 0; i < _povs.Count; i++) {
-            string header = result;
             HidElement elem = _povs[i];
             if(elem == null) continue;
-            result = header + "    POV " + i + ":\n        usagePage = " + elem.Usage.UsagePage + " (0x" + elem.Usage.UsagePage.ToString("x") + ")\n        usage = " + elem.Usage.UsageId + " (0x" + elem.Usage.UsageId.ToString("x") + ")\n";
+            result += "    POV " + i + ":\n        usagePage = " + elem.Usage.UsagePage + " (0x" + elem.Usage.UsagePage.ToString("x") + ")\n        usage = " + elem.Usage.UsageId + " (0x" + elem.Usage.UsageId.ToString("x") + ")\n";
         }
         return result;
     }

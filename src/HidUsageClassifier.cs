@@ -8,16 +8,16 @@ internal partial class HidUsageClassifier {
     /// Page 9 is never an axis here: it falls to the default branch, so every button-page usage
     /// reports false even though IsButtonUsage accepts it.
     /// </summary>
-    public static bool IsAxisUsage(ushort a, ushort b) {
-        switch (a) {
+    public static bool IsAxisUsage(ushort usagePage, ushort usage) {
+        switch (usagePage) {
             case GenericDesktopPage:
-                return HidUsageClassifier.GenericDesktop.IsAxis(b);
+                return HidUsageClassifier.GenericDesktop.IsAxis(usage);
             case SimulationPage:
-                return HidUsageClassifier.SimulationUsages.IsSimulationAxis(b);
+                return HidUsageClassifier.SimulationUsages.IsSimulationAxis(usage);
             case GamePage:
-                return HidUsageClassifier.GameUsages.IsGameAxis(b);
+                return HidUsageClassifier.GameUsages.IsGameAxis(usage);
             case ConsumerPage:
-                return HidUsageClassifier.ConsumerUsages.IsConsumerAxis(b);
+                return HidUsageClassifier.ConsumerUsages.IsConsumerAxis(usage);
             default:
                 return false;
         }
@@ -26,30 +26,30 @@ internal partial class HidUsageClassifier {
     /// Unknown pages return false rather than throwing, so callers can pass any page and treat
     /// false as "not a button".
     /// </summary>
-    public static bool IsButtonUsage(ushort a, ushort b) {
-        switch (a) {
+    public static bool IsButtonUsage(ushort usagePage, ushort usage) {
+        switch (usagePage) {
             case GenericDesktopPage:
-                return HidUsageClassifier.GenericDesktop.IsButton(b);
+                return HidUsageClassifier.GenericDesktop.IsButton(usage);
             case SimulationPage:
-                return HidUsageClassifier.SimulationUsages.IsSimulationButton(b);
+                return HidUsageClassifier.SimulationUsages.IsSimulationButton(usage);
             case GamePage:
-                return HidUsageClassifier.GameUsages.IsGameButton(b);
+                return HidUsageClassifier.GameUsages.IsGameButton(usage);
             case ButtonPage:
                 // Every usage on page 9 counts as a button, including usage 0, so no range check
-                // is made on b.
+                // is made on usage.
                 return true;
             case ConsumerPage:
-                return HidUsageClassifier.ConsumerUsages.IsConsumerButton(b);
+                return HidUsageClassifier.ConsumerUsages.IsConsumerButton(usage);
             default:
                 return false;
             }
     }
     /// <summary>
     /// Page 9 and page 12 are excluded, while page 2 and page 5 also appear in
-    /// IsConsumerOrButtonPage; the two sets overlap.
+    /// IsNonDesktopButtonPage; the two sets overlap.
     /// </summary>
-    public static bool IsPointerPage(ushort a) {
-        switch (a) {
+    public static bool IsAxisOrHatPage(ushort usagePage) {
+        switch (usagePage) {
             case GenericDesktopPage:
             case SimulationPage:
             case GamePage:
@@ -57,8 +57,8 @@ internal partial class HidUsageClassifier {
         }
         return false;
     }
-    public static bool IsConsumerOrButtonPage(ushort a) {
-        switch (a) {
+    public static bool IsNonDesktopButtonPage(ushort usagePage) {
+        switch (usagePage) {
             case ButtonPage:
             case ConsumerPage:
             case SimulationPage:
@@ -71,8 +71,8 @@ internal partial class HidUsageClassifier {
     /// True only for page 1 with usage 0x39 (HatSwitch); a 0x39 on any other page, such as
     /// GameUsage57 on page 5, returns false.
     /// </summary>
-    public static bool IsPageOneUsage57(ushort a, ushort b) {
-        if (a != GenericDesktopPage) return false;
-        return b == (ushort)GenericDesktop.GenericDesktopUsage.HatSwitch;
+    public static bool IsHatSwitch(ushort usagePage, ushort usage) {
+        if (usagePage != GenericDesktopPage) return false;
+        return usage == (ushort)GenericDesktop.GenericDesktopUsage.HatSwitch;
     }
 }

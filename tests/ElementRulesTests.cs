@@ -36,7 +36,7 @@ public class ElementRulesTests {
 
         Assert.Same(x, stick.XAxis);
         Assert.Same(y, stick.YAxis);
-        Assert.Equal(4, stick.ElementCount);
+        Assert.Equal(4, stick.AxisCount);
         Assert.Equal(1, stick.PovElementCount);
         Assert.Equal(new[] { x, y, z, secondX, hat }, stick.GetAllElements());
     }
