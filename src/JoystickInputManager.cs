@@ -202,69 +202,69 @@ internal class JoystickInputManager : PlatformInputManager
         RefreshDevices(GetDeviceList());
     }
 
-    private void RefreshDevices(List<HidDevice2> a) {
-        List<JoystickDevice> oldListA = joysticks;
+    private void RefreshDevices(List<HidDevice2> devices) {
+        List<JoystickDevice> oldJoysticks = joysticks;
         int i;
         int j;
         int oldCount = joystickCount;
         bool found;
         joysticks = new List<JoystickDevice>(); // create a new list
-        joystickCount = a.Count; // set new count so we can use this wherever
-        List<JoystickDevice> discardedA = new List<JoystickDevice>();
+        joystickCount = devices.Count; // set new count so we can use this wherever
+        List<JoystickDevice> unusableJoysticks = new List<JoystickDevice>();
         // Unusable joysticks are pulled out of the old list before matching, walking backwards so
         // RemoveAt does not shift entries still to be checked. They cannot lend their ids or state
         // to new devices, and they are always reported as disconnected.
         for(i = oldCount - 1; i >= 0; i--) {
-            if(oldListA[i] != null && !oldListA[i].IsUsable) { discardedA.Add(oldListA[i]); oldListA.RemoveAt(i); } // discard controllers that are listed as disconnected
+            if(oldJoysticks[i] != null && !oldJoysticks[i].IsUsable) { unusableJoysticks.Add(oldJoysticks[i]); oldJoysticks.RemoveAt(i); } // discard controllers that are listed as disconnected
         }
         // The count is taken again because the removals above shrank the old list. All matching
         // below must use this reduced count.
-        oldCount = oldListA != null ? oldListA.Count : 0;
+        oldCount = oldJoysticks != null ? oldJoysticks.Count : 0;
         // Create a joystick for every device
         for(i = 0; i < joystickCount; i++) {
-            JoystickDevice siJoy = new JoystickDevice(a[i], i, getHardwareJoystickMap, sleepHelper.HadInput);
-            joysticks.Add(siJoy);
+            JoystickDevice joystick = new JoystickDevice(devices[i], i, getHardwareJoystickMap, sleepHelper.HadInput);
+            joysticks.Add(joystick);
         }
         // Ids and carried-over state must be settled before the info and connection events below,
         // so listeners see final ids.
-        AssignJoystickIds(oldCount, joystickCount, oldListA, joysticks);
+        AssignJoystickIds(oldCount, joystickCount, oldJoysticks, joysticks);
         for(i = 0; i < joystickCount; i++) {
             if(_UpdateControllerInfoEvent != null) _UpdateControllerInfoEvent(new UpdateControllerInfoEventArgs(joysticks[i]));
         }
-        List<JoystickDevice> connectedA = new List<JoystickDevice>();
-        List<JoystickDevice> disconnectedA = new List<JoystickDevice>();
-        disconnectedA.AddRange(discardedA);
+        List<JoystickDevice> connected = new List<JoystickDevice>();
+        List<JoystickDevice> disconnected = new List<JoystickDevice>();
+        disconnected.AddRange(unusableJoysticks);
         // Joysticks that were not in the previous poll
         for(i = 0; i < joystickCount; i++) {
             found = false;
             for(j = 0; j < oldCount; j++) {
-                if(joysticks[i].source.Matches(oldListA[j].source, true)) {
+                if(joysticks[i].source.Matches(oldJoysticks[j].source, true)) {
                     found = true;
                     break;
                 }
             }
             if(found) continue;
-            connectedA.Add(joysticks[i]);
+            connected.Add(joysticks[i]);
         }
         // Joysticks that are not in the latest poll
         for(i = 0; i < oldCount; i++) {
             found = false;
             for(j = 0; j < joystickCount; j++) {
-                if(oldListA[i].source.Matches(joysticks[j].source, true)) {
+                if(oldJoysticks[i].source.Matches(joysticks[j].source, true)) {
                     found = true;
                     break;
                 }
             }
             if(found) continue;
-            disconnectedA.Add(oldListA[i]);
+            disconnected.Add(oldJoysticks[i]);
         }
         // Notify about removed joysticks
-        for(i = 0; i < disconnectedA.Count; i++) {
-            NotifyConnectionChanged(disconnectedA[i], false);
+        for(i = 0; i < disconnected.Count; i++) {
+            NotifyConnectionChanged(disconnected[i], false);
         }
         // Notify about new joysticks
-        for(i = 0; i < connectedA.Count; i++) {
-            NotifyConnectionChanged(connectedA[i], true);
+        for(i = 0; i < connected.Count; i++) {
+            NotifyConnectionChanged(connected[i], true);
         }
         // Input was paused by SystemDeviceConnected/Disconnected. Element events queued from here
         // on refer to the new joystick list.
@@ -277,27 +277,27 @@ internal class JoystickInputManager : PlatformInputManager
 
     private void ProcessEventQueue() {
         // take buffered events while we're polling
-        PendingInputEvent bufferedEventRecordA;
+        PendingInputEvent pendingEvent;
         int i;
         lock(eventQueueLock) {
             // The whole queue is drained under the lock. The HID thread blocks in OnElementChanged
             // until this loop ends.
             while(eventQueue.Count > 0) {
                 // get device event
-                bufferedEventRecordA = eventQueue.Dequeue();
+                pendingEvent = eventQueue.Dequeue();
                 // map event to our device
                 for(i = 0; i < joystickCount; i++) {
                     // Events are matched by reference to the source device. Events whose device is
                     // no longer listed are simply dropped.
-                    if((object)joysticks[i].source != (object)bufferedEventRecordA.source) continue;
+                    if((object)joysticks[i].source != (object)pendingEvent.source) continue;
                     // send event
-                    joysticks[i].ApplyStickInput((StickComponent)bufferedEventRecordA.channel, bufferedEventRecordA.code,
-                        bufferedEventRecordA.data, bufferedEventRecordA.index, bufferedEventRecordA.timestamp);
+                    joysticks[i].ApplyStickInput((StickComponent)pendingEvent.channel, pendingEvent.code,
+                        pendingEvent.data, pendingEvent.index, pendingEvent.timestamp);
                     break;
                 }
                 // Every dequeued event returns to the pool, matched or not, so the pool is not
                 // drained by stale events.
-                PendingInputEvent.Release(bufferedEventRecordA);
+                PendingInputEvent.Release(pendingEvent);
             }
         }
     }
@@ -320,158 +320,158 @@ internal class JoystickInputManager : PlatformInputManager
     }
 
     // Gives the new joysticks the ids and state of the previous joysticks
-    private void AssignJoystickIds(int itemsInA, int itemsInB, List<JoystickDevice> a, List<JoystickDevice> b) {
-        JoystickDevice siJoy;
+    private void AssignJoystickIds(int oldCount, int newCount, List<JoystickDevice> oldJoysticks, List<JoystickDevice> newJoysticks) {
+        JoystickDevice joystick;
         int i;
         // Sort by hardware index
-        if(itemsInB > 0) b.Sort(JoystickDevice.CompareByHardwareIndex);
+        if(newCount > 0) newJoysticks.Sort(JoystickDevice.CompareByHardwareIndex);
         // Carry over ids and state of the old joysticks
-        if(itemsInA > 0 && itemsInB > 0) {
+        if(oldCount > 0 && newCount > 0) {
             // Strict matching runs before relaxed matching so exact device matches claim old state
             // first. Relaxed matching only sees joysticks still without an id.
-            CopyMatchingStates(itemsInB, b, itemsInA, a, JoystickRegistry.MatchMode.Strict);
-            CopyMatchingStates(itemsInB, b, itemsInA, a, JoystickRegistry.MatchMode.Relaxed);
+            CopyMatchingStates(newCount, newJoysticks, oldCount, oldJoysticks, JoystickRegistry.MatchMode.Strict);
+            CopyMatchingStates(newCount, newJoysticks, oldCount, oldJoysticks, JoystickRegistry.MatchMode.Relaxed);
         }
         // Restore ids of joysticks that were known before
-        AssignRegisteredIds(itemsInB, b, JoystickRegistry.MatchMode.Strict);
-        AssignRegisteredIds(itemsInB, b, JoystickRegistry.MatchMode.Relaxed);
+        AssignRegisteredIds(newCount, newJoysticks, JoystickRegistry.MatchMode.Strict);
+        AssignRegisteredIds(newCount, newJoysticks, JoystickRegistry.MatchMode.Relaxed);
         // Assign new ids to joysticks that didn't have an old match
-        for(i = 0; i < itemsInB; i++) {
-            siJoy = b[i];
-            if(siJoy == null) continue;
-            if(siJoy.inputManagerId >= 0) continue;
+        for(i = 0; i < newCount; i++) {
+            joystick = newJoysticks[i];
+            if(joystick == null) continue;
+            if(joystick.inputManagerId >= 0) continue;
             // A brand-new joystick gets the lowest unused input manager id and a new id from the
             // supplied generator, and is then recorded so a later reconnect can recover both.
-            siJoy.inputManagerId = GetFreeInputManagerId(b);
-            siJoy.rewiredId = getNewJoystickId();
-            registry.AddRecord(siJoy);
+            joystick.inputManagerId = GetFreeInputManagerId(newJoysticks);
+            joystick.rewiredId = getNewJoystickId();
+            registry.AddRecord(joystick);
         }
         // Sort by inputManagerId
-        b.Sort(JoystickDevice.CompareByInputManagerId);
+        newJoysticks.Sort(JoystickDevice.CompareByInputManagerId);
     }
 
     /// <summary>
     /// Any other joystick with the given input manager id will have its id reassigned to -1.
     /// </summary>
-    private void ClearDuplicateInputManagerId(List<JoystickDevice> a, int b, int f) {
-        // The joystick at index b keeps id f. Every other holder of f is reset to -1 so it gets a
-        // new id.
-        int g = a.Count;
-        for(int i = 0; i < g; i++) {
-            if(i == b) continue;
-            if(a[i] == null) continue;
-            if(a[i].inputManagerId != f) continue;
+    private void ClearDuplicateInputManagerId(List<JoystickDevice> joysticks, int keepIndex, int inputManagerId) {
+        // The joystick at index keepIndex keeps inputManagerId. Every other holder of that id is
+        // reset to -1 so it gets a new id.
+        int count = joysticks.Count;
+        for(int i = 0; i < count; i++) {
+            if(i == keepIndex) continue;
+            if(joysticks[i] == null) continue;
+            if(joysticks[i].inputManagerId != inputManagerId) continue;
             // There is a conflict. Remove this id from old listings.
-            a[i].inputManagerId = -1;
+            joysticks[i].inputManagerId = -1;
         }
     }
 
-    private bool IsInputManagerIdFree(List<JoystickDevice> a, int b) {
-        int itemsInA = a.Count;
-        for(int i = 0; i < itemsInA; i++) {
-            if(a[i] == null) continue;
-            if(a[i].inputManagerId == b) return false;
+    private bool IsInputManagerIdFree(List<JoystickDevice> joysticks, int inputManagerId) {
+        int count = joysticks.Count;
+        for(int i = 0; i < count; i++) {
+            if(joysticks[i] == null) continue;
+            if(joysticks[i].inputManagerId == inputManagerId) return false;
         }
         return true;
     }
 
-    private int GetFreeInputManagerId(List<JoystickDevice> a) {
+    private int GetFreeInputManagerId(List<JoystickDevice> joysticks) {
         int i, j;
         bool used;
-        int itemsInA = a.Count;
+        int count = joysticks.Count;
         // The search has no upper bound. It always ends because the list is finite, and it returns
         // the lowest non-negative id not in use. For example, ids {0, 2} give 1, and an empty list
         // gives 0.
         for(i = 0; ; i++) {
             used = false;
-            for(j = 0; j < itemsInA; j++) {
-                if(a[j] == null) continue;
-                if(a[j].inputManagerId == i) { used = true; break; }
+            for(j = 0; j < count; j++) {
+                if(joysticks[j] == null) continue;
+                if(joysticks[j].inputManagerId == i) { used = true; break; }
             }
             if(used) continue;
             return i; // free id found
         }
     }
 
-    private bool ContainsRewiredId(List<JoystickDevice> a, int b) {
-        if(a == null) return false;
-        for(int i = 0; i < a.Count; i++) {
-            if(a[i].rewiredId == b) return true;
+    private bool ContainsRewiredId(List<JoystickDevice> joysticks, int rewiredId) {
+        if(joysticks == null) return false;
+        for(int i = 0; i < joysticks.Count; i++) {
+            if(joysticks[i].rewiredId == rewiredId) return true;
         }
         return false;
     }
 
-    private void CopyMatchingStates(int a, List<JoystickDevice> b, int f, List<JoystickDevice> g, JoystickRegistry.MatchMode h) {
+    private void CopyMatchingStates(int newCount, List<JoystickDevice> newJoysticks, int oldCount, List<JoystickDevice> oldJoysticks, JoystickRegistry.MatchMode mode) {
         int i, j;
-        JoystickDevice hhhh, jjjj;
+        JoystickDevice newJoystick, oldJoystick;
         // GetMatchScore returns only 0 or 2, so both thresholds accept exactly the joysticks that
         // scored 2. The mode mainly changes the strictness flag passed to Matches.
-        int minScore = h == JoystickRegistry.MatchMode.Strict ? 2 : 1;
-        bool strict = h == JoystickRegistry.MatchMode.Strict;
-        for(i = 0; i < a; i++) {
-            hhhh = b[i];
-            if(hhhh == null) continue;
-            if(hhhh.inputManagerId >= 0) continue; // already has an id
-            for(j = 0; j < f; j++) {
-                jjjj = g[j];
-                if(jjjj == null) continue;
+        int minScore = mode == JoystickRegistry.MatchMode.Strict ? 2 : 1;
+        bool strict = mode == JoystickRegistry.MatchMode.Strict;
+        for(i = 0; i < newCount; i++) {
+            newJoystick = newJoysticks[i];
+            if(newJoystick == null) continue;
+            if(newJoystick.inputManagerId >= 0) continue; // already has an id
+            for(j = 0; j < oldCount; j++) {
+                oldJoystick = oldJoysticks[j];
+                if(oldJoystick == null) continue;
                 // Once a new joystick has copied an old one's state, it carries that rewiredId.
                 // Any old joystick with the same id is then skipped here.
-                if(ContainsRewiredId(b, jjjj.rewiredId)) continue; // id already taken by a new joystick
-                if(hhhh.GetMatchScore(jjjj, strict) < minScore) continue; // mismatch
+                if(ContainsRewiredId(newJoysticks, oldJoystick.rewiredId)) continue; // id already taken by a new joystick
+                if(newJoystick.GetMatchScore(oldJoystick, strict) < minScore) continue; // mismatch
                 // matches. take over the state of the old joystick.
-                hhhh.CopyStateFrom(jjjj);
-                registry.AddOrUpdateRecord(hhhh);
+                newJoystick.CopyStateFrom(oldJoystick);
+                registry.AddOrUpdateRecord(newJoystick);
                 break;
             }
         }
     }
 
-    private void AssignRegisteredIds(int a, List<JoystickDevice> b, JoystickRegistry.MatchMode f) {
-        JoystickRegistry.JoystickRecord recordA;
-        JoystickDevice hhhh;
+    private void AssignRegisteredIds(int count, List<JoystickDevice> joysticks, JoystickRegistry.MatchMode mode) {
+        JoystickRegistry.JoystickRecord record;
+        JoystickDevice joystick;
         int i;
-        int j;
-        for(i = 0; i < a; i++) {
-            hhhh = b[i];
-            if(hhhh == null) continue;
-            if(hhhh.inputManagerId >= 0) continue; // already valid
-            recordA = FindRecord(hhhh, b, f);
-            if(recordA == null) continue;
-            j = recordA.inputManagerId2;
-            if(j < 0) continue;
+        int inputManagerId;
+        for(i = 0; i < count; i++) {
+            joystick = joysticks[i];
+            if(joystick == null) continue;
+            if(joystick.inputManagerId >= 0) continue; // already valid
+            record = FindRecord(joystick, joysticks, mode);
+            if(record == null) continue;
+            inputManagerId = record.inputManagerId2;
+            if(inputManagerId < 0) continue;
             // When the remembered input manager id is held by another joystick, a fresh one is
             // taken and written back into the record, so the record stays in step with the device.
-            if(!IsInputManagerIdFree(b, j)) { // the recorded id is used by another joystick, we need a new one
-                j = GetFreeInputManagerId(b);
-                recordA.inputManagerId2 = j;
+            if(!IsInputManagerIdFree(joysticks, inputManagerId)) { // the recorded id is used by another joystick, we need a new one
+                inputManagerId = GetFreeInputManagerId(joysticks);
+                record.inputManagerId2 = inputManagerId;
             }
-            hhhh.inputManagerId = j;
-            hhhh.rewiredId = recordA.rewiredId2;
-            registry.AddOrUpdateRecord(hhhh);
+            joystick.inputManagerId = inputManagerId;
+            joystick.rewiredId = record.rewiredId2;
+            registry.AddOrUpdateRecord(joystick);
         }
     }
 
-    private JoystickRegistry.JoystickRecord FindRecord(JoystickDevice a, List<JoystickDevice> b, JoystickRegistry.MatchMode f) {
-        List<JoystickRegistry.JoystickRecord> recordsA = registry.records;
-        for(int i = 0; i < recordsA.Count; i++) {
+    private JoystickRegistry.JoystickRecord FindRecord(JoystickDevice joystick, List<JoystickDevice> joysticks, JoystickRegistry.MatchMode mode) {
+        List<JoystickRegistry.JoystickRecord> records = registry.records;
+        for(int i = 0; i < records.Count; i++) {
             // Records with a negative input manager id are never restored.
-            if(recordsA[i].inputManagerId2 < 0) continue;
-            if(!recordsA[i].Matches2(a, f, false)) continue; // not a match
+            if(records[i].inputManagerId2 < 0) continue;
+            if(!records[i].Matches2(joystick, mode, false)) continue; // not a match
             // A record whose rewiredId already belongs to a joystick in the new list has been
             // claimed and must not be handed out twice.
-            if(ContainsRewiredId(b, recordsA[i].rewiredId2)) continue; // record already matched to some other joystick
-            return recordsA[i];
+            if(ContainsRewiredId(joysticks, records[i].rewiredId2)) continue; // record already matched to some other joystick
+            return records[i];
         }
         return null;
     }
     #endregion
 
     private void RefreshDeviceList() {
-        List<HidDevice2> devicesA = GetDeviceList();
-        if(HasDeviceListChanged(devicesA)) {
+        List<HidDevice2> devices = GetDeviceList();
+        if(HasDeviceListChanged(devices)) {
             // device list is different than old one - process connections/disconnections
-            RefreshDevices(devicesA);
+            RefreshDevices(devices);
         }
         // Both flags are reset even when the device list is unchanged. That resumes input paused
         // by a spurious connect or disconnect notice.
@@ -480,10 +480,10 @@ internal class JoystickInputManager : PlatformInputManager
     }
 
     // Is the new controller list different than the old list?
-    private bool HasDeviceListChanged(List<HidDevice2> a) {
+    private bool HasDeviceListChanged(List<HidDevice2> devices) {
         int i, j;
-        int itemsInA;
-        bool d;
+        int newCount;
+        bool found;
 
         // A joystick whose device has gone unusable forces a rebuild even if the HID list still
         // matches, so it can be reported and discarded.
@@ -492,58 +492,58 @@ internal class JoystickInputManager : PlatformInputManager
             if(joysticks[i] != null && !joysticks[i].IsUsable) return true;
         }
 
-        itemsInA = a.Count;
+        newCount = devices.Count;
         // The two passes check both directions, so an added device and a removed device are each
         // enough to count as a change.
-        for(i = 0; i < itemsInA; i++) {
+        for(i = 0; i < newCount; i++) {
             // Check if the new devices are in the old list
-            d = false;
+            found = false;
             for(j = 0; j < joystickCount; j++) {
-                if(a[i].Matches(joysticks[j].source, true)) {
-                    d = true;
+                if(devices[i].Matches(joysticks[j].source, true)) {
+                    found = true;
                     break;
                 }
             }
-            if(!d) return true;
+            if(!found) return true;
         }
 
         for(i = 0; i < joystickCount; i++) {
             // Check if the old joysticks are in the new list
             if(joysticks[i] == null) continue;
-            d = false;
-            for(j = 0; j < itemsInA; j++) {
-                if(joysticks[i].source.Matches(a[j], true)) {
-                    d = true;
+            found = false;
+            for(j = 0; j < newCount; j++) {
+                if(joysticks[i].source.Matches(devices[j], true)) {
+                    found = true;
                     break;
                 }
             }
-            if(!d) return true;
+            if(!found) return true;
         }
         return false;
     }
 
     // Notify joystick connected/disconnected
-    private void NotifyConnectionChanged(JoystickDevice a, bool b) {
-        if(b) {
-            if(_DeviceConnectedEvent != null) _DeviceConnectedEvent(a.ToBridgedController());
+    private void NotifyConnectionChanged(JoystickDevice joystick, bool connected) {
+        if(connected) {
+            if(_DeviceConnectedEvent != null) _DeviceConnectedEvent(joystick.ToBridgedController());
         } else {
-            if(_DeviceDisconnectedEvent != null) _DeviceDisconnectedEvent(a.ToControllerDisconnectedEventArgs());
+            if(_DeviceDisconnectedEvent != null) _DeviceDisconnectedEvent(joystick.ToControllerDisconnectedEventArgs());
         }
     }
     #region Buffered Input Callback
 
     // This puts element event data into a custom object and buffers it for input processing
-    private void OnElementChanged(HardwareInputSource a, int b, int f, int g, int h) {
+    private void OnElementChanged(HardwareInputSource source, int elementType, int stickIndex, int elementIndex, int value) {
         // This runs on the HID thread. Events that arrive while a device change is pending are
         // discarded rather than queued against the old list.
         if(!isAcceptingInput) return; // not initialized yet
-        if(a == null) return;
+        if(source == null) return;
         // When the app may not run in the background and joystick input is not allowed, events are
         // dropped before they are queued.
         if(!ReInput.applicationRunInBackground && !ReInput.IsInputAllowed(ControllerType.Joystick)) return; // we don't want this data
         // Keep as little work in here as possible for speed as this method is called on a separate thread. Put all our conversion stuff in the Update().
         lock(eventQueueLock) {
-            eventQueue.Enqueue(PendingInputEvent.Create(a, b, f, g, h, ReInput.realTime));
+            eventQueue.Enqueue(PendingInputEvent.Create(source, elementType, stickIndex, elementIndex, value, ReInput.realTime));
         }
     }
 
