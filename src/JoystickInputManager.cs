@@ -291,8 +291,8 @@ internal class JoystickInputManager : PlatformInputManager
                     // no longer listed are simply dropped.
                     if((object)joysticks[i].source != (object)pendingEvent.source) continue;
                     // send event
-                    joysticks[i].ApplyStickInput((StickComponent)pendingEvent.channel, pendingEvent.code,
-                        pendingEvent.data, pendingEvent.index, pendingEvent.timestamp);
+                    joysticks[i].ApplyStickInput((StickComponent)pendingEvent.elementType, pendingEvent.stickIndex,
+                        pendingEvent.elementIndex, pendingEvent.value, pendingEvent.timestamp);
                     break;
                 }
                 // Every dequeued event returns to the pool, matched or not, so the pool is not
@@ -438,16 +438,16 @@ internal class JoystickInputManager : PlatformInputManager
             if(joystick.inputManagerId >= 0) continue; // already valid
             record = FindRecord(joystick, joysticks, mode);
             if(record == null) continue;
-            inputManagerId = record.inputManagerId2;
+            inputManagerId = record.inputManagerId;
             if(inputManagerId < 0) continue;
             // When the remembered input manager id is held by another joystick, a fresh one is
             // taken and written back into the record, so the record stays in step with the device.
             if(!IsInputManagerIdFree(joysticks, inputManagerId)) { // the recorded id is used by another joystick, we need a new one
                 inputManagerId = GetFreeInputManagerId(joysticks);
-                record.inputManagerId2 = inputManagerId;
+                record.inputManagerId = inputManagerId;
             }
             joystick.inputManagerId = inputManagerId;
-            joystick.rewiredId = record.rewiredId2;
+            joystick.rewiredId = record.rewiredId;
             registry.AddOrUpdateRecord(joystick);
         }
     }
@@ -456,11 +456,11 @@ internal class JoystickInputManager : PlatformInputManager
         List<JoystickRegistry.JoystickRecord> records = registry.records;
         for(int i = 0; i < records.Count; i++) {
             // Records with a negative input manager id are never restored.
-            if(records[i].inputManagerId2 < 0) continue;
-            if(!records[i].Matches2(joystick, mode, false)) continue; // not a match
+            if(records[i].inputManagerId < 0) continue;
+            if(!records[i].Matches(joystick, mode, false)) continue; // not a match
             // A record whose rewiredId already belongs to a joystick in the new list has been
             // claimed and must not be handed out twice.
-            if(ContainsRewiredId(joysticks, records[i].rewiredId2)) continue; // record already matched to some other joystick
+            if(ContainsRewiredId(joysticks, records[i].rewiredId)) continue; // record already matched to some other joystick
             return records[i];
         }
         return null;
@@ -742,38 +742,38 @@ internal class JoystickInputManager : PlatformInputManager
 
         public bool IsUsable { get { return !isDisposed && source != null && source.IsConnected; } }
 
-        public int GetMatchScore(JoystickDevice a, bool b) {
+        public int GetMatchScore(JoystickDevice other, bool strict) {
             if(!IsUsable) return 0;
             // Returns 2 when the ids are equal or the HID sources match, otherwise 0. It is 0
             // whenever this joystick is unusable.
-            if(a.rewiredIdValue == rewiredIdValue || a.source.Matches(source, b)) return 2;
+            if(other.rewiredIdValue == rewiredIdValue || other.source.Matches(source, strict)) return 2;
             return 0;
         }
 
         // Applies a buffered element value to a stick
-        public void ApplyStickInput(StickComponent a, int b, int f, int g, double h) {
+        public void ApplyStickInput(StickComponent component, int stickIndex, int elementIndex, int value, double timestamp) {
             if(!IsUsable) return;
             // The stick index comes from the HID thread's event. An out-of-range index throws
             // while the queue is being processed.
-            if(b < 0 || b >= stickCount) throw new ArgumentOutOfRangeException("stickIndex");
-            StickState i = sticks[b];
-            switch(a) {
+            if(stickIndex < 0 || stickIndex >= stickCount) throw new ArgumentOutOfRangeException("stickIndex");
+            StickState stick = sticks[stickIndex];
+            switch(component) {
                 case StickComponent.XAxis:
-                    if(!i.hasSticksPresent) throw new Exception("Stick " + b + " has no X-Axis but a value was assigned to it!");
-                    i.primaryStickValue = new TimedAxisValue(g, h);
+                    if(!stick.hasXAxis) throw new Exception("Stick " + stickIndex + " has no X-Axis but a value was assigned to it!");
+                    stick.xAxisValue = new TimedAxisValue(value, timestamp);
                     break;
                 case StickComponent.YAxis:
-                    if(!i.hasHatsPresent) throw new Exception("Stick " + b + " has no Y-Axis but a value was assigned to it!");
-                    i.secondaryStickValue = new TimedAxisValue(g, h);
+                    if(!stick.hasYAxis) throw new Exception("Stick " + stickIndex + " has no Y-Axis but a value was assigned to it!");
+                    stick.yAxisValue = new TimedAxisValue(value, timestamp);
                     break;
-                case StickComponent.Button:
-                    i.SetAxisValue(f, g, h);
+                case StickComponent.OtherAxis:
+                    stick.SetAxisValue(elementIndex, value, timestamp);
                     break;
                 case StickComponent.Hat:
-                    i.SetHatValue(f, g, h);
+                    stick.SetHatValue(elementIndex, value, timestamp);
                     break;
-                case StickComponent.Pressure:
-                    SetButtonValue(f, g, h);
+                case StickComponent.Button:
+                    SetButtonValue(elementIndex, value, timestamp);
                     break;
             }
         }
@@ -781,10 +781,10 @@ internal class JoystickInputManager : PlatformInputManager
         #endregion
 
         #region Private Methods
-        private void SetButtonValue(int a, int b, double f) {
+        private void SetButtonValue(int buttonIndex, int value, double timestamp) {
             if(!IsUsable) return;
-            if(a < 0 || a >= hardwareButtonCount) throw new ArgumentOutOfRangeException("hardwareButtonIndex");
-            buttonStates[a].SetValue(b, f, true);
+            if(buttonIndex < 0 || buttonIndex >= hardwareButtonCount) throw new ArgumentOutOfRangeException("hardwareButtonIndex");
+            buttonStates[buttonIndex].SetValue(value, timestamp, true);
         }
 
         // Copies the state of all axes and buttons from one joystick to another
@@ -824,7 +824,7 @@ internal class JoystickInputManager : PlatformInputManager
             if(!IsUsable) return;
             for(int i = 0; i < hardwareButtonCount; i++) {
                 if(buttonStates[i] == null) continue;
-                buttonStates[i].SetUpdateLoop2(a);
+                buttonStates[i].SetUpdateLoop(a);
             }
         }
 
@@ -843,7 +843,7 @@ internal class JoystickInputManager : PlatformInputManager
             source.UpdateFinished();
             for(int i = 0; i < hardwareButtonCount; i++) {
                 if(buttonStates[i] == null) continue;
-                buttonStates[i].ClearWasTrueThisFrame2();
+                buttonStates[i].ClearWasTrueThisFrame();
             }
         }
 
@@ -1044,9 +1044,9 @@ internal class JoystickInputManager : PlatformInputManager
             if(a == null) return 0f;
             switch(b) {
                 case OSXAxis.X:
-                    return NormalizeAxisValue(a.primaryStickValue.Value);
+                    return NormalizeAxisValue(a.xAxisValue.Value);
                 case OSXAxis.Y:
-                    return NormalizeAxisValue(a.secondaryStickValue.Value);
+                    return NormalizeAxisValue(a.yAxisValue.Value);
                 case OSXAxis.Z:
                     if(f < 0) return 0f;
                     // Z selects one of the stick's extra axes by index. Indices outside both the
@@ -1244,10 +1244,10 @@ internal class JoystickInputManager : PlatformInputManager
                 d = ReInput.realTime;
                 switch(axis.sourceAxis) {
                     case OSXAxis.X:
-                        stickE.primaryStickValue = new TimedAxisValue(value, d);
+                        stickE.xAxisValue = new TimedAxisValue(value, d);
                         break;
                     case OSXAxis.Y:
-                        stickE.secondaryStickValue = new TimedAxisValue(value, d);
+                        stickE.yAxisValue = new TimedAxisValue(value, d);
                         break;
                     case OSXAxis.Z:
                         if(axis.sourceOtherAxis >= 0 && axis.sourceOtherAxis < stickE.axisCount) {
@@ -1525,17 +1525,17 @@ internal class JoystickInputManager : PlatformInputManager
         #region Nested Classes
 
         public class StickState {
-            public readonly bool hasSticksPresent; // X
-            public readonly bool hasHatsPresent; // Y
+            public readonly bool hasXAxis;
+            public readonly bool hasYAxis;
             public readonly int axisCount; // other axes
             public readonly int hatCount;
-            public TimedAxisValue primaryStickValue;
-            public TimedAxisValue secondaryStickValue;
+            public TimedAxisValue xAxisValue;
+            public TimedAxisValue yAxisValue;
             public readonly TimedAxisValue[] axes;
             public readonly TimedHatValue[] hats;
             public StickState(HidReportElements stick) {
-                hasSticksPresent = stick.XAxis != null; // X
-                hasHatsPresent = stick.YAxis != null; // Y
+                hasXAxis = stick.XAxis != null;
+                hasYAxis = stick.YAxis != null;
                 axisCount = stick.OtherElementCount;
                 hatCount = stick.PovElementCount; // POV Hats
                 if(axisCount > 0) axes = new TimedAxisValue[axisCount];
@@ -1564,8 +1564,8 @@ internal class JoystickInputManager : PlatformInputManager
 
             public void CopyFrom(StickState a) {
                 if(a == null) return;
-                primaryStickValue = a.primaryStickValue;
-                secondaryStickValue = a.secondaryStickValue;
+                xAxisValue = a.xAxisValue;
+                yAxisValue = a.yAxisValue;
                 if(axes != null && a.axes != null) {
                     for(int i = 0; i < MathTools.Min(axes.Length, a.axes.Length); i++) {
                         // Axis and hat entries are structs, so each slot is copied by value, up to
@@ -1637,11 +1637,11 @@ internal class JoystickInputManager : PlatformInputManager
                 buttonLoopSet = a.buttonLoopSet;
             }
 
-            public void SetUpdateLoop2(UpdateLoopType a) {
+            public void SetUpdateLoop(UpdateLoopType a) {
                 buttonLoopSet.SetUpdateLoop(a);
             }
 
-            public void ClearWasTrueThisFrame2() {
+            public void ClearWasTrueThisFrame() {
                 buttonLoopSet.Current.ClearWasTrueThisFrame();
             }
 
@@ -1706,11 +1706,11 @@ internal class JoystickInputManager : PlatformInputManager
             if(a == null) return;
             int itemsInA = records.Count;
             for(i = 0; i < itemsInA; i++) {
-                // The f = true flag makes this match on rewiredId only, so a device updates its
+                // A true rewiredIdOnly makes this match on rewiredId only, so a device updates its
                 // own record even when its details have changed.
-                if(!records[i].Matches2(a, MatchMode.Strict, true)) continue;
-                records[i].rewiredId2 = a.rewiredId;
-                records[i].inputManagerId2 = a.inputManagerId;
+                if(!records[i].Matches(a, MatchMode.Strict, true)) continue;
+                records[i].rewiredId = a.rewiredId;
+                records[i].inputManagerId = a.inputManagerId;
                 records[i].stickCount = a.stickCount;
                 records[i].hardwareAxisCount = a.hardwareAxisCount;
                 records[i].hardwareButtonCount = a.hardwareButtonCount;
@@ -1733,10 +1733,9 @@ internal class JoystickInputManager : PlatformInputManager
 
         public void AddRecord(JoystickDevice a) {
             // Create a new hardware id - rewired id link
-            List<JoystickRecord> recordsA = records;
             JoystickRecord record = new JoystickRecord();
-            record.rewiredId2 = a.rewiredId;
-            record.inputManagerId2 = a.inputManagerId;
+            record.rewiredId = a.rewiredId;
+            record.inputManagerId = a.inputManagerId;
             record.stickCount = a.stickCount;
             record.hardwareAxisCount = a.hardwareAxisCount;
             record.hardwareButtonCount = a.hardwareButtonCount;
@@ -1749,14 +1748,14 @@ internal class JoystickInputManager : PlatformInputManager
             record.deviceVersion = a.source.Version;
             record.deviceFlags = a.source.DeviceFlags;
             record.extensionId = a.source.ExtensionId;
-            recordsA.Add(record);
+            records.Add(record);
             RemoveDuplicates(a.rewiredId, records.Count - 1);
         }
 
         public bool ContainsMatch(JoystickDevice a, MatchMode b) {
             int itemsInA = records.Count;
             for(int i = 0; i < itemsInA; i++) {
-                if(records[i].Matches2(a, b, false)) return true;
+                if(records[i].Matches(a, b, false)) return true;
             }
             return false;
         }
@@ -1764,27 +1763,27 @@ internal class JoystickInputManager : PlatformInputManager
         public JoystickRecord FindMatch(JoystickDevice a, MatchMode b) {
             int itemsInA = records.Count;
             for(int i = 0; i < itemsInA; i++) {
-                if(records[i].Matches2(a, b, false)) return records[i];
+                if(records[i].Matches(a, b, false)) return records[i];
             }
             return null;
         }
 
-        private void RemoveDuplicates(int a, int b) { // rewiredId, entry to keep
-            int d = records.Count - 1;
+        private void RemoveDuplicates(int rewiredId, int keepIndex) {
+            int i = records.Count - 1;
             // Removal goes backwards so RemoveAt does not shift records still to be visited. The
             // kept index stays valid because only other indices are removed.
-            while(d >= 0) {
-                if(d != b && records[d].rewiredId2 == a) {
-                    records.RemoveAt(d); // removes duplicates
+            while(i >= 0) {
+                if(i != keepIndex && records[i].rewiredId == rewiredId) {
+                    records.RemoveAt(i); // removes duplicates
                 }
-                d--;
+                i--;
             }
         }
 
         // Holds the attributes of a joystick
         public class JoystickRecord {
-            public int rewiredId2;
-            public int inputManagerId2;
+            public int rewiredId;
+            public int inputManagerId;
 
             public int stickCount;
             public int hardwareAxisCount;
@@ -1799,10 +1798,11 @@ internal class JoystickInputManager : PlatformInputManager
             public long deviceFlags;
             public int extensionId;
 
-            public bool Matches2(JoystickDevice a, MatchMode b, bool f) {
-                // Equal rewiredId wins regardless of mode. With f set, nothing else is compared.
-                if(a.rewiredId == rewiredId2) return true;
-                if(f) return false;
+            public bool Matches(JoystickDevice a, MatchMode b, bool rewiredIdOnly) {
+                // Equal rewiredId wins regardless of mode. With rewiredIdOnly set, nothing else is
+                // compared.
+                if(a.rewiredId == rewiredId) return true;
+                if(rewiredIdOnly) return false;
                 if(stickCount != a.stickCount) return false;
                 if(hardwareButtonCount != a.hardwareButtonCount) return false;
                 if(hardwareAxisCount != a.hardwareAxisCount) return false;
@@ -1842,10 +1842,10 @@ internal class JoystickInputManager : PlatformInputManager
     private class PendingInputEvent {
         private const int PoolSize = 24;
         public HardwareInputSource source;
-        public int channel;
-        public int code;
-        public int data;
-        public int index;
+        public int elementType;
+        public int stickIndex;
+        public int elementIndex;
+        public int value;
         public double timestamp;
 
         private static ObjectPool<PendingInputEvent> pool;
@@ -1860,21 +1860,21 @@ internal class JoystickInputManager : PlatformInputManager
             pool = new ObjectPool<PendingInputEvent>(size, createInstance, null);
         }
 
-        public static PendingInputEvent Create(HardwareInputSource a, int b, int f, int g, int h, double i) {
+        public static PendingInputEvent Create(HardwareInputSource source, int elementType, int stickIndex, int elementIndex, int value, double timestamp) {
             // Pooled instances keep old field values, so every field is overwritten here.
-            PendingInputEvent j = pool.Get();
-            j.source = a;
-            j.channel = b;
-            j.code = f;
-            j.data = g;
-            j.index = h;
-            j.timestamp = i;
-            return j;
+            PendingInputEvent pendingEvent = pool.Get();
+            pendingEvent.source = source;
+            pendingEvent.elementType = elementType;
+            pendingEvent.stickIndex = stickIndex;
+            pendingEvent.elementIndex = elementIndex;
+            pendingEvent.value = value;
+            pendingEvent.timestamp = timestamp;
+            return pendingEvent;
         }
 
-        public static void Release(PendingInputEvent a) {
-            if(a == null) return;
-            pool.Return(a);
+        public static void Release(PendingInputEvent pendingEvent) {
+            if(pendingEvent == null) return;
+            pool.Return(pendingEvent);
         }
 
         private static PendingInputEvent CreateInstance() { return new PendingInputEvent(); }
@@ -1883,9 +1883,9 @@ internal class JoystickInputManager : PlatformInputManager
     private enum StickComponent {
         XAxis = 0,
         YAxis = 1,
-        Button = 2,
+        OtherAxis = 2,
         Hat = 3,
-        Pressure = 4,
+        Button = 4,
     }
 
     #endregion
