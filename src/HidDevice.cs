@@ -78,17 +78,17 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 
     private bool disposed;
 
-    private HidDevice(uint deviceSvc, int logicalDeviceIndex)
+    private HidDevice(uint deviceService, int logicalDeviceIndex)
 	{
-		this.deviceService = deviceSvc;
+		this.deviceService = deviceService;
 		this.logicalDeviceIndex = logicalDeviceIndex;
 		try
 		{
             // The service is retained here and released in Dispose only while serviceRetained is
             // true, which keeps retain and release paired.
-            IoKitNative.IOObjectRetain(deviceSvc);
+            IoKitNative.IOObjectRetain(deviceService);
 			this.serviceRetained = true;
-			this.deviceRef = IOHidNative.IOHIDDeviceCreate(CoreFoundationNative.kCFAllocatorDefault, deviceSvc);
+			this.deviceRef = IOHidNative.IOHIDDeviceCreate(CoreFoundationNative.kCFAllocatorDefault, deviceService);
 			if (this.deviceRef == IntPtr.Zero)
 			{
 				throw new Exception();
@@ -166,21 +166,21 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		this.productGuid = Rewired.Utils.MiscTools.CreateHIDProductGuid(this.VendorId, this.ProductId);
 		// Null strings become empty strings so that the concatenation order stays fixed and the
 		// hash input does not shift.
-		string text = this.ManufacturerName ?? string.Empty;
-		string text2 = this.ProductName ?? string.Empty;
-		string text3 = this.SerialNumber ?? string.Empty;
-		string text4 = this.Transport ?? string.Empty;
+		string manufacturer = this.ManufacturerName ?? string.Empty;
+		string product = this.ProductName ?? string.Empty;
+		string serialNumber = this.SerialNumber ?? string.Empty;
+		string transport = this.Transport ?? string.Empty;
 		// The logical index is part of the hash, so two devices with the same identity strings and
 		// IDs still get different instance GUIDs.
 		this.instanceGuid = Rewired.Utils.MiscTools.CreateGuidHashSHA1(string.Concat(new object[]
 		{
-			text,
-			text2,
+			manufacturer,
+			product,
 			this.VendorId,
 			this.ProductId,
-			text3,
+			serialNumber,
 			this.VersionNumber.ToString(),
-			text4,
+			transport,
 			logicalDeviceIndex
 		}));
     }
@@ -242,7 +242,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
             int num = (int)Rewired.Utils.CollectionTools.GetDictionaryValueSafe<long>(this.properties, "MaxInputReportSize");
             if (num <= 0)
             {
-                num = 512;
+                num = DefaultMaxInputReportSize;
             }
             return num;
         }
@@ -255,7 +255,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 			int num = (int)Rewired.Utils.CollectionTools.GetDictionaryValueSafe<long>(this.properties, "MaxOutputReportSize");
 			if (num <= 0)
 			{
-				num = 512;
+				num = DefaultMaxOutputReportSize;
 			}
 			return num;
 		}
@@ -269,9 +269,9 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		}
     }
 
-    public HidElement GetElementByCookie(uint a)
+    public HidElement GetElementByCookie(uint cookie)
 	{
-		return Rewired.Utils.CollectionTools.GetDictionaryValueSafe<uint, HidElement>(this.elementsByCookie, a);
+		return Rewired.Utils.CollectionTools.GetDictionaryValueSafe<uint, HidElement>(this.elementsByCookie, cookie);
     }
 
     public HidUsage PrimaryUsage
@@ -282,7 +282,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		}
     }
 
-    public HidQueue InputPoller
+    public HidQueue InputQueue
 	{
         get
 		{
@@ -358,9 +358,9 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
     /// Returns 0 for a null element and for any native failure, so a caller cannot tell a read
     /// error from a real zero.
     /// </summary>
-    public int GetElementValue(HidElement a)
+    public int GetElementValue(HidElement element)
 	{
-		if (a == null)
+		if (element == null)
 		{
 			return 0;
 		}
@@ -368,7 +368,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		try
 		{
 			IntPtr value;
-            IOHidNative.IOHIDDeviceGetValue(this.deviceRef, a.ElementRef, out value);
+            IOHidNative.IOHIDDeviceGetValue(this.deviceRef, element.ElementRef, out value);
 			result = (int)IOHidNative.IOHIDValueGetIntegerValue(value);
 		}
 		catch
@@ -378,9 +378,9 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		return result;
 	}
 
-    public void SetQueuedElements(List<HidElement> a)
+    public void SetQueuedElements(List<HidElement> elements)
 	{
-		this.queuedElements = a;
+		this.queuedElements = elements;
     }
 
     /// <summary>
@@ -404,35 +404,35 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		}
     }
 
-    public void SetDriver(Rewired.HID.HidOutputReportHandler a, Rewired.HID.Drivers.HIDDeviceDriver b)
+    public void SetDriver(Rewired.HID.HidOutputReportHandler outputReportHandler, Rewired.HID.Drivers.HIDDeviceDriver driver)
 	{
-		this.outputReportHandler = a;
-		this.driver = b;
-		this.controllerExtension = b.CreateControllerExtension();
+		this.outputReportHandler = outputReportHandler;
+		this.driver = driver;
+		this.controllerExtension = driver.CreateControllerExtension();
     }
 
     /// <summary>
     /// Output reports are sent only in Polling mode. If the device was closed on entry, it is
     /// opened just for this write and closed again afterwards.
     /// </summary>
-    public bool WriteOutputReport(Rewired.HID.OutputReport a)
+    public bool WriteOutputReport(Rewired.HID.OutputReport report)
 	{
 		if (this.mode != DeviceMode.Polling)
 		{
             Rewired.Logger.LogWarning("Cannot write output report in the current device mode.");
 			return false;
 		}
-		bool flag = false;
+		bool openedForWrite = false;
 		if (!this.isOpen)
 		{
 			if (!this.OpenDevice())
 			{
 				return false;
 			}
-			flag = true;
+			openedForWrite = true;
 		}
-		bool result = this.SendOutputReport(ref a);
-		if (flag)
+		bool result = this.SendOutputReport(ref report);
+		if (openedForWrite)
 		{
 			this.CloseDevice();
 		}
@@ -595,15 +595,15 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
     /// <summary>
     /// The driver is updated before the input reader on each frame.
     /// </summary>
-    public void Update(Rewired.UpdateLoopType a)
+    public void Update(Rewired.UpdateLoopType updateLoop)
 	{
 		if (this.driver != null)
 		{
-			this.driver.Update(a);
+			this.driver.Update(updateLoop);
         }
 		if (this.inputReader != null)
 		{
-			this.inputReader.Placeholder();
+			this.inputReader.Update();
         }
     }
 
@@ -621,16 +621,16 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		{
 			return;
 		}
-        uint p;
+        uint openOptions;
 		if (this.isBlocked)
 		{
-			p = 1u;
+			openOptions = 1u;
 		}
 		else
 		{
-			p = 0u;
+			openOptions = 0u;
 		}
-		if (!this.OpenDevice(p))
+		if (!this.OpenDevice(openOptions))
 		{
             Rewired.Logger.LogError("Error opening HID device! This device will not function.");
 			return;
@@ -729,12 +729,12 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
     /// Indexing is recursive, so cookies from nested children can also be looked up. A duplicate
     /// cookie overwrites the earlier entry.
     /// </summary>
-    private void IndexElements(List<HidElement> a)
+    private void IndexElements(List<HidElement> elements)
 	{
 		int i = 0;
-        while (i < a.Count)
+        while (i < elements.Count)
         {
-			HidElement element = a[i];
+			HidElement element = elements[i];
 			this.elementsByCookie[element.Cookie] = element;
 			List<HidElement> children = element.Children;
 			if (children != null)
@@ -851,9 +851,9 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		this.isListening = false;
     }
 
-    private bool SendOutputReport(ref Rewired.HID.OutputReport a)
+    private bool SendOutputReport(ref Rewired.HID.OutputReport report)
 	{
-		if (!a.IsValid)
+		if (!report.IsValid)
 		{
 			return false;
 		}
@@ -868,7 +868,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		try
 		{
             // A return code of 0 means success, and any other code is reported as false.
-            int num = IOHidNative.IOHIDDeviceSetReport(this.deviceRef, HidPropertyKeys.IOHIDReportType.Output, (NativeIntValue)a.reportId, a.buffer, (NativeIntValue)a.reportLength);
+            int num = IOHidNative.IOHIDDeviceSetReport(this.deviceRef, HidPropertyKeys.IOHIDReportType.Output, (NativeIntValue)report.reportId, report.buffer, (NativeIntValue)report.reportLength);
 			if (num == 0)
 			{
 				return true;
@@ -883,16 +883,16 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 
     private void DetermineConnectionType()
 	{
-		string text = this.Transport;
+		string transport = this.Transport;
 		// Transport is never null here because the sanitizer runs on the property read.
 		// Comparisons ignore case, and both classic Bluetooth and Bluetooth Low Energy map to
 		// Bluetooth.
-		if (text.Equals("USB", StringComparison.OrdinalIgnoreCase))
+		if (transport.Equals("USB", StringComparison.OrdinalIgnoreCase))
 		{
 			this.connectionType = Rewired.HID.DeviceConnectionType.USB;
 			return;
 		}
-		if (text.Equals("Bluetooth", StringComparison.OrdinalIgnoreCase) || text.Equals("BluetoothLowEnergy", StringComparison.OrdinalIgnoreCase))
+		if (transport.Equals("Bluetooth", StringComparison.OrdinalIgnoreCase) || transport.Equals("BluetoothLowEnergy", StringComparison.OrdinalIgnoreCase))
 		{
 			this.connectionType = Rewired.HID.DeviceConnectionType.Bluetooth;
 			return;
@@ -909,7 +909,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
     /// Opening is idempotent, so a device that is already open reports success without a second
     /// native open.
     /// </summary>
-    private bool OpenDevice(uint a)
+    private bool OpenDevice(uint options)
 	{
 		if (this.isOpen)
 		{
@@ -917,7 +917,7 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		}
 		try
 		{
-            int num = IOHidNative.IOHIDDeviceOpen(this.deviceRef, a);
+            int num = IOHidNative.IOHIDDeviceOpen(this.deviceRef, options);
             if (num != 0)
             {
 				return false;
@@ -954,27 +954,27 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
 		this.isOpen = false;
     }
 
-    private HidQueue CreateQueue(uint a)
+    private HidQueue CreateQueue(uint depth)
 	{
-		return HidQueue.Create(this.deviceRef, a);
+		return HidQueue.Create(this.deviceRef, depth);
     }
 
-    private void OnQueueValue(HidQueue a)
+    private void OnQueueValue(HidQueue queue)
 	{
 		if (this.InputValueReceived != null)
 		{
-			this.InputValueReceived(a);
+			this.InputValueReceived(queue);
 		}
     }
 
     /// <summary>
     /// The driver parses the report before StateChanged fires, so listeners see the parsed state.
     /// </summary>
-    private void OnInputReport(uint a, IntPtr b, int f, double g)
+    private void OnInputReport(uint reportId, IntPtr report, int reportLength, double timestamp)
 	{
 		if (this.driver != null)
 		{
-			this.driver.ParseInputReport(b, f, g);
+			this.driver.ParseInputReport(report, reportLength, timestamp);
 		}
 		if (this.StateChanged != null)
 		{
@@ -998,13 +998,13 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
     /// the disposed flag. The driver and output handler are disposed before listening stops and
     /// before deviceRef is released.
     /// </summary>
-    private void Dispose(bool a)
+    private void Dispose(bool disposing)
 	{
 		if (this.disposed)
 		{
 			return;
 		}
-		if (a)
+		if (disposing)
 		{
 			if (this.driver != null)
 			{
@@ -1038,12 +1038,12 @@ internal sealed class HidDevice : IDisposable, IHidDevice {
     /// <summary>
     /// Returns null instead of throwing when construction fails.
     /// </summary>
-    public static HidDevice Create(uint a, int b)
+    public static HidDevice Create(uint deviceService, int logicalDeviceIndex)
 	{
 		HidDevice result;
 		try
 		{
-			result = new HidDevice(a, b);
+			result = new HidDevice(deviceService, logicalDeviceIndex);
 		}
 		catch
 		{

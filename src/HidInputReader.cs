@@ -33,7 +33,7 @@ internal sealed class HidInputReader : IDisposable
 		// static callback can find this instance.
 		_instanceId = ObjectInstanceTracker.Default.Register(this);
 	}
-	public void Placeholder()
+	public void Update()
 	{
 	}
 	public void Start()
