@@ -7,7 +7,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
     #region Fields
 
     private List<HidReportElements> hidStickSources;
-    private List<HidElement> hidElements;
+    private List<HidElement> buttonElements;
     private List<List<HidElement>> hidStickGroups;
     private IJoystickSource deviceSource;
     private ForceFeedbackBase ffDevice;
@@ -26,7 +26,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
         : base(hidDevice) {
 
         try {
-            this.hidElements = new List<HidElement>();
+            this.buttonElements = new List<HidElement>();
             this.hidStickSources = new List<HidReportElements>();
             this.hidStickGroups = new List<List<HidElement>>();
 
@@ -40,9 +40,9 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
             this.getHIDStickSources(hidStickGroups[this.hidDevice.LogicalDeviceIndex]);
             // Button indices reported to the input system are positions in this sorted list, so
             // sorting must finish before any value is sent.
-            hidElements.Sort(HidElement.CompareByUsage);
+            buttonElements.Sort(HidElement.CompareByUsage);
 
-            this.hidDevice.SetQueuedElements(makeButtonElements());
+            this.hidDevice.SetQueuedElements(makeQueuedElements());
             this.hidDevice.InputValueReceived += onHIDElementChanged;
         } catch {
             Logger.LogWarning("Error creating HID joystick!");
@@ -64,8 +64,8 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
         get { return hidStickGroups.Count; }
     }
 
-    public List<HidElement> Elements {
-        get { return hidElements; }
+    public List<HidElement> ButtonElements {
+        get { return buttonElements; }
     }
 
     public int CollectionCount {
@@ -108,11 +108,11 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
             HidElement e = elements[i];
             uint usagePage = e.Usage.UsagePage;
             uint usage = e.Usage.UsageId;
-            if(usagePage != 1) continue;
+            if(usagePage != HidUsageClassifier.GenericDesktopPage) continue;
             switch(usage) {
-                case 4:
-                case 5:
-                case 8:
+                case (uint)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.Joystick:
+                case (uint)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.Gamepad:
+                case (uint)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.MultiAxisController:
                     List<HidElement> list = new List<HidElement>();
                     list.Add(e);
                     this.hidStickGroups.Add(list);
@@ -139,14 +139,14 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
                 continue;
             }
             // Skips leaf elements with the Generic Desktop Pointer usage.
-            if(usagePage == 1 && usage == 1) continue;
+            if(usagePage == HidUsageClassifier.GenericDesktopPage && usage == (uint)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.Pointer) continue;
             if(source.TryAddElement(e)) {
                 hasElements = true;
                 continue;
             }
             // Elements the source rejects and that are not buttons are dropped.
             if(HidUsageClassifier.IsButtonUsage((ushort)usagePage, (ushort)usage)) {
-                hidElements.Add(e);
+                buttonElements.Add(e);
             }
         }
         if(hasElements) hidStickSources.Add(source);
@@ -156,15 +156,15 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
         IntPtr device = IntPtr.Zero;
         bool error = false;
         try {
-            // The ForceFeedback framework returns 0 (FF_OK) on success, so zero here means the
-            // device supports force feedback.
-            if(ForceFeedbackNative.FFIsForceFeedback(hidDevice.DeviceService) == 0) {
+            // The ForceFeedback framework returns FF_OK on success, so FF_OK here means the device
+            // supports force feedback.
+            if(ForceFeedbackNative.FFIsForceFeedback(hidDevice.DeviceService) == FFResult.Ok) {
                 DeviceCapabilities capabilities;
-                if(ForceFeedbackNative.FFCreateDevice(hidDevice.DeviceService, ref device) != 0) {
+                if(ForceFeedbackNative.FFCreateDevice(hidDevice.DeviceService, ref device) != FFResult.Ok) {
                     error = true;
                 } else {
                     if(device == IntPtr.Zero) throw new Exception("ffDeviceRef was null!");
-                    if(ForceFeedbackNative.FFDeviceGetForceFeedbackCapabilities(device, out capabilities) != 0) {
+                    if(ForceFeedbackNative.FFDeviceGetForceFeedbackCapabilities(device, out capabilities) != FFResult.Ok) {
                         error = true;
                     } else {
                         // The Xbox 360 driver classes get a vibration device driven through
@@ -214,12 +214,12 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
     }
 
     private int convertPOV(HidElement element, int value) {
-        int lValue = (int)element.MaxValue;
-        int uValue = (int)element.MinValue;
-        if(value < uValue || value > lValue) return -1; // neutral
+        int maxValue = (int)element.MaxValue;
+        int minValue = (int)element.MinValue;
+        if(value < minValue || value > maxValue) return -1; // neutral
         // Spreads the positions evenly over 36000. An 8-position hat with Min 0 and Max 7 steps by
         // 4500, so a value of 3 gives 13500.
-        return 36000 / ((lValue - uValue) + 1) * (value - uValue);
+        return 36000 / ((maxValue - minValue) + 1) * (value - minValue);
     }
 
     /// <summary>
@@ -296,13 +296,13 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
     /// Every source element comes first, then the leftover buttons; together these are all elements
     /// whose values get reset.
     /// </summary>
-    private List<HidElement> makeButtonElements() {
-        List<HidElement> btns = new List<HidElement>();
+    private List<HidElement> makeQueuedElements() {
+        List<HidElement> queuedElements = new List<HidElement>();
         for(int i = 0; i < hidStickSources.Count; i++) {
-            btns.AddRange(hidStickSources[i].GetAllElements());
+            queuedElements.AddRange(hidStickSources[i].GetAllElements());
         }
-        btns.AddRange(hidElements); // leftovers should be manually handled buttons
-        return btns;
+        queuedElements.AddRange(buttonElements); // leftovers should be manually handled buttons
+        return queuedElements;
     }
 
     private string DescribeElements() {
@@ -313,8 +313,8 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
             text += hidStickSources[i].DescribeElements();
         }
         text += "Button Count = " + ButtonCount + "\n";
-        for(int i = 0; i < hidElements.Count; i++) {
-            HidElement e = hidElements[i];
+        for(int i = 0; i < buttonElements.Count; i++) {
+            HidElement e = buttonElements[i];
             text += "Button " + i +
                 "\n    usagePage = " + e.Usage.UsagePage + " (0x" + e.Usage.UsagePage.ToString("x") +
                 ")\n    usage = " + e.Usage.UsageId + " (0x" + e.Usage.UsageId.ToString("x") +
@@ -340,17 +340,17 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
                     if(hidStickSources[i].HasElements) return true;
                 }
             }
-            if(hidElements == null) return false;
-            for(int i = 0; i < hidElements.Count; i++) {
-                if(hidElements[i] == null) continue;
+            if(buttonElements == null) return false;
+            for(int i = 0; i < buttonElements.Count; i++) {
+                if(buttonElements[i] == null) continue;
                 return true;
             }
             return false;
         }
     }
 
-    public override bool Matches(HidDevice2 other, bool recursive) {
-        if(!base.Matches(other, recursive)) return false;
+    public override bool Matches(HidDevice2 other, bool strict) {
+        if(!base.Matches(other, strict)) return false;
         GenericJoystickFactory otherJoystick = other as GenericJoystickFactory;
         if(otherJoystick == null) return false;
         // Two devices match only if they also split into the same number of stick collections.
@@ -363,8 +363,8 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
     }
 
     public override void UpdateValueOfAllElements() {
-        for(int i = 0; i < hidElements.Count; i++) {
-            int value = hidDevice.GetElementValue(hidElements[i]);
+        for(int i = 0; i < buttonElements.Count; i++) {
+            int value = hidDevice.GetElementValue(buttonElements[i]);
             deviceSource.ElementValueChanged_Button(this, i, value);
         }
         for(int i = 0; i < hidStickSources.Count; i++) {
@@ -394,7 +394,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
     /// </summary>
     public override bool IsButtonPressureSensitive(int index) {
         if(index < 0 || index >= ButtonCount) return false;
-        return Elements[index].IsSpecialUsage;
+        return ButtonElements[index].IsSpecialUsage;
     }
 
     public override void Update(UpdateLoopType updateLoop) {
@@ -408,7 +408,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
 
     public override Rewired.InputSource InputSourceType { get { return (Rewired.InputSource)3; } }
 
-    public override int ButtonCount { get { return hidElements.Count; } }
+    public override int ButtonCount { get { return buttonElements.Count; } }
 
     public override int AxisCount {
         get {
@@ -441,8 +441,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
     public override bool HasVibration {
         get {
             // True only when the force-feedback object also implements IVibrationDevice.
-            if(!(ffDevice is IVibrationDevice)) return false;
-            return true;
+            return ffDevice is IVibrationDevice;
         }
     }
 
@@ -486,8 +485,8 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
                 bool found = false;
                 HidElement he = null;
                 int i;
-                for(i = 0; i < hidElements.Count; i++) {
-                    he = hidElements[i];
+                for(i = 0; i < buttonElements.Count; i++) {
+                    he = buttonElements[i];
                     if(cookie != he.Cookie) continue;
                     found = true;
                     break;
@@ -543,7 +542,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
                 hidDevice.InputValueReceived -= onHIDElementChanged;
             this.hidStickGroups = null;
             this.hidStickSources = null;
-            this.hidElements = null;
+            this.buttonElements = null;
             if(ffDevice != null) {
                 ffDevice.Dispose(); // returns device to original state
             }
