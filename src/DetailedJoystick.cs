@@ -14,7 +14,7 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
     private ButtonLoopSet buttonsLoopSet;
     private HIDAxisElement[] axisInfo;
     private HIDHatElement[] hatInfo;
-    private int[] currentHatValue;
+    private int[] hatValues;
     private HIDAccelerometer[] accelerometers;
     private HIDGyroscope[] gyroscopes;
     private HIDTouchpad[] touchpads;
@@ -74,7 +74,7 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
     /// </summary>
     public int[] HatValues {
         // Returns the live hat array without locking.
-        get { return currentHatValue; }
+        get { return hatValues; }
     }
 
     public bool HasAnyElements {
@@ -132,8 +132,8 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
     /// <returns>The value of the specified hat, or -1 if the index is out of range.</returns>
     public int GetHatValue(int index) {
         if(index < 0 || index >= hatCount) return -1;
-        lock(currentHatValue) {
-            return currentHatValue[index];
+        lock(hatValues) {
+            return hatValues[index];
         }
     }
 
@@ -155,31 +155,28 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
     /// Determines whether the given device matches this joystick instance.
     /// </summary>
     /// <returns><c>true</c> if should assign to same joystick instance</returns>
-    public override bool Matches(HidDevice2 a, bool b) {
+    public override bool Matches(HidDevice2 other, bool strict) {
         // A match requires both the base match and the same concrete type.
-        if(!base.Matches(a, b)) return false;
-        DetailedJoystick other = a as DetailedJoystick;
-        if(other == null)
-            return false;
-        return true;
+        if(!base.Matches(other, strict)) return false;
+        return other is DetailedJoystick;
     }
 
     #endregion
 
     #region Hardware Interface
 
-    public override void SetElementChangedDelegate(IJoystickSource a) {
-        elementChangedHandler = a;
+    public override void SetElementChangedDelegate(IJoystickSource target) {
+        elementChangedHandler = target;
     }
 
     #endregion
 
     #region Button Support Methods
 
-    public override bool IsButtonPressureSensitive(int a) {
+    public override bool IsButtonPressureSensitive(int index) {
         // Every button is reported as not pressure sensitive, whether the index is in range or
         // not.
-        if(a < 0 || a >= buttonCount) return false;
+        if(index < 0 || index >= buttonCount) return false;
         return false;
     }
 
@@ -187,17 +184,17 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
 
     #region Update Loop
 
-    public override void Update(UpdateLoopType a) {
-        base.Update(a);
+    public override void Update(UpdateLoopType updateLoop) {
+        base.Update(updateLoop);
         lock(buttonsLoopSet) {
             // The loop switch happens under the button lock, so Current cannot change while a
             // value is being written.
-            buttonsLoopSet.SetUpdateLoop(a);
+            buttonsLoopSet.SetUpdateLoop(updateLoop);
         }
         // Gyroscopes receive the loop type every update, while accelerometers and touchpads are
         // not updated here.
         for(int i = 0; i < gyroscopeCount; i++) {
-            gyroscopes[i].Update(a);
+            gyroscopes[i].Update(updateLoop);
         }
     }
 
@@ -231,7 +228,7 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
     public override bool HasVibration { get { return hidDevice.Driver.VibrationMotorCount > 0; } }
     public override int VibrationMotorCount { get { return hidDevice.Driver.VibrationMotorCount; } }
 
-    public override void SetVibration(int a, float b, bool f) {
+    public override void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors) {
     }
 
     public override void StopVibration() {
@@ -243,13 +240,13 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
 
     #region Input Conversion Methods
 
-    private float ConvertAxisValue(int a) {
+    private float ConvertAxisValue(int value) {
         // Zero returns early, so a centred or unset axis reads exactly 0.0.
-        if(a == 0) return 0.0f; 
+        if(value == 0) return 0.0f; 
         // Scales the magnitude by 65535 and then restores the sign, so 65535 maps to 1.0, 32768 to
         // about 0.50 and -16384 to about -0.25. The clamp holds any magnitude above 65535 at -1.0
         // or 1.0.
-        return MathTools.Clamp(MathTools.Abs(a) / 65535.0f * MathTools.Sign(a), -1.0f, 1.0f);
+        return MathTools.Clamp(MathTools.Abs(value) / 65535.0f * MathTools.Sign(value), -1.0f, 1.0f);
     }
 
     #endregion
@@ -276,10 +273,10 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
         // Create Hats
         hatCount = hidDevice.Driver.HatCount;
 	    hatInfo = new HIDHatElement[hatCount];
-        currentHatValue = new int[hatCount];
+        hatValues = new int[hatCount];
         // Hats read -1 until the first state change. This is the same value GetHatValue returns
         // for an out-of-range index.
-        ArrayTools.Fill(currentHatValue, -1); // no value
+        ArrayTools.Fill(hatValues, -1); // no value
 	    for(int i = 0; i < hatCount; i++) {
 		    hatInfo[i] = CreateHatElement(hidDevice.Driver.hats[i]);
 	    }
@@ -336,14 +333,14 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
     {
         if(hatCount == 0) return; // no hats to update
 
-        lock(currentHatValue) {
+        lock(hatValues) {
 
             // For each device hat element, set the same index in the Joystick's hat value array
             for(int i = 0; i < hatCount; i++) { // get all hats
                 // The driver's raw value is stored as uint on the element, and the array keeps the
                 // element's interpreted Value rather than the raw number.
                 hatInfo[i].CurrentValue = (uint)hidDevice.Driver.hats[i].rawValue;
-                currentHatValue[i] = hatInfo[i].Value;
+                hatValues[i] = hatInfo[i].Value;
             }
         }
     }
@@ -415,15 +412,15 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
     }
 
     // Platform-Independent cleanup per instance
-    protected override void Dispose(bool a) {
+    protected override void Dispose(bool disposing) {
 
         // Exit gracefully if Dispose has already been called
         if(isDisposed) return;
         // Set before the base call so that a second Dispose, including one from the finalizer,
-        // returns at once. IsAvailable reads false from this point.
+        // returns at once. IsConnected reads false from this point.
         isDisposed = true;
 
-        base.Dispose(a); // call this last
+        base.Dispose(disposing); // call this last
     }
 
     #endregion
@@ -433,12 +430,12 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
     // The static factory method to create a new instance of this class.
     // Returns null if the instance could not be created.
     public static DetailedJoystick Create
-        (HidDevice a, HIDDeviceDriver b, HidOutputReportHandler f) {
+        (HidDevice hidDevice, HIDDeviceDriver driver, HidOutputReportHandler outputReportHandler) {
 	    // A null device or driver returns null without constructing anything, so the constructor's
 	    // own null check only matters if it is reached some other way.
-	    if(a == null || b == null) return null;
+	    if(hidDevice == null || driver == null) return null;
 	    try {
-		    return new DetailedJoystick(a, b, f);
+		    return new DetailedJoystick(hidDevice, driver, outputReportHandler);
 	    } catch { // error constructing, return null for failure
 		    return null;
 	    }
