@@ -34,7 +34,7 @@ internal static class HidDeviceReader {
     /// Returns null only for a null array. Entries that are zero or not IOHIDElement refs are
     /// skipped, so the result can be shorter than the source.
     /// </summary>
-    public static List<object> CollectElements(IntPtr[] source, bool inputOnly) {
+    public static List<object> CollectElements(IntPtr[] source, bool topLevelOnly) {
 
         if(source == null) return null;
 
@@ -47,9 +47,9 @@ internal static class HidDeviceReader {
             var has_parent = IOHidNative.IOHIDElementGetParent(ref_ptr) != IntPtr.Zero;
             
             var usagePage = IOHidNative.IOHIDElementGetUsagePage(ref_ptr);
-            // With inputOnly, only top-level elements are kept. Nested ones are reached through
+            // With topLevelOnly, only top-level elements are kept. Nested ones are reached through
             // the "Elements" list of their collection instead, which avoids listing them twice.
-            if(inputOnly && has_parent) {
+            if(topLevelOnly && has_parent) {
                 continue;
             }
             
@@ -93,20 +93,18 @@ internal static class HidDeviceReader {
         return elements;
     }
     
-    public static void AddStringProperty(IntPtr device, Dictionary<string, object> data, string key, CfString elementKey, bool deleteIfInvalid = false) {
+    public static void AddStringProperty(IntPtr device, Dictionary<string, object> data, string key, CfString propertyKey, bool required = false) {
     
         if(device == IntPtr.Zero) throw new ArgumentNullException();
         if(data == null) throw new ArgumentNullException();
         if(key == null) throw new ArgumentNullException();
         
         // An empty key or a null or zero CF key also counts as a missing argument.
-        if(key == string.Empty || elementKey == null || (IntPtr)elementKey == IntPtr.Zero) throw new ArgumentNullException();
+        if(key == string.Empty || propertyKey == null || (IntPtr)propertyKey == IntPtr.Zero) throw new ArgumentNullException();
 
-        IntPtr refVal = IOHidNative.IOHIDDeviceGetProperty(device, (IntPtr)elementKey);
+        IntPtr refVal = IOHidNative.IOHIDDeviceGetProperty(device, (IntPtr)propertyKey);
         if(refVal == IntPtr.Zero || (int)CoreFoundationNative.CFGetTypeID(refVal) != CfString.CFStringGetTypeID()) {
-            if(deleteIfInvalid) {
-                // Despite the parameter name, this writes an empty placeholder rather than
-                // removing anything.
+            if(required) {
                 data.Add(key, string.Empty);
             }
             return;
@@ -114,17 +112,17 @@ internal static class HidDeviceReader {
         data.Add(key, CfString.CFStringRefToString(refVal));
     }
     
-    public static void AddNumberProperty(IntPtr device, Dictionary<string, object> data, string key, CfString elementKey, bool deleteIfInvalid = false) {
+    public static void AddNumberProperty(IntPtr device, Dictionary<string, object> data, string key, CfString propertyKey, bool required = false) {
     
         if(device == IntPtr.Zero) throw new ArgumentNullException();
         if(data == null) throw new ArgumentNullException();
         if(key == null) throw new ArgumentNullException();
         
-        if(key == string.Empty || elementKey == null || (IntPtr)elementKey == IntPtr.Zero) throw new ArgumentNullException();
+        if(key == string.Empty || propertyKey == null || (IntPtr)propertyKey == IntPtr.Zero) throw new ArgumentNullException();
 
-        IntPtr refVal = IOHidNative.IOHIDDeviceGetProperty(device, (IntPtr)elementKey);
+        IntPtr refVal = IOHidNative.IOHIDDeviceGetProperty(device, (IntPtr)propertyKey);
         if(refVal == IntPtr.Zero || (int)CoreFoundationNative.CFGetTypeID(refVal) != (int)CoreFoundationNative.CFNumberGetTypeID()) {
-            if(deleteIfInvalid) {
+            if(required) {
                 data.Add(key, 0L);
             }
             return;

@@ -127,16 +127,16 @@ internal sealed class HidJoystickMonitor : IDisposable
             return;
 
         _managerRef = IOHidNative.IOHIDManagerCreate(CoreFoundationNative.kCFAllocatorDefault, 0);
-        var dictionary = CoreFoundationNative.CFArrayCreateMutable(CoreFoundationNative.kCFAllocatorDefault, 0, CoreFoundationNative.kCFTypeArrayCallBacks);
-        if (dictionary != IntPtr.Zero)
+        var matchingDictionaries = CoreFoundationNative.CFArrayCreateMutable(CoreFoundationNative.kCFAllocatorDefault, 0, CoreFoundationNative.kCFTypeArrayCallBacks);
+        if (matchingDictionaries != IntPtr.Zero)
         {
             // Usage page 1 with usages 4, 5 and 8 match joysticks, gamepads and multi-axis
             // controllers. Any one that fails is logged and left out, while the others are still
             // matched.
-            IntPtr joystickDictionaryRef = CreateDeviceMatchingDictionary(1, 4);
+            IntPtr joystickDictionaryRef = CreateDeviceMatchingDictionary(HidUsageClassifier.GenericDesktopPage, (uint)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.Joystick);
             if (joystickDictionaryRef != IntPtr.Zero)
             {
-                CoreFoundationNative.CFArrayAppendValue(dictionary, joystickDictionaryRef);
+                CoreFoundationNative.CFArrayAppendValue(matchingDictionaries, joystickDictionaryRef);
                 // CFArrayAppendValue with kCFTypeArrayCallBacks retains the dictionary, so the
                 // local reference is released here.
                 CoreFoundationNative.CFRelease(joystickDictionaryRef);
@@ -146,10 +146,10 @@ internal sealed class HidJoystickMonitor : IDisposable
                 Logger.LogError("Failed to create joystick dictionary.");
             }
 
-            IntPtr gamepadDictionaryRef = CreateDeviceMatchingDictionary(1, 5);
+            IntPtr gamepadDictionaryRef = CreateDeviceMatchingDictionary(HidUsageClassifier.GenericDesktopPage, (uint)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.Gamepad);
             if (gamepadDictionaryRef != IntPtr.Zero)
             {
-                CoreFoundationNative.CFArrayAppendValue(dictionary, gamepadDictionaryRef);
+                CoreFoundationNative.CFArrayAppendValue(matchingDictionaries, gamepadDictionaryRef);
                 CoreFoundationNative.CFRelease(gamepadDictionaryRef);
             }
             else
@@ -157,10 +157,10 @@ internal sealed class HidJoystickMonitor : IDisposable
                 Logger.LogError("Failed to create gamepad dictionary.");
             }
 
-            IntPtr multiDictionaryRef = CreateDeviceMatchingDictionary(1, 8);
+            IntPtr multiDictionaryRef = CreateDeviceMatchingDictionary(HidUsageClassifier.GenericDesktopPage, (uint)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.MultiAxisController);
             if (multiDictionaryRef != IntPtr.Zero)
             {
-                CoreFoundationNative.CFArrayAppendValue(dictionary, multiDictionaryRef);
+                CoreFoundationNative.CFArrayAppendValue(matchingDictionaries, multiDictionaryRef);
                 CoreFoundationNative.CFRelease(multiDictionaryRef);
             }
             else
@@ -177,9 +177,9 @@ internal sealed class HidJoystickMonitor : IDisposable
 
         // The call is made even when the array could not be created, in which case IntPtr.Zero is
         // passed.
-        IOHidNative.IOHIDManagerSetDeviceMatchingMultiple(_managerRef, dictionary);
-        GC.KeepAlive(dictionary);
-        CoreFoundationNative.CFRelease(dictionary);
+        IOHidNative.IOHIDManagerSetDeviceMatchingMultiple(_managerRef, matchingDictionaries);
+        GC.KeepAlive(matchingDictionaries);
+        CoreFoundationNative.CFRelease(matchingDictionaries);
 
         // Each delegate is kept in a field because IOKit stores only the raw function pointer. If
         // the field were dropped, the delegate could be garbage collected and a later plug or
@@ -228,22 +228,22 @@ internal sealed class HidJoystickMonitor : IDisposable
     [MonoPInvokeCallback(typeof(DeviceMatchingCallback))]
     private static void OnDeviceMatchingCallback(IntPtr inContext, int inResult, IntPtr inSender, IntPtr inIOHIDDeviceRef)
     {
-        HidJoystickMonitor managerInstance;
+        HidJoystickMonitor monitor;
         // The identifier is passed in as an IntPtr and read back with ToInt32. It stays exact only
         // while the registered value fits in an int.
-        if (ObjectInstanceTracker.Default.TryGetInstance<HidJoystickMonitor>((uint)inContext.ToInt32(), out managerInstance))
+        if (ObjectInstanceTracker.Default.TryGetInstance<HidJoystickMonitor>((uint)inContext.ToInt32(), out monitor))
         {
-            managerInstance._joystickManager.InvokeJoystickAttached();
+            monitor._joystickManager.InvokeJoystickAttached();
         }
     }
 
     [MonoPInvokeCallback(typeof(DeviceRemovalCallback))]
     private static void OnDeviceRemovalCallback(IntPtr inContext, int inResult, IntPtr inSender, IntPtr inIOHIDDeviceRef)
     {
-        HidJoystickMonitor managerInstance;
-        if (ObjectInstanceTracker.Default.TryGetInstance<HidJoystickMonitor>((uint)inContext.ToInt32(), out managerInstance))
+        HidJoystickMonitor monitor;
+        if (ObjectInstanceTracker.Default.TryGetInstance<HidJoystickMonitor>((uint)inContext.ToInt32(), out monitor))
         {
-            managerInstance._joystickManager.InvokeJoystickDetached();
+            monitor._joystickManager.InvokeJoystickDetached();
         }
     }
 

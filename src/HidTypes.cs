@@ -22,10 +22,10 @@ internal interface HardwareInputSource {
 /// Receives a joystick's element changes.
 /// </summary>
 internal interface IJoystickSource {
-    void ElementValueChanged_XAxis(HardwareInputSource joystick, int value, int delta);
-    void ElementValueChanged_YAxis(HardwareInputSource joystick, int value, int delta);
-    void ElementValueChanged_OtherAxis(HardwareInputSource joystick, int elementIndex, int value, int delta);
-    void ElementValueChanged_Pov(HardwareInputSource joystick, int elementIndex, int value, int delta);
+    void ElementValueChanged_XAxis(HardwareInputSource joystick, int stickIndex, int value);
+    void ElementValueChanged_YAxis(HardwareInputSource joystick, int stickIndex, int value);
+    void ElementValueChanged_OtherAxis(HardwareInputSource joystick, int stickIndex, int elementIndex, int value);
+    void ElementValueChanged_Pov(HardwareInputSource joystick, int stickIndex, int elementIndex, int value);
     void ElementValueChanged_Button(HardwareInputSource joystick, int index, int value);
 }
 

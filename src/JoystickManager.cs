@@ -41,15 +41,15 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
 
             // Merge list with existing joysticks so existing joystick instances are preserved and just new joysticks
             // are set up and old joysticks no longer present are disposed.
-            var temp1 = _joysticks ?? new HidDevice2[0];
-            var temp2 = new List<HidDevice2>();
+            var previousJoysticks = _joysticks ?? new HidDevice2[0];
+            var mergedJoysticks = new List<HidDevice2>();
             foreach(var j in newJoystickList) {
-                temp2.Add(j);
+                mergedJoysticks.Add(j);
                 // Identity is by reference. _getJoystickList hands back existing instances for
                 // known devices, so only instances it had to build are hooked up and started here.
                 bool isNew = true;
-                for(int i = 0; i < temp1.Length; i++) {
-                    var current = temp1[i];
+                for(int i = 0; i < previousJoysticks.Length; i++) {
+                    var current = previousJoysticks[i];
                     if(object.ReferenceEquals(j, current)) {
                         isNew = false;
                         break;
@@ -61,11 +61,11 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
             }
 
             // Dispose any that we don't need anymore
-            for(int i = 0; i < temp1.Length; i++) {
-                var j = temp1[i];
+            for(int i = 0; i < previousJoysticks.Length; i++) {
+                var j = previousJoysticks[i];
                 if(j == null) continue;
                 bool found = false;
-                foreach(var current in temp2) {
+                foreach(var current in mergedJoysticks) {
                     if(object.ReferenceEquals(current, j)) {
                         found = true;
                         break;
@@ -77,8 +77,8 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
 
             // Sorting after the merge keeps the published order stable no matter which devices
             // were kept and which are new; the same comparer is used when the list is built.
-            temp2.Sort(HidDevice2.Compare);
-            _joysticks_set(temp2.ToArray());
+            mergedJoysticks.Sort(HidDevice2.Compare);
+            _joysticks_set(mergedJoysticks.ToArray());
         } catch(System.Exception) {
             Logger.LogError("Encountered an exception during joystick refresh!");
         }
@@ -107,20 +107,20 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
     /// axis, 3 POV, 4 button. Arguments after it shift depending on the kind, so the receiver must
     /// decode them by that tag.
     /// </summary>
-    public void ElementValueChanged_XAxis(HardwareInputSource joystick, int value, int delta) {
-        if(_joystickElementChangedCallback != null) _joystickElementChangedCallback(joystick, 0, value, 0, delta);
+    public void ElementValueChanged_XAxis(HardwareInputSource joystick, int stickIndex, int value) {
+        if(_joystickElementChangedCallback != null) _joystickElementChangedCallback(joystick, 0, stickIndex, 0, value);
     }
 
-    public void ElementValueChanged_YAxis(HardwareInputSource joystick, int value, int delta) {
-        if(_joystickElementChangedCallback != null) _joystickElementChangedCallback(joystick, 1, value, 0, delta);
+    public void ElementValueChanged_YAxis(HardwareInputSource joystick, int stickIndex, int value) {
+        if(_joystickElementChangedCallback != null) _joystickElementChangedCallback(joystick, 1, stickIndex, 0, value);
     }
 
-    public void ElementValueChanged_OtherAxis(HardwareInputSource joystick, int elementIndex, int value, int delta) {
-        if(_joystickElementChangedCallback != null) _joystickElementChangedCallback(joystick, 2, elementIndex, value, delta);
+    public void ElementValueChanged_OtherAxis(HardwareInputSource joystick, int stickIndex, int elementIndex, int value) {
+        if(_joystickElementChangedCallback != null) _joystickElementChangedCallback(joystick, 2, stickIndex, elementIndex, value);
     }
 
-    public void ElementValueChanged_Pov(HardwareInputSource joystick, int elementIndex, int value, int delta) {
-        if(_joystickElementChangedCallback != null) _joystickElementChangedCallback(joystick, 3, elementIndex, value, delta);
+    public void ElementValueChanged_Pov(HardwareInputSource joystick, int stickIndex, int elementIndex, int value) {
+        if(_joystickElementChangedCallback != null) _joystickElementChangedCallback(joystick, 3, stickIndex, elementIndex, value);
     }
 
     public void ElementValueChanged_Button(HardwareInputSource joystick, int index, int value) {
@@ -128,32 +128,32 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
     }
 
     private List<HidDevice2> _getJoystickList() {
-        List<HidDevice> recs = _getHIDDeviceRecords();
+        List<HidDevice> records = _getHIDDeviceRecords();
         var retval = new List<HidDevice2>();
-        // Walks backwards because matched and rejected records are removed from recs during the
+        // Walks backwards because matched and rejected records are removed from records during the
         // loop.
-        for(int i = recs.Count - 1; i >= 0; i--) {
-            var record = recs[i];
+        for(int i = records.Count - 1; i >= 0; i--) {
+            var record = records[i];
             if(record == null) continue;
             // A record that matches a current joystick by both location id and instance guid keeps
             // the existing instance, so its driver and listeners survive the refresh. The fresh
             // record is then disposed because it is never used.
-            int currIndex = _indexOfJoystick(_joysticks, record.InstanceGuid, record.LocationId);
-            if(currIndex >= 0) {
+            int existingIndex = _indexOfJoystick(_joysticks, record.InstanceGuid, record.LocationId);
+            if(existingIndex >= 0) {
                 record.Dispose();
-                recs.RemoveAt(i);
-                retval.Add(_joysticks[currIndex]);
+                records.RemoveAt(i);
+                retval.Add(_joysticks[existingIndex]);
                 continue;
             }
             // Only records without a match get a new joystick. A null result means no driver
             // accepted the device, so its record is disposed here and nothing else owns it.
-            HidDevice2 join = _makeJoystick(record);
-            if(join == null) {
+            HidDevice2 newJoystick = _makeJoystick(record);
+            if(newJoystick == null) {
                 record.Dispose();
-                recs.RemoveAt(i);
+                records.RemoveAt(i);
                 continue;
             }
-            retval.Add(join);
+            retval.Add(newJoystick);
         }
         retval.Sort(HidDevice2.Compare);
         return retval;
@@ -164,9 +164,9 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
 
         // Usage page 1 with usages 4, 5 and 8 gives the joystick, gamepad and multi-axis device
         // lists, in that order. The order decides which list keeps a duplicate.
-        var joystickDevices = _getHIDRecordsForUsage(1u, 4u, false);
-        var gamepadDevices = _getHIDRecordsForUsage(1u, 5u, false);
-        var multiAxisDevices = _getHIDRecordsForUsage(1u, 8u, false);
+        var joystickDevices = _getHIDRecordsForUsage(HidUsageClassifier.GenericDesktopPage, (uint)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.Joystick, false);
+        var gamepadDevices = _getHIDRecordsForUsage(HidUsageClassifier.GenericDesktopPage, (uint)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.Gamepad, false);
+        var multiAxisDevices = _getHIDRecordsForUsage(HidUsageClassifier.GenericDesktopPage, (uint)HidUsageClassifier.GenericDesktop.GenericDesktopUsage.MultiAxisController, false);
 
         // A composite device can show up under more than one usage,
         // so we need to filter those out here, otherwise we can end up with 2 joysticks
@@ -250,14 +250,14 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
         HidDevice device = HidDevice.Create(deviceService, -1);
         if(device == null) return;
         try {
-            // The location and vendor/product checks apply only to devices whose DeviceKind is 0.
-            if((int)device.DeviceKind == 0) {
+            // The location and vendor/product checks apply only to devices whose DeviceKind is None.
+            if(device.DeviceKind == DeviceKind.None) {
                 if(requireLocation && device.LocationId == 0L) return;
                 if(HidUtility.IsDeviceIgnored((ushort)device.VendorId, (ushort)device.ProductId)) return;
             }
 
-            var generics = new List<HidDevice>();
-            bool seenElements = false;
+            var candidates = new List<HidDevice>();
+            bool anyHasElements = false;
             // One logical device is built per element that matches the requested usage page and
             // usage, using the element index. The parent device built with index -1 is only used
             // for this scan and is always disposed in finally.
@@ -265,20 +265,20 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
                 HidElement element = device.Elements[i];
                 if(element.Usage.UsagePage != usagePage) continue; // ignore other usage pages
                 if(element.Usage.UsageId != usage) continue; // ignore usages other than what we're looking for
-                var tempdev = HidDevice.Create(deviceService, i);
-                if(tempdev == null) continue;
-                generics.Add(tempdev);
-                seenElements |= tempdev.HasElements;
+                var logicalDevice = HidDevice.Create(deviceService, i);
+                if(logicalDevice == null) continue;
+                candidates.Add(logicalDevice);
+                anyHasElements |= logicalDevice.HasElements;
             }
             // The candidates are kept only if at least one has elements, and then only the ones
             // that have elements. All others are disposed so no IOKit handles leak.
-            if(seenElements) {
-                foreach(var d in generics) {
+            if(anyHasElements) {
+                foreach(var d in candidates) {
                     if(d.HasElements) list.Add(d);
                     else d.Dispose();
                 }
             } else {
-                foreach(var d in generics) d.Dispose();
+                foreach(var d in candidates) d.Dispose();
             }
         } finally {
             device.Dispose();
@@ -290,7 +290,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
         if(device == null) return null;
 
         // Get driver config
-        bool isNotGenericJoystick = device.PrimaryUsagePage != 1 || !HidUsageClassifier.GenericDesktop.IsJoystick(device.PrimaryUsageId);
+        bool isNotGenericJoystick = device.PrimaryUsagePage != HidUsageClassifier.GenericDesktopPage || !HidUsageClassifier.GenericDesktop.IsJoystick(device.PrimaryUsageId);
         if(isNotGenericJoystick && !_useCustomDrivers) {
             return null;
         }
