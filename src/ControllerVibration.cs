@@ -48,7 +48,7 @@ internal class ControllerVibration : DeviceOutputBase, IVibrationDevice {
 		try
 		{
 			syncRoot = new object();
-			dataBuffer = new NativeBuffer(2);
+			dataBuffer = new NativeBuffer(DataBufferSize);
 			requestBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IoctlRequest)));
 			// The request block lives in native memory and points at the data buffer, so both
 			// buffers must stay alive together; only InBufferSize and Command change per send.
@@ -56,8 +56,8 @@ internal class ControllerVibration : DeviceOutputBase, IVibrationDevice {
 			reference.Size = (uint)Marshal.SizeOf(typeof(IoctlRequest));
 			reference.InBuffer = (IntPtr)dataBuffer;
 			SendEnable();
-			nextEnableTime = ReInput.realTime + 5.0;
-			messageQueue = new ThreadedMessageQueue<MotorPair>(1, QueueMaxLength, 0, QueueDropOldest, OnMotorPairDequeued);
+			nextEnableTime = ReInput.realTime + EnableInterval;
+			messageQueue = new ThreadedMessageQueue<MotorPair>(QueueThreadCount, QueueMaxLength, QueueStartDelay, QueueDropOldest, OnMotorPairDequeued);
 		}
 		catch (Exception)
 		{
@@ -185,7 +185,7 @@ internal class ControllerVibration : DeviceOutputBase, IVibrationDevice {
 			}
 		}
 		// While any motor stays on, Update commits again every 1.5 seconds.
-		nextRefreshTime = ReInput.unscaledTime + 1.5;
+		nextRefreshTime = ReInput.unscaledTime + RefreshInterval;
 	}
 
 	private void SendEnable()
@@ -229,13 +229,13 @@ internal class ControllerVibration : DeviceOutputBase, IVibrationDevice {
 		switch (command)
 		{
 		case ReportCommand.Enable:
-			return 1u;
+			return EnableInBufferSize;
 		case ReportCommand.Refresh:
-			return 2u;
+			return RefreshInBufferSize;
 		case ReportCommand.SendByte:
-			return 1u;
+			return SendByteInBufferSize;
 		case ReportCommand.Disable:
-			return 0u;
+			return DisableInBufferSize;
 		default:
 			// This throws inside the lock but outside the try below, so an unknown command reaches
 			// the caller.
@@ -247,13 +247,13 @@ internal class ControllerVibration : DeviceOutputBase, IVibrationDevice {
 	{
 		lock (syncRoot)
 		{
-			double num = ReInput.realTime;
+			double now = ReInput.realTime;
 			// Before a queued refresh, the device is re-enabled at most once per 5 seconds of real
 			// time.
-			if (num >= nextEnableTime)
+			if (now >= nextEnableTime)
 			{
 				SendEnable();
-				nextEnableTime = num + 5.0;
+				nextEnableTime = now + EnableInterval;
 			}
 			dataBuffer[0] = pair.LeftMotor;
 			dataBuffer[1] = pair.RightMotor;

@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 /// </summary>
 internal static partial class CoreFoundationNative {
     private const string LibraryPath = "/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation";
-    private const int kCFNumberSInt32Type = 3;
+    internal const int kCFNumberSInt32Type = 3;
     private const int kCFNumberSInt64Type = 4;
 
     private static IntPtr library;

@@ -58,7 +58,7 @@ internal abstract class DeviceOutputBase : IDisposable, ForceFeedbackBase
     {
         try
         {
-            // Only a Success result counts; any other result, or an exception, makes this return
+            // Only an Ok result counts; any other result, or an exception, makes this return
             // false.
             if (ForceFeedbackNative.FFReleaseDevice(this.NativeDevice) == FFResult.Ok)
                 return true;

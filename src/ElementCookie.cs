@@ -42,9 +42,6 @@ struct ElementCookie {
     }
 
     public static bool operator ==(ElementCookie a, ElementCookie b) {
-        if(System.Object.ReferenceEquals(a, b)) {
-            return true;
-        }
         return a._v == b._v;
     }
 

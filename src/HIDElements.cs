@@ -30,7 +30,7 @@ internal enum ControllerFlags : uint
     /// 1u keeps the shift unsigned, because 1 &lt;&lt; 31 is a negative int constant and cannot be
     /// cast to uint in a constant.
     /// </summary>
-    Bit31 = (uint)(1u << 31),
+    Bit31 = 1u << 31,
     AllBits = 0xFFFFFFFF
 }
 
@@ -133,15 +133,15 @@ internal class HIDAxisElement : HIDElementBase {
             if (logicalMin == 0 && logicalMax < 0 && physicalMin == 0 && physicalMax < 0)
                 this.IsSigned = false;
             if (bitSize > 1 && bitSize < 32) {
-                int v = 1 << bitSize;
+                int valueCount = 1 << bitSize;
                 if (this.IsSigned) {
                     this.CenterValue = 0;
-                    this.LogicalMinimum = (v >> 1) * -1;
-                    this.LogicalMaximum = (v >> 1) - 1;
+                    this.LogicalMinimum = -(valueCount >> 1);
+                    this.LogicalMaximum = (valueCount >> 1) - 1;
                 } else {
-                    this.CenterValue = v >> 1;
+                    this.CenterValue = valueCount >> 1;
                     this.LogicalMinimum = 0;
-                    this.LogicalMaximum = v - 1;
+                    this.LogicalMaximum = valueCount - 1;
                 }
             } else if (this.IsSigned) {
                 this.CenterValue = 0;
@@ -205,10 +205,10 @@ internal class HIDAxisElement : HIDElementBase {
         // Wrapping is set up only for 1..31 bits. Otherwise signed raw values are used unwrapped.
         if (this.BitSize <= 0 || this.BitSize >= 32) return;
 
-        int v = 1 << this.BitSize;
-        int half = v >> 1;
+        int valueCount = 1 << this.BitSize;
+        int half = valueCount >> 1;
         this.signedMaxPositive = half - 1;
-        this.signedWrapOffset = v * -1;
+        this.signedWrapOffset = -valueCount;
         this.hasSignedConversion = true;
     }
 }
@@ -238,9 +238,9 @@ internal class HIDHatElement : HIDElementBase {
                 return -1;
             // For logical 0..7 there is one value per step, so raw 2 gives 9000. Results of 36000
             // and above wrap to 0.
-            int v = (int)(((long)this.CurrentValue - this.LogicalMinimum) / this.valuesPerStep * 4500L);
-            if (v >= 36000) v = 0;
-            return v;
+            int angle = (int)(((long)this.CurrentValue - this.LogicalMinimum) / this.valuesPerStep * 4500L);
+            if (angle >= 36000) angle = 0;
+            return angle;
         }
     }
 
@@ -260,7 +260,7 @@ internal class HIDHatElement : HIDElementBase {
         }
         this.NeutralValue = -1;
         // Ranges narrower than 8 still get a step of 1, which avoids division by zero.
-        this.valuesPerStep = Rewired.Utils.MathTools.Clamp((int)(valueRange / 8), 1, Int32.MaxValue);
+        this.valuesPerStep = Rewired.Utils.MathTools.Clamp(valueRange / 8, 1, Int32.MaxValue);
         this.Clear();
     }
 

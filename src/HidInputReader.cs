@@ -71,7 +71,7 @@ internal sealed class HidInputReader : IDisposable
 	}
 	public void Stop()
 	{
-		if (!(_deviceRef == IntPtr.Zero) && _isRunning)
+		if (_deviceRef != IntPtr.Zero && _isRunning)
 		{
 			try
 			{
@@ -160,10 +160,10 @@ internal sealed class HidInputReader : IDisposable
 		{
 			return false;
 		}
-		IntPtr intPtr;
+		IntPtr runLoop;
 		try
 		{
-			intPtr = CoreFoundationNative.CFRunLoopGetCurrent();
+			runLoop = CoreFoundationNative.CFRunLoopGetCurrent();
 		}
 		catch
 		{
@@ -172,7 +172,7 @@ internal sealed class HidInputReader : IDisposable
 		try
 		{
 			// Retained so the same run loop can be unscheduled and released later from any thread.
-			_runLoop = CoreFoundationNative.CFRetain(intPtr);
+			_runLoop = CoreFoundationNative.CFRetain(runLoop);
 		}
 		catch
 		{

@@ -39,7 +39,7 @@ internal static class HidUtility {
         // A non-empty except list overrides the ignore list. Every device not on it is ignored,
         // except vendor 0x28DE, which is never ignored here.
         if (count > 0) {
-            if (vendorId == 0x28DE) return false;
+            if (vendorId == SteamVendorId) return false;
             for (int i = 0; i < count; i++) {
                 PidVid device = s_ignoredDevicesExcept[i];
                 if (device.productId != productId) continue;

@@ -17,8 +17,8 @@ internal sealed partial class JoystickManager {
     }
 
     private static unsafe void _setMatchingNumber(IntPtr dictionary, CfString key, uint value) {
-        // Type 3 is a 32-bit integer; CFNumberCreate copies the value.
-        IntPtr number = CoreFoundationNative.CFNumberCreate(CoreFoundationNative.kCFAllocatorDefault, 3, (IntPtr)(&value));
+        // CFNumberCreate copies the value.
+        IntPtr number = CoreFoundationNative.CFNumberCreate(CoreFoundationNative.kCFAllocatorDefault, CoreFoundationNative.kCFNumberSInt32Type, (IntPtr)(&value));
         if(number == IntPtr.Zero) return;
         CoreFoundationNative.CFDictionarySetValue(dictionary, (IntPtr)key, number);
         CoreFoundationNative.CFRelease(number);

@@ -44,7 +44,6 @@ internal struct NativeIntValue
 	}
 	public override bool Equals(object obj)
 	{
-		NativeIntValue nativeIntValue = default(NativeIntValue);
 		if (obj == null)
 		{
 			return false;
@@ -53,9 +52,8 @@ internal struct NativeIntValue
 		{
 			return false;
 		}
-		nativeIntValue = (NativeIntValue)obj;
 		// Compares raw values, so 5 from int equals 5 from any source.
-		return _value == nativeIntValue._value;
+		return _value == ((NativeIntValue)obj)._value;
 	}
 	public bool SameValueAs(NativeIntValue other)
 	{

@@ -162,7 +162,7 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
     private System.Collections.Generic.List<HidDevice2> GetHidDevices() {
         // The monitor's device set is refreshed before it is read; the returned count is not used.
         monitor.RefreshAndGetCount();
-        return new System.Collections.Generic.List<HidDevice2>((System.Collections.Generic.IEnumerable<HidDevice2>) monitor.GetDevices());
+        return new System.Collections.Generic.List<HidDevice2>(monitor.GetDevices());
     }
     /// <summary>
     /// Rescan and refresh both only mark the list for a rebuild on the next Update.
@@ -309,8 +309,8 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
             public readonly int[] OtherAxisValues;
             public readonly int[] HatValues;
             public StickAxes(HidReportElements stick) {
-                HasXAxis = !(stick.XAxis == null);
-                HasYAxis = !(stick.YAxis == null);
+                HasXAxis = stick.XAxis != null;
+                HasYAxis = stick.YAxis != null;
                 OtherAxisCount = stick.OtherElementCount;
                 HatCount = stick.PovElementCount;
                 if (OtherAxisCount > 0) {

@@ -30,10 +30,10 @@ namespace Rewired.OSX {
         /// </summary>
         private static IntPtr kIOReturnSuccess = IntPtr.Zero;
         private static readonly CfString kAssertionName;
-        private static readonly CfString kIOPMAssertionUserIsActive;
+        private static readonly CfString kIOPMAssertionTypePreventUserIdleDisplaySleep;
         private static readonly bool userIsActiveSupported;
 
-        private double displaySleepAssertionLastReleaseTimestamp;
+        private double lastInputTimestamp;
         private double updateActiveTimestamp;
         private bool displaySleepAssertionOn;
         private uint displaySleepAssertionID;
@@ -55,7 +55,7 @@ namespace Rewired.OSX {
             // the idle timer.
             userIsActiveSupported = version.Major > 10 || (version.Major == 10 && version.Minor >= 7);
             if(!userIsActiveSupported) return;
-            kIOPMAssertionUserIsActive = new CfString("PreventUserIdleDisplaySleep");
+            kIOPMAssertionTypePreventUserIdleDisplaySleep = new CfString("PreventUserIdleDisplaySleep");
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace Rewired.OSX {
             if(disposed) return;
             // This only records a time. The assertion is taken on the next Update, so input
             // between updates is not lost.
-            displaySleepAssertionLastReleaseTimestamp = Stopwatch.Global.elapsedSeconds;
+            lastInputTimestamp = Stopwatch.Global.elapsedSeconds;
         }
 
         public void Update() {
@@ -73,15 +73,15 @@ namespace Rewired.OSX {
             if(userIsActiveSupported) {
                 OSX_10_7_OrHigher();
             } else {
-                OSX_PreMountainLion();
+                OSX_Pre_10_7();
             }
         }
 
-        private void OSX_PreMountainLion() {
+        private void OSX_Pre_10_7() {
             var elapsedSeconds = Stopwatch.Global.elapsedSeconds;
             // Resets the idle timer at most once every 30 seconds, and only when input has come
             // since the last reset.
-            if(displaySleepAssertionLastReleaseTimestamp <= updateActiveTimestamp || elapsedSeconds - updateActiveTimestamp < 30.0) return;
+            if(lastInputTimestamp <= updateActiveTimestamp || elapsedSeconds - updateActiveTimestamp < 30.0) return;
 
             // Reset the sleep timer
             UpdateSystemActivity(0);
@@ -92,14 +92,14 @@ namespace Rewired.OSX {
             if(displaySleepAssertionOn) {
                 // After 30 seconds with no input the assertion is released. Returning here lets
                 // input newer than the release retake it only on a later Update.
-                if(Stopwatch.Global.elapsedSeconds - displaySleepAssertionLastReleaseTimestamp >= 30.0) {
+                if(Stopwatch.Global.elapsedSeconds - lastInputTimestamp >= 30.0) {
                     DisableSleepManagement();
                     return;
                 }
             }
             // The timestamp set at release makes this false until new input arrives, which stops
             // the assertion from being retaken straight away.
-            if(displaySleepAssertionLastReleaseTimestamp > updateActiveTimestamp) {
+            if(lastInputTimestamp > updateActiveTimestamp) {
                 EnableSleepManagement();
             }
         }
@@ -107,7 +107,7 @@ namespace Rewired.OSX {
         private void EnableSleepManagement() {
             if(displaySleepAssertionOn) return;
             var value = IOPMAssertionCreateWithDescription(
-                (IntPtr)kIOPMAssertionUserIsActive,
+                (IntPtr)kIOPMAssertionTypePreventUserIdleDisplaySleep,
                 (IntPtr)kAssertionName,
                 IntPtr.Zero,
                 IntPtr.Zero,
