@@ -7,7 +7,7 @@ using Rewired.Utils;
 /// <summary>
 /// HID joystick that reads buttons, axes and hats from a HID device driver.
 /// </summary>
-internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDevice, HardwareInputSource {
+internal sealed class DetailedJoystick : HidJoystick, System.IDisposable, IHidDevice, HardwareInputSource {
     #region Private Fields
 
     private IJoystickSource elementChangedHandler;
@@ -155,7 +155,7 @@ internal sealed class DetailedJoystick : HidDevice2, System.IDisposable, IHidDev
     /// Determines whether the given device matches this joystick instance.
     /// </summary>
     /// <returns><c>true</c> if should assign to same joystick instance</returns>
-    public override bool Matches(HidDevice2 other, bool strict) {
+    public override bool Matches(HidJoystick other, bool strict) {
         // A match requires both the base match and the same concrete type.
         if(!base.Matches(other, strict)) return false;
         return other is DetailedJoystick;

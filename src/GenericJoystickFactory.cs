@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Rewired;
 
-internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevice, HardwareInputSource {
+internal sealed class GenericJoystickFactory : HidJoystick, IDisposable, IHidDevice, HardwareInputSource {
 
     #region Fields
 
@@ -349,7 +349,7 @@ internal sealed class GenericJoystickFactory : HidDevice2, IDisposable, IHidDevi
         }
     }
 
-    public override bool Matches(HidDevice2 other, bool strict) {
+    public override bool Matches(HidJoystick other, bool strict) {
         if(!base.Matches(other, strict)) return false;
         GenericJoystickFactory otherJoystick = other as GenericJoystickFactory;
         if(otherJoystick == null) return false;

@@ -97,12 +97,12 @@ internal sealed class HidJoystickMonitor : IDisposable
         return _joystickManager.JoystickCount;
     }
 
-    public HidDevice2[] GetDevices()
+    public HidJoystick[] GetDevices()
     {
         // Falls back to an empty array when the manager reports null. After disposal
         // _joystickManager is null, and this call, RefreshAndGetCount and RefreshDevices would
         // throw.
-        return _joystickManager.Joysticks ?? new HidDevice2[0];
+        return _joystickManager.Joysticks ?? new HidJoystick[0];
     }
 
     /// <summary>

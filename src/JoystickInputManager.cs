@@ -202,7 +202,7 @@ internal class JoystickInputManager : PlatformInputManager
         RefreshDevices(GetDeviceList());
     }
 
-    private void RefreshDevices(List<HidDevice2> devices) {
+    private void RefreshDevices(List<HidJoystick> devices) {
         List<JoystickDevice> oldJoysticks = joysticks;
         int i;
         int j;
@@ -312,11 +312,11 @@ internal class JoystickInputManager : PlatformInputManager
     #region Init
 
     // Asks the HID monitor for an updated collection of devices
-    private List<HidDevice2> GetDeviceList() {
+    private List<HidJoystick> GetDeviceList() {
         hidMonitor.RefreshAndGetCount(); // cause the HID monitor to refresh the device list
         // The list is copied so later monitor refreshes cannot change it while it is being
         // compared or rebuilt.
-        return new List<HidDevice2>(hidMonitor.GetDevices()); // make a copy of the list
+        return new List<HidJoystick>(hidMonitor.GetDevices()); // make a copy of the list
     }
 
     // Gives the new joysticks the ids and state of the previous joysticks
@@ -468,7 +468,7 @@ internal class JoystickInputManager : PlatformInputManager
     #endregion
 
     private void RefreshDeviceList() {
-        List<HidDevice2> devices = GetDeviceList();
+        List<HidJoystick> devices = GetDeviceList();
         if(HasDeviceListChanged(devices)) {
             // device list is different than old one - process connections/disconnections
             RefreshDevices(devices);
@@ -480,7 +480,7 @@ internal class JoystickInputManager : PlatformInputManager
     }
 
     // Is the new controller list different than the old list?
-    private bool HasDeviceListChanged(List<HidDevice2> devices) {
+    private bool HasDeviceListChanged(List<HidJoystick> devices) {
         int i, j;
         int newCount;
         bool found;
@@ -607,7 +607,7 @@ internal class JoystickInputManager : PlatformInputManager
         public readonly int hardwareIndex;
         public Guid controllerGuid;
         public string controllerName;
-        public readonly HidDevice2 source;
+        public readonly HidJoystick source;
         public readonly int stickCount;
         public int axisCount;
         public int buttonCount;
@@ -681,7 +681,7 @@ internal class JoystickInputManager : PlatformInputManager
 
         #region Constructors
 
-        public JoystickDevice(HidDevice2 joystick, int hardwareIndex, Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> getHardwareJoystickMap_InputManager, Action wakeSystemDelegate) {
+        public JoystickDevice(HidJoystick joystick, int hardwareIndex, Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> getHardwareJoystickMap_InputManager, Action wakeSystemDelegate) {
             // Rewired data
             source = joystick;
             getHardwareJoystickMap = getHardwareJoystickMap_InputManager;

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
 
-    private HidDevice2[] _joysticks;
+    private HidJoystick[] _joysticks;
     private int _joystickCount;
 
     private readonly bool _useCustomDrivers;
@@ -16,7 +16,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
 
     private bool _disposed;
 
-    public HidDevice2[] Joysticks {
+    public HidJoystick[] Joysticks {
         get {
             return _joysticks;
         }
@@ -41,8 +41,8 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
 
             // Merge list with existing joysticks so existing joystick instances are preserved and just new joysticks
             // are set up and old joysticks no longer present are disposed.
-            var previousJoysticks = _joysticks ?? new HidDevice2[0];
-            var mergedJoysticks = new List<HidDevice2>();
+            var previousJoysticks = _joysticks ?? new HidJoystick[0];
+            var mergedJoysticks = new List<HidJoystick>();
             foreach(var j in newJoystickList) {
                 mergedJoysticks.Add(j);
                 // Identity is by reference. _getJoystickList hands back existing instances for
@@ -77,7 +77,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
 
             // Sorting after the merge keeps the published order stable no matter which devices
             // were kept and which are new; the same comparer is used when the list is built.
-            mergedJoysticks.Sort(HidDevice2.Compare);
+            mergedJoysticks.Sort(HidJoystick.Compare);
             _joysticks_set(mergedJoysticks.ToArray());
         } catch(System.Exception) {
             Logger.LogError("Encountered an exception during joystick refresh!");
@@ -127,9 +127,9 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
         if(_joystickElementChangedCallback != null) _joystickElementChangedCallback(joystick, 4, 0, index, value);
     }
 
-    private List<HidDevice2> _getJoystickList() {
+    private List<HidJoystick> _getJoystickList() {
         List<HidDevice> records = _getHIDDeviceRecords();
-        var retval = new List<HidDevice2>();
+        var retval = new List<HidJoystick>();
         // Walks backwards because matched and rejected records are removed from records during the
         // loop.
         for(int i = records.Count - 1; i >= 0; i--) {
@@ -147,7 +147,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
             }
             // Only records without a match get a new joystick. A null result means no driver
             // accepted the device, so its record is disposed here and nothing else owns it.
-            HidDevice2 newJoystick = _makeJoystick(record);
+            HidJoystick newJoystick = _makeJoystick(record);
             if(newJoystick == null) {
                 record.Dispose();
                 records.RemoveAt(i);
@@ -155,7 +155,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
             }
             retval.Add(newJoystick);
         }
-        retval.Sort(HidDevice2.Compare);
+        retval.Sort(HidJoystick.Compare);
         return retval;
     }
 
@@ -285,7 +285,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
         }
     }
 
-    private HidDevice2 _makeJoystick(HidDevice device) {
+    private HidJoystick _makeJoystick(HidDevice device) {
 
         if(device == null) return null;
 
@@ -332,7 +332,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
         return GenericJoystickFactory.TryCreate(device);
     }
 
-    private void _joysticks_set(HidDevice2[] value) {
+    private void _joysticks_set(HidJoystick[] value) {
         // Compares by reference only. The count is refreshed whenever a new array is assigned.
         if(_joysticks == value) return;
         _joysticks = value;
@@ -347,7 +347,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickSource {
         return -1;
     }
 
-    private int _indexOfJoystick(HidDevice2[] joysticks, Guid instanceGuid, long locationId) {
+    private int _indexOfJoystick(HidJoystick[] joysticks, Guid instanceGuid, long locationId) {
         if(joysticks == null) return -1;
         for(int i = 0; i < joysticks.Length; i++) {
             if(joysticks[i] == null) continue;

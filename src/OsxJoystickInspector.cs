@@ -147,7 +147,7 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
     private void RefreshDevices() {
         RefreshDevices(GetHidDevices());
     }
-    private void RefreshDevices(System.Collections.Generic.List<HidDevice2> hidDevices) {
+    private void RefreshDevices(System.Collections.Generic.List<HidJoystick> hidDevices) {
         // A new list replaces the old one, so all stored values start fresh and hats start at -1
         // again.
         devices = new System.Collections.Generic.List<OsxJoystickInspector.StickState>();
@@ -159,10 +159,10 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
             Rewired.Logger.Log(message);
         }
     }
-    private System.Collections.Generic.List<HidDevice2> GetHidDevices() {
+    private System.Collections.Generic.List<HidJoystick> GetHidDevices() {
         // The monitor's device set is refreshed before it is read; the returned count is not used.
         monitor.RefreshAndGetCount();
-        return new System.Collections.Generic.List<HidDevice2>(monitor.GetDevices());
+        return new System.Collections.Generic.List<HidJoystick>(monitor.GetDevices());
     }
     /// <summary>
     /// Rescan and refresh both only mark the list for a rebuild on the next Update.
@@ -203,7 +203,7 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
     private class StickState {
         public int LastPressedButton;
         public int LastPressedAxis;
-        public readonly HidDevice2 Device;
+        public readonly HidJoystick Device;
         public readonly int StickCount;
         public int AxisCount;
         public int HatCount;
@@ -214,7 +214,7 @@ internal sealed class OsxJoystickInspector : Rewired.Interfaces.IElementIdentifi
         public int StoredHatCount;
         public readonly OsxJoystickInspector.StickState.ButtonState[] Buttons;
         public readonly OsxJoystickInspector.StickState.StickAxes[] StickAxisSets;
-        public StickState(HidDevice2 joy) {
+        public StickState(HidJoystick joy) {
             Device = joy;
             // Sticks are read only for generic joysticks; other kinds get a stick count of 0 and no
             // StickAxisSets.

@@ -5,12 +5,12 @@ using Rewired;
 /// A joystick built on one HID device: its identity comes from the device, and subclasses supply
 /// the elements, counts and vibration.
 /// </summary>
-internal abstract class HidDevice2 : IDisposable, IHidDevice, HardwareInputSource {
+internal abstract class HidJoystick : IDisposable, IHidDevice, HardwareInputSource {
 
     protected HidDevice hidDevice;
     private bool disposed;
 
-    protected HidDevice2(HidDevice hidDevice) {
+    protected HidJoystick(HidDevice hidDevice) {
         if(hidDevice == null) throw new ArgumentNullException("hidDevice");
         this.hidDevice = hidDevice;
     }
@@ -43,7 +43,7 @@ internal abstract class HidDevice2 : IDisposable, IHidDevice, HardwareInputSourc
     /// The same instance always matches. Another instance matches when it stands for the same
     /// logical device; strict matching also needs the same location.
     /// </summary>
-    public virtual bool Matches(HidDevice2 other, bool strict) {
+    public virtual bool Matches(HidJoystick other, bool strict) {
         if(other == null) return false;
         if(object.ReferenceEquals(this, other)) return true;
         if(InstanceGuid != other.InstanceGuid) return false;
@@ -95,11 +95,11 @@ internal abstract class HidDevice2 : IDisposable, IHidDevice, HardwareInputSourc
     /// <summary>
     /// Orders joysticks as HidDevice.Compare orders their devices.
     /// </summary>
-    public static int Compare(HidDevice2 a, HidDevice2 b) {
+    public static int Compare(HidJoystick a, HidJoystick b) {
         return HidDevice.Compare(a.hidDevice, b.hidDevice);
     }
 
-    ~HidDevice2() {
+    ~HidJoystick() {
         Dispose(false);
     }
 
